@@ -1,0 +1,17 @@
+using System.Windows;
+using SolleDex.ViewModels;
+using SolleDex.Views.Controls;
+
+namespace SolleDex.Views.Dialogs;
+
+public partial class AssignClassTeacherDialog : Window
+{
+    public AssignClassTeacherDialog(AssignClassTeacherViewModel viewModel)
+    {
+        InitializeComponent();
+        DataContext = viewModel;
+        // The dialog result follows the view model's Confirmed flag, so a cancel closes with
+        // false.
+        viewModel.RequestClose += () => { DialogResult = viewModel.Confirmed; Close(); };
+    }
+}

@@ -1,0 +1,24 @@
+using System.Windows;
+using SolleDex.ViewModels;
+using SolleDex.Views.Controls;
+
+namespace SolleDex.Views.Dialogs;
+
+public partial class ClassDialog : Window
+{
+    public ClassDialog()
+    {
+        InitializeComponent();
+    }
+
+    public ClassDialog(ClassDialogViewModel viewModel) : this()
+    {
+        DataContext = viewModel;
+        viewModel.RequestClose += () =>
+        {
+            // Every close request from the view model reports true to the caller.
+            DialogResult = true;
+            Close();
+        };
+    }
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace SolleDex.Views;
+
+public partial class KepalaTeacherActivityView : UserControl
+{
+    public KepalaTeacherActivityView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace SolleDex.Views;
+
+public partial class LinkNisnView : UserControl
+{
+    public LinkNisnView()
+    {
+        InitializeComponent();
+    }
+}

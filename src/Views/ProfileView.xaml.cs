@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace SolleDex.Views;
+
+public partial class ProfileView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; behaviour lives in markup and bindings.
+    /// </summary>
+    public ProfileView()
+    {
+        InitializeComponent();
+    }
+}

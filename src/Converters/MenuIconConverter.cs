@@ -74,6 +74,16 @@ public partial class MenuIconConverter : IValueConverter
     /// </summary>
     private const string FallbackKey = "IconNote";
 
+    /// <summary>
+    /// Turns a menu route into the icon resource of its key, or of FallbackKey for an unknown
+    /// route.
+    /// </summary>
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+    {
+        var key = value is string route && RouteToIcon.TryGetValue(route, out var icon) ? icon : FallbackKey;
+        return Application.Current?.TryFindResource(key) ?? DependencyProperty.UnsetValue;
+    }
+
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
     {
         throw new NotSupportedException();

@@ -165,6 +165,14 @@ namespace SolleDex.Models
         [JsonProperty("updated_at")]
         public DateTime UpdatedAt { get; set; }
 
+        [Column("class_room_id")]
+        [JsonProperty("class_room_id")]
+        public Guid ClassId { get; set; }
+
+        [Column("week_number")]
+        [JsonProperty("week_number")]
+        public int WeekNumber { get; set; }
+
         [ForeignKey("MonitoringRecordId")]
         [NotMapped]
         public MonitoringRecord? MonitoringRecord { get; set; }

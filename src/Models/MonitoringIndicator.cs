@@ -38,6 +38,17 @@ public class MonitoringIndicator
     [JsonProperty("sort_order")]
     public int SortOrder { get; set; }
 
+    [Column("week_number")]
+    [JsonProperty("week_number")]
+    public int WeekNumber { get; set; }
+
+    /// <summary>
+    /// Kind of indicator shown in the recap: "academic", "health" or "action".
+    /// </summary>
+    [Column("indicator_type")]
+    [JsonProperty("indicator_type")]
+    public string? IndicatorType { get; set; }
+
     [Column("created_at")]
     [JsonProperty("created_at")]
     public DateTime CreatedAt { get; set; }

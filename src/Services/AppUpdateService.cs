@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
 using System.Net;
 using System.Net.Http.Json;
 using System.Reflection;

@@ -47,6 +47,41 @@ internal static class DesktopLoginPolicy
     }
 }
 
+/// <summary>
+/// The release the update server publishes. Installer is null when the server's URL is not on the
+/// update server itself; Sha256 and SizeBytes are checked after the download (0 skips the size).
+/// </summary>
+public sealed record DesktopRelease(
+    string Version,
+    Uri? Installer,
+    string Message,
+    IReadOnlyList<string> Notes)
+{
+    public string? Sha256 { get; init; }
+    public long SizeBytes { get; init; }
+    public IReadOnlyList<DesktopPatch> Patches { get; init; } = [];
+}
+
+/// <summary>
+/// One progress report of an update download; Total is 0 while the server has not said the size.
+/// IsPartial marks the download of a patch instead of the full installer.
+/// </summary>
+public sealed record DownloadSnapshot(long Received, long Total, double BytesPerSecond)
+{
+    public bool IsPartial { get; init; }
+    public double Percent => Total > 0 ? Math.Min(100, Received * 100.0 / Total) : 0;
+
+    public string Detail
+    {
+        get
+        {
+            static string Mb(double bytes) => (bytes / 1_048_576).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture);
+            var size = Total > 0 ? $"{Mb(Received)} / {Mb(Total)} MB" : $"{Mb(Received)} MB";
+            return $"{(IsPartial ? "perubahan " : "")}{size} · {Mb(BytesPerSecond)} MB/s";
+        }
+    }
+}
+
 public sealed record DesktopPatch(
     string FromVersion,
     Uri Installer,

@@ -579,7 +579,7 @@ public class OfflineDatabaseService
     /// <summary>
     /// Kembalikan (email, refresh_token) untuk startup offline, atau null kalau belum ada.
     /// </summary>
-    public async Task<(string Email, string RefreshToken)?> GetSessionAsync(string? email = null)
+    public async Task<(string email, string refreshToken)?> GetSessionAsync(string? email = null)
     {
         using var connection = new SqliteConnection(_connectionString);
         await connection.OpenAsync();
@@ -1328,4 +1328,17 @@ public class OfflineDatabaseService
     /// Entries that are not table names are matched the same way, as plain strings.
     /// </summary>
     public static readonly string[] PeriodInputTables = ["scores", "class_learning_objective_sets", "grades", "submissions", "assignments", "assessment_answers", "assessment_attempts", "assessment_reset_login_requests", "monitoring_entries", "monitoring_records", "attendance", "teacher_attendance", "teacher_leave_requests", "teacher_fingerprint_punches", "student_fingerprint_punches", "rpm_grades", "rpm_submissions", "score_matrix", "rpc/save_monitoring_week", "rpm-files"];
+
+    /// <summary>
+    /// Runs one statement against the local database with its values bound as parameters.
+    /// </summary>
+    public async Task ExecuteAsync(string sql, SqliteParameter[] parameters)
+    {
+        using var connection = new SqliteConnection(_connectionString);
+        await connection.OpenAsync();
+        var command = connection.CreateCommand();
+        command.CommandText = sql;
+        command.Parameters.AddRange(parameters);
+        await command.ExecuteNonQueryAsync();
+    }
 }

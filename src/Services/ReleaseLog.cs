@@ -37,7 +37,7 @@ public static class ReleaseLog
     }
 
     /// <summary>Isi daftar catatan; bila kosong, pakai pesan sebagai isi tunggal.</summary>
-    public static void Fill(ObservableCollection<string> target, IReadOnlyList<string> notes, string message)
+    public static void Fill(ObservableCollection<string> target, IReadOnlyList<string> notes, string message = "")
     {
         target.Clear();
         foreach (var n in notes)

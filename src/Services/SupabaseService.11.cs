@@ -314,4 +314,24 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
             return result;
         }
     }
+
+    /// <summary>
+    /// The user's notifications, newest first; only the unread ones when asked.
+    /// </summary>
+    public async Task<List<Notification>> GetNotificationsAsync(Guid userId, bool unreadOnly)
+    {
+        await EnsureAuthenticatedAsync();
+        using var response = await _httpClient.GetAsync(
+            $"notifications?user_id=eq.{userId}{(unreadOnly ? "&is_read=eq.false" : "")}&select=*&order=created_at.desc");
+        response.EnsureSuccessStatusCode();
+        return JsonConvert.DeserializeObject<List<Notification>>(await response.Content.ReadAsStringAsync()) ?? [];
+    }
+
+    public async Task<bool> MarkNotificationAsReadAsync(Guid notificationId)
+    {
+        await EnsureAuthenticatedAsync();
+        using var content = new StringContent(JsonConvert.SerializeObject(new { is_read = true }), Encoding.UTF8, "application/json");
+        using var response = await _httpClient.PatchAsync($"notifications?id=eq.{notificationId}", content);
+        return response.IsSuccessStatusCode;
+    }
 }

@@ -527,12 +527,12 @@ public partial class SupabaseService
             }
 
             // Fallback: direct insert
-            var existing = await GetExistingAttemptAsync(assessmentId, studentId);
+            var existing = await GetLatestAttemptAsync(assessmentId, studentId);
             if (existing != null) return existing;
 
             var attemptId = await CreateAttemptAsync(assessmentId, studentId, totalScore);
             if (attemptId == Guid.Empty) return null;
-            return await GetExistingAttemptAsync(assessmentId, studentId);
+            return await GetLatestAttemptAsync(assessmentId, studentId);
         }
         catch (InvalidOperationException)
         {
@@ -647,5 +647,41 @@ public partial class SupabaseService
             Log.Error(ex, "Error fetching RPM periods");
             return new List<RpmCollectionPeriod>();
         }
+    }
+
+    /// <summary>
+    /// Inserts a new in-progress attempt directly, for a server without start_assessment_attempt.
+    /// Returns Guid.Empty when the insert is refused.
+    /// </summary>
+    private async Task<Guid> CreateAttemptAsync(Guid assessmentId, Guid studentId, double totalScore)
+    {
+        var attempt = new
+        {
+            id = Guid.NewGuid(),
+            assessment_id = assessmentId,
+            student_id = studentId,
+            status = "in_progress",
+            score = 0,
+            total_score = totalScore,
+            started_at = DateTime.UtcNow
+        };
+        using var content = new StringContent(JsonConvert.SerializeObject(attempt), Encoding.UTF8, "application/json");
+        using var response = await _httpClient.PostAsync("assessment_attempts", content);
+        if (response.IsSuccessStatusCode) return attempt.id;
+        Log.Warning("Direct attempt insert failed: {Error}", await response.Content.ReadAsStringAsync());
+        return Guid.Empty;
+    }
+
+    /// <summary>
+    /// One assessment by id; while the server cannot be reached it comes from the local copy.
+    /// </summary>
+    public async Task<Assessment?> GetAssessmentByIdAsync(Guid assessmentId)
+    {
+        if (!ServerReachable)
+            return (await _offlineDb.GetAllAssessmentsLocalAsync()).FirstOrDefault(a => a.Id == assessmentId);
+        await EnsureAuthenticatedAsync();
+        using var response = await _httpClient.GetAsync($"assessments?id=eq.{assessmentId}&select=*&limit=1");
+        if (!response.IsSuccessStatusCode) return null;
+        return JsonConvert.DeserializeObject<List<Assessment>>(await response.Content.ReadAsStringAsync())?.FirstOrDefault();
     }
 }

@@ -272,7 +272,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
         return JsonConvert.DeserializeObject<List<T>>(body) ?? [];
     }
 
-    public Task<List<TeacherLeaveRequest>> GetTeacherLeavesAsync(Guid? teacherId) =>
+    public Task<List<TeacherLeaveRequest>> GetTeacherLeavesAsync(Guid? teacherId = null) =>
         ReadTeacherAttendanceAsync<TeacherLeaveRequest>("teacher_leave_requests?select=*,teacher:profiles!teacher_id(full_name)&order=date.desc&" + (teacherId is null
             ? "status=eq.menunggu" : $"teacher_id=eq.{teacherId}"));
 
@@ -341,7 +341,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
         {
             // Server answers come first; a missing answer becomes an empty string so every
             // question id maps to a non-null value.
-            var answers = (await GetAnswersByAttemptAsync(attempt.Id))
+            var answers = (await GetAnswersByAttemptIdsAsync(new[] { attempt.Id }))
                 .ToDictionary(a => a.QuestionId, a => a.Answer ?? "");
             // Cached answers overwrite server answers for the same question, so the newer local
             // input wins in the paused snapshot.

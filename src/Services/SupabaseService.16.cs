@@ -96,7 +96,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
             }
         }
 
-    private async Task<AssessmentAttempt> RpcAssessment(string name, object payload)
+    private async Task<AssessmentAttempt> AssessmentConnectionRpcAsync(string name, object payload)
     {
         // Fails before any network call when the server is known to be unreachable; the caller
         // keeps the answers locally in that case.
@@ -289,5 +289,38 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
             LastError = ex.Message;
             return false;
         }
+    }
+
+    /// <summary>
+    /// The monitoring entries of a month's records for the given classes, each carrying its
+    /// indicator and its record's class and week.
+    /// </summary>
+    private async Task<IEnumerable<MonitoringEntry>> GetMonitoringEntriesForClassesAsync(int month, int year, Guid[] classIds)
+    {
+        if (classIds.Length == 0) return [];
+        var records = JArray.Parse(await _httpClient.GetStringAsync(
+            $"monitoring_records?month=eq.{month}&year=eq.{year}&class_room_id=in.({string.Join(",", classIds)})" +
+            "&select=class_room_id,week_number,entries:monitoring_entries(*,indicator:monitoring_indicators(*))"));
+        var entries = new List<MonitoringEntry>();
+        foreach (var record in records)
+        {
+            foreach (var entry in record["entries"]?.ToObject<List<MonitoringEntry>>() ?? [])
+            {
+                entry.ClassId = record.Value<Guid>("class_room_id");
+                entry.WeekNumber = record.Value<int?>("week_number") ?? 0;
+                entries.Add(entry);
+            }
+        }
+        return entries;
+    }
+
+    /// <summary>
+    /// The week an entry belongs to in a month's recap: the record's own week, else the indicator's,
+    /// kept within the weeks the month really has (four for a 28-day February, five otherwise).
+    /// </summary>
+    private static int NormalizeMonitoringWeek(int indicatorWeek, int entryWeek, int monthDayCount)
+    {
+        var week = entryWeek > 0 ? entryWeek : indicatorWeek;
+        return Math.Clamp(week, 1, (monthDayCount + 6) / 7);
     }
 }

@@ -8,8 +8,6 @@ using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
-using SolleDex.Data.Repositories;
-using SolleDex.Data;
 using SolleDex.Models;
 using ClosedXML.Excel;
 using Microsoft.Data.Sqlite;
@@ -235,6 +233,32 @@ public async Task<bool> LoginAsync(string email, string password)
                 Log.Error(ex, "Error saving RPM archive");
                 return false;
             }
+        }
+
+        /// <summary>
+        /// A user created while offline is mirrored under a stand-in id until the server makes the
+        /// account. Once that user signs in with the real id, the stand-in rows under the same name and
+        /// role are dropped, so lists show the person once.
+        /// </summary>
+        private async Task TransferProfileIdAsync(string fullName)
+        {
+            if (CurrentUser is not { } user) return;
+            await _offlineDb.ExecuteAsync("DELETE FROM profiles WHERE full_name = $name AND role = $role AND id <> $id",
+            [
+                new SqliteParameter("$name", fullName),
+                new SqliteParameter("$role", user.Role.ToString()),
+                new SqliteParameter("$id", user.Id.ToString())
+            ]);
+        }
+
+        /// <summary>
+        /// Keeps the profile and a salted hash of the password on this machine, so the same account can
+        /// sign in while the server is unreachable.
+        /// </summary>
+        private async Task SaveOfflineCredentialsAsync(string email, string password, Profile profile)
+        {
+            await _offlineDb.SaveProfileAsync(profile);
+            await _offlineDb.SaveAuthCacheAsync(email, profile.Id, password);
         }
     }
 }

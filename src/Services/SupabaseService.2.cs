@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SolleDex.Models;
-using SolleDex.ViewModels;
 using Serilog;
 using System;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using SolleDex.Models;
@@ -505,5 +506,18 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
             Log.Error(ex, "Filled scores failed");
             return (rows, "Gagal memuat nilai.");
         }
+    }
+
+    /// <summary>
+    /// Ids of the students who have graduated (school_alumni), so the active student list can leave
+    /// them out. A failed read leaves nobody out.
+    /// </summary>
+    private async Task<HashSet<string>> ReadAlumniIdsAsync()
+    {
+        var ids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        if (await GetJsonAsync("school_alumni?select=student_id") is JArray rows)
+            foreach (var row in rows)
+                if (S(row["student_id"]) is { } id) ids.Add(id);
+        return ids;
     }
 }

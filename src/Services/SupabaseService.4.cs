@@ -7,8 +7,6 @@ using System.Net.Http.Headers;
 using System.Net.NetworkInformation;
 using System.Threading.Tasks;
 using SolleDex.Models;
-using SolleDex.Services.Billing;
-using SolleDex.Services.Fin;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Serilog;
@@ -237,7 +235,7 @@ namespace SolleDex.Services
                     await QueueWriteAsync(
                         "scores?on_conflict=class_subject_id,student_id,category,title",
                         "upsert", payload,
-                        applyMirror: () => _offlineDb.SaveMirrorRowAsync("sts_scores", StsScoreMirrorKey(mirrorRow), mirrorRow));
+                        mirrorApply: () => _offlineDb.SaveMirrorRowAsync("sts_scores", StsScoreMirrorKey(mirrorRow), mirrorRow));
                 }
                 return (true, null);
             }
@@ -589,6 +587,21 @@ namespace SolleDex.Services
                 Log.Error(ex, "Error fetching classroom for student {StudentId}", studentId);
                 return null;
             }
+        }
+
+        /// <summary>
+        /// Posts a batch of rows as an upsert on the path's on_conflict columns; the caller reads the
+        /// status and the error body.
+        /// </summary>
+        private async Task<HttpResponseMessage> PostRaw(string path, List<Dictionary<string, object?>> rows)
+        {
+            await EnsureAuthenticatedAsync();
+            using var request = new HttpRequestMessage(HttpMethod.Post, path)
+            {
+                Content = new StringContent(JsonConvert.SerializeObject(rows), System.Text.Encoding.UTF8, "application/json")
+            };
+            request.Headers.TryAddWithoutValidation("Prefer", "resolution=merge-duplicates,return=minimal");
+            return await _httpClient.SendAsync(request);
         }
     }
 }

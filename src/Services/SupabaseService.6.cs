@@ -360,7 +360,7 @@ namespace SolleDex.Services
                     };
                     // The queued create reuses the email, password and role mapping of the online
                     // path. The profile is written to the mirror with a locally generated id, and
-                    // existingIdRef ties the queued RPC to that local profiles row.
+                    // mirrorCleanup ties the queued RPC to that local profiles row.
                     await QueueWriteAsync(
                         "rpc/create_user_with_role",
                         "rpc",
@@ -368,7 +368,7 @@ namespace SolleDex.Services
                               p_full_name = user.FullName.Trim(), p_role = RoleToSnakeCase(user.Role),
                               p_school_id = user.SchoolId, p_check_guru_mapel = true },
                         () => _offlineDb.SaveProfileAsync(profile),
-                        existingIdRef: ("profiles", id.ToString()));
+                        mirrorCleanup: ("profiles", id.ToString()));
                     return profile;
                 }
 

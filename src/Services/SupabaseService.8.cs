@@ -1,6 +1,5 @@
 using System.Net.Http;
 using SolleDex.Models;
-using SolleDex.ViewModels;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Serilog;
@@ -587,5 +586,52 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
             Log.Error(ex, "Error fetching monitoring records for guardian {GuardianId}", guardianId);
             return [];
         }
+    }
+
+    /// <summary>
+    /// The guardian's active NISN links, each with the student's profile. No online check and no
+    /// catch here: a failed request throws to the caller.
+    /// </summary>
+    public async Task<List<WaliNisnLink>> GetWaliLinkedStudentsAsync(Guid waliId)
+    {
+        await EnsureAuthenticatedAsync();
+        using var response = await _httpClient.GetAsync(
+            $"wali_nisn_links?wali_id=eq.{waliId}&status=eq.active&select=*,student:profiles!student_id(*)&order=created_at.asc");
+        response.EnsureSuccessStatusCode();
+        return JsonConvert.DeserializeObject<List<WaliNisnLink>>(await response.Content.ReadAsStringAsync()) ?? [];
+    }
+
+    /// <summary>
+    /// Links the guardian to the student who holds this NISN. An unknown NISN or a child already
+    /// linked gives a message instead of a second link.
+    /// </summary>
+    public async Task<LinkNisnResult> LinkWaliToStudentAsync(Guid waliId, string nisn)
+    {
+        await EnsureAuthenticatedAsync();
+        using var found = await _httpClient.GetAsync(
+            $"profiles?nisn=eq.{Uri.EscapeDataString(nisn)}&role=eq.siswa&select=id,full_name,nisn&limit=1");
+        found.EnsureSuccessStatusCode();
+        var student = JsonConvert.DeserializeObject<List<Profile>>(await found.Content.ReadAsStringAsync())?.FirstOrDefault();
+        if (student is null)
+            return new LinkNisnResult { Message = "Siswa dengan NISN tersebut tidak ditemukan." };
+        if ((await GetWaliLinkedStudentsAsync(waliId)).Any(link => link.StudentId == student.Id))
+            return new LinkNisnResult { Message = $"{student.FullName} sudah terhubung dengan akun Anda." };
+
+        using var content = new StringContent(JsonConvert.SerializeObject(new
+        {
+            wali_id = waliId,
+            student_id = student.Id,
+            status = "active"
+        }), System.Text.Encoding.UTF8, "application/json");
+        using var insert = await _httpClient.PostAsync("wali_nisn_links", content);
+        if (!insert.IsSuccessStatusCode)
+            return new LinkNisnResult { Message = ExtractRpcErrorMessage(await insert.Content.ReadAsStringAsync()) ?? "NISN gagal dihubungkan." };
+        return new LinkNisnResult
+        {
+            Success = true,
+            Message = $"Berhasil terhubung dengan {student.FullName}.",
+            StudentId = student.Id,
+            StudentName = student.FullName
+        };
     }
 }

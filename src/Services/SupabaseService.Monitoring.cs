@@ -170,4 +170,7 @@ public partial class SupabaseService
             return new List<ExportRow>();
         }
     }
+
+    /// <summary>A day's score as the recap shows it; a day with no entry is a dash.</summary>
+    private static string ScoreCell(int? dayScore) => dayScore?.ToString() ?? "—";
 }

@@ -151,7 +151,7 @@ public partial class SupabaseService
     /// Attendance days a teacher authored in one month, newest first, through
     /// the server's <c>teacher_discipline_days</c> RPC.
     /// </summary>
-    public async Task<List<TeacherAttendanceDay>> GetTeacherDisciplineDaysAsync(DateOnly month, Guid teacherId)
+    public async Task<List<TeacherAttendanceDay>> GetTeacherDaysAsync(DateOnly month, Guid teacherId)
     {
         var data = await NativeRpcAsync("teacher_discipline_days", new
         {

@@ -257,9 +257,9 @@ public class SyncService : IDisposable
                 foreach (var a in await _supabase.GetAssessmentsByTeacherAsync(me.Id))
                 {
                     // Assessments and questions are saved flagged dirty.
-                    await _offlineDb.SaveAssessmentLocalAsync(a, dirty: true);
+                    await _offlineDb.SaveAssessmentLocalAsync(a, isSynced: false);
                     foreach (var q in await _supabase.GetQuestionsByAssessmentAsync(a.Id))
-                        await _offlineDb.SaveQuestionLocalAsync(q, dirty: true);
+                        await _offlineDb.SaveQuestionLocalAsync(q, isSynced: false);
                 }
             }
             step?.Invoke();

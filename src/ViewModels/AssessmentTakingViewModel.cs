@@ -512,7 +512,7 @@ namespace SolleDex.ViewModels
 
         private async Task LoadExistingAnswersAsync(Guid attemptId)
         {
-            var answers = await _supabaseService.GetAnswersByAttemptAsync(attemptId);
+            var answers = await _supabaseService.GetAnswersByAttemptIdsAsync(new[] { attemptId });
             StudentAnswers.Clear();
             foreach (var ans in answers)
             {

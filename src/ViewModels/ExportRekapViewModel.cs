@@ -347,12 +347,11 @@ public partial class ExportRekapViewModel : ObservableObject
 
         try
         {
-            var rows = await _service.GetMonitoringRekapDataAsync(
-                _userId,
-                SelectedMonthOption.Value,
-                SelectedYearOption.Value,
+            var rows = await _service.GetMonitoringReportAsync(
                 SelectedClassOption?.Id,
-                _schoolWide && SelectedClassOption?.Id == null);
+                _schoolWide && SelectedClassOption?.Id == null,
+                SelectedMonthOption.Value,
+                SelectedYearOption.Value);
 
             // A stale response is dropped so it cannot overwrite rows for a newer selection.
             if (version != _previewVersion) return;

@@ -108,7 +108,7 @@ public partial class GuruRpmViewModel : ObservableObject
         {
             // Expired periods are filtered out on the client as well as requesting active ones, so
             // a period that is active but past its deadline is not offered.
-            var periods = await _supabaseService.GetRpmPeriodsAsync(isActive: true);
+            var periods = await _supabaseService.GetRpmPeriodsAsync(activeOnly: true);
 
             // The collection is cleared only after the fetch succeeds, so a failed fetch keeps the
             // previous list on screen.

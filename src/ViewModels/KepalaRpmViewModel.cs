@@ -74,7 +74,7 @@ public partial class KepalaRpmViewModel : ObservableObject
         IsLoading = true;
         try
         {
-            var periods = await _supabaseService.GetRpmPeriodsAsync(onlyActive: false);
+            var periods = await _supabaseService.GetRpmPeriodsAsync(activeOnly: false);
             Periods.Clear();
             foreach (var p in periods.OrderByDescending(p => p.Deadline)) Periods.Add(p);
 

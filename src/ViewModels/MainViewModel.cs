@@ -235,7 +235,7 @@ namespace SolleDex.ViewModels
         private bool CanSyncNow() => IsOnline && !IsSyncing;
 
         [RelayCommand(CanExecute = nameof(CanSyncNow))]
-        private Task SyncNowAsync() => _syncService.SyncAsync(manual: true);
+        private Task SyncNowAsync() => _syncService.SyncAsync(interactive: true);
 
         private async Task RefreshMaintenanceAsync()
         {

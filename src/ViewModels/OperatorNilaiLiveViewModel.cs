@@ -61,7 +61,7 @@ public partial class OperatorNilaiLiveViewModel : ObservableObject
         {
             var guruTask = _supabaseService.GetUsersByRoleAsync(UserRole.Guru);
             var pendampingTask = _supabaseService.GetUsersByRoleAsync(UserRole.GuruPendamping);
-            var progressTask = _supabaseService.GetScoreProgressSummaryAsync();
+            var progressTask = _supabaseService.GetScoreProgressForSubjectsAsync();
             await Task.WhenAll(guruTask, pendampingTask, progressTask);
 
             // ToDictionary throws on a repeated ClassSubjectId, which the catch below turns into

@@ -158,7 +158,7 @@ public partial class OperatorRpmViewModel : ObservableObject
         IsLoading = true;
         try
         {
-            var periods = await _supabaseService.GetRpmPeriodsAsync(includeExpired: false);
+            var periods = await _supabaseService.GetRpmPeriodsAsync(activeOnly: false);
             Periods.Clear();
             foreach (var period in periods) Periods.Add(period);
         }
@@ -539,7 +539,7 @@ public partial class OperatorRpmViewModel : ObservableObject
 
         try
         {
-            var ok = await _supabaseService.SaveRpmFileAsync(fileUrl, dialog.FileName, progress);
+            var ok = await _supabaseService.DownloadRpmFileAsync(fileUrl, dialog.FileName, progress);
             if (ok)
             {
                 DownloadProgress = 100;

@@ -422,7 +422,7 @@ public partial class RaporKelasViewModel : ObservableObject
         if (MessageBox.Show(question, "Pengesahan Rapor", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
 
         var (success, error) = await _service.CallRaporRpcAsync(fn, SelectedClass.Id, AcademicYear.Trim(), Semester,
-            extra: null);
+            note: null);
         StatusMessage = success ? string.Empty : "Gagal: " + error;
         // The class is reloaded even after a failed call. If that reload also fails, its message
         // replaces the RPC error.
@@ -464,11 +464,12 @@ public partial class RaporKelasViewModel : ObservableObject
     private async Task SaveNoteAsync()
     {
         if (SelectedClass is null || SelectedStudent is null) return;
-        var (success, error) = await _service.SaveRaporRecordAsync(
+        var (success, error) = await _service.UpsertRaporRecordAsync(
             SelectedClass.Id,
             SelectedStudent.Id,
             AcademicYear.Trim(),
             Semester,
+            new(),
             string.IsNullOrWhiteSpace(ReportPlace) ? "Dompu" : ReportPlace.Trim(),
             string.IsNullOrWhiteSpace(ReportDate) ? "3 Oktober 2026" : ReportDate.Trim(),
             NotesInput);

@@ -33,8 +33,6 @@ public class TeacherLeaveRequest
 /// </summary>
 public class TeacherDutySchedule
 {
-    private static readonly string[] DayNames = ["Senin", "Selasa", "Rabu", "Kamis", "Jumat", "Sabtu", "Ahad"];
-
     [JsonProperty("id")] public Guid Id { get; set; }
     [JsonProperty("source_id")] public Guid? SourceId { get; set; }
     [JsonProperty("teacher_id")] public Guid TeacherId { get; set; }
@@ -45,8 +43,7 @@ public class TeacherDutySchedule
     [JsonProperty("task_only")] public bool TaskOnly { get; set; }
     [JsonProperty("teacher")] public Profile? Teacher { get; set; }
 
-    /// <summary>Weekday runs 1 (Senin) to 7 (Ahad).</summary>
-    public string DayLabel => Weekday is >= 1 and <= 7 ? DayNames[Weekday - 1] : "";
+    public string DayLabel => DutyWeekday.All.FirstOrDefault(day => day.Code == Weekday)?.Label ?? "";
 }
 
 /// <summary>The school's check-in time and the minutes of grace before a teacher is late.</summary>

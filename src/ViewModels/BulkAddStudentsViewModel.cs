@@ -7,6 +7,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.VisualBasic.FileIO;
 using System.Text.RegularExpressions;
+using System.IO;
 using Microsoft.Win32;
 using SolleDex.Models;
 using SolleDex.Services;

@@ -401,7 +401,7 @@ public partial class ClassDetailViewModel : ObservableObject
     /// keys are added only when that field changed. A blank NISN or NIS is sent as null, which
     /// leaves the key present with no value.
     /// </summary>
-    private static Dictionary<string, object?> BuildGuardianPayloadItem(ClassStudentRow row)
+    internal static Dictionary<string, object?> BuildGuardianPayloadItem(ClassStudentRow row)
     {
         var dict = new Dictionary<string, object?>
         {

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
+using System.IO;
 using SolleDex.Models;
 using SolleDex.Services;
 using CommunityToolkit.Mvvm.ComponentModel;

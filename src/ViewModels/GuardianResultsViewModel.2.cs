@@ -245,3 +245,26 @@ public partial class GuardianResultsViewModel : ObservableObject
         await InitializeAsync();
     }
 }
+
+public class ChildResultItem
+{
+    public Guid StudentId { get; set; }
+    public string StudentName { get; set; } = string.Empty;
+    public string ClassName { get; set; } = string.Empty;
+    public int TotalAssessments { get; set; }
+    public double AverageScore { get; set; }
+    public string LatestResult { get; set; } = "Belum ada";
+}
+
+public class AssessmentResultItem
+{
+    public Guid ResultId { get; set; }
+    public string AssessmentTitle { get; set; } = string.Empty;
+    public string Subject { get; set; } = string.Empty;
+    public string StudentName { get; set; } = string.Empty;
+    public double Score { get; set; }
+    public double TotalScore { get; set; }
+    public double Percentage { get; set; }
+    public DateTime SubmittedAt { get; set; }
+    public string Status { get; set; } = string.Empty;
+}

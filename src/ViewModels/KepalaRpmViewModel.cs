@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using SolleDex.Models;
 using SolleDex.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -386,4 +387,24 @@ public partial class KepalaRpmViewModel : ObservableObject
         else
             dispatcher.Invoke(openPreview);
     }
+}
+
+/// <summary>
+/// One teacher's row on the head's RPM review page: the latest submission, if any, with the
+/// labels the row shows.
+/// </summary>
+public sealed class RpmTeacherReview
+{
+    public Guid TeacherId { get; init; }
+    public string TeacherName { get; init; } = string.Empty;
+    public string RoleLabel { get; init; } = string.Empty;
+    public string StatusKey { get; init; } = "not_submitted";
+    public string StatusDisplay { get; init; } = string.Empty;
+    public string GradeText { get; init; } = "—";
+    public string ResultDetail { get; init; } = "—";
+    public string FileLabel { get; init; } = "—";
+    public string? FileUrl { get; init; }
+    public bool HasFile { get; init; }
+    public bool CanGrade { get; init; }
+    public RpmSubmission? Submission { get; init; }
 }

@@ -18,6 +18,7 @@ namespace SolleDex.ViewModels
     {
         private readonly SupabaseService _supabaseService;
         private readonly LoginViewModel _loginViewModel;
+        private readonly Task _startup;
         private readonly NetworkStatusService _network;
         private readonly SyncService _syncService;
         private readonly AppUpdateService _updates;
@@ -151,10 +152,13 @@ namespace SolleDex.ViewModels
             UpdateSyncStatus();
 
             CurrentViewModel = _loginViewModel;
-            InitializeAutoLoginAsync();
+            _startup = InitializeAutoLoginAsync();
         }
 
-        private async void InitializeAutoLoginAsync()
+        /// <summary>What the start-up splash waits for: the check of a saved session.</summary>
+        public Task StartupAsync() => _startup;
+
+        private async Task InitializeAutoLoginAsync()
         {
             // Show the login spinner while a stored session is checked. A failed check counts as
             // "not signed in" rather than crashing startup.
@@ -824,11 +828,11 @@ namespace SolleDex.ViewModels
                 "/dashboard/academic-years" or "/dashboard/academic" => (ObservableObject)new AcademicYearsViewModel(_supabaseService),
                 // Bank Soal for staff is the same question-editor overview as a
                 // teacher's Asesmen, just without the "my work only" filter.
-                "/dashboard/asesmen" or "/dashboard/bank-soal" => (ObservableObject)new BankSoalViewModel(_supabaseService, allTeachers: true),
+                "/dashboard/asesmen" or "/dashboard/bank-soal" => (ObservableObject)new BankSoalViewModel(_supabaseService, teacherId: null),
                 "/dashboard/live-asesmen" => new LiveAsesmenViewModel(_supabaseService, allTeachers: true),
                 "/dashboard/persetujuan-ujian" => (ObservableObject)new PersetujuanResetLoginViewModel(_supabaseService),
                 "/dashboard/rpm" => new OperatorRpmViewModel(_supabaseService),
-                "/dashboard/export-rekap" => new ExportRekapViewModel(_supabaseService, CurrentUser!.Id, allScope: true),
+                "/dashboard/export-rekap" => new ExportRekapViewModel(_supabaseService, CurrentUser!.Id, schoolWide: true),
                 "/dashboard/calendar" or "/dashboard/kalender" => (ObservableObject)new KalenderViewModel(_supabaseService),
                 "/dashboard/settings" => new SettingsViewModel(_supabaseService),
                 "/guru/classes" => (ObservableObject)new TeacherClassesViewModel(_supabaseService, CurrentUser!.Id),

@@ -105,6 +105,7 @@ public partial class QuestionDialogViewModel : ObservableObject
     public string ImageSectionLabel => IsStimulus ? "Gambar Stimulus (opsional)" : "Gambar Soal";
     public bool ShowScore => !IsStimulus;
     public bool ShowStimulusLink => !IsStimulus;
+    public bool ShowStimulusPreview => ShowStimulusLink && SelectedStimulus?.Id is not null;
     public bool HasStimuli => StimulusChoices.Count > 1;
 
     /// <summary>
@@ -282,17 +283,17 @@ public partial class QuestionDialogViewModel : ObservableObject
             if (string.IsNullOrEmpty(url))
             {
                 ImageUploadStatus = new UploadStatus(
-                    _service.LastError ?? "Gagal mengunggah gambar.", Success: false);
+                    _service.LastError ?? "Gagal mengunggah gambar.", IsSuccess: false);
                 return;
             }
 
             Question.ImageUrl = url;
             RefreshImagePreview();
-            ImageUploadStatus = new UploadStatus("Gambar berhasil diunggah.", Success: true);
+            ImageUploadStatus = new UploadStatus("Gambar berhasil diunggah.", IsSuccess: true);
         }
         catch (Exception ex)
         {
-            ImageUploadStatus = new UploadStatus(ex.Message, Success: false);
+            ImageUploadStatus = new UploadStatus(ex.Message, IsSuccess: false);
         }
         finally
         {

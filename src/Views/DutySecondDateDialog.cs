@@ -55,7 +55,7 @@ public sealed class DutySecondDateDialog : Window
     /// - 0 + 1 = 15 days, so Tuesday two weeks later. Friday (day 5) gives 14 - 4 + 0 = 10 days, so
     /// a Monday.
     /// </summary>
-    private static DateOnly Second(DateOnly first) { int day = (int)first.DayOfWeek; return first.AddDays(14 - (day - 1) + day % 5); }
+    internal static DateOnly Second(DateOnly first) { int day = (int)first.DayOfWeek; return first.AddDays(14 - (day - 1) + day % 5); }
     private async Task LoadAsync()
     {
         try

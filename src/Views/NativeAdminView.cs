@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using SolleDex.Models;
 using SolleDex.Services;
 using SolleDex.ViewModels;
-using SolleDex.ViewModels.Pages;
 using Newtonsoft.Json.Linq;
 
 namespace SolleDex.Views;

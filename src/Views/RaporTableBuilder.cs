@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Data;
 using System.Linq;
+using SolleDex.ViewModels;
 
 namespace SolleDex.Views
 {
@@ -112,7 +113,7 @@ namespace SolleDex.Views
         /// Only a prefix followed by one or more digits counts, e.g. "F2" or "S10"; "F" alone or
         /// "FX" does not.
         /// </summary>
-        private static bool IsIndexed(string name, char prefix) =>
+        internal static bool IsIndexed(string name, char prefix) =>
             name.Length > 1 && name[0] == prefix && name.Skip(1).All(char.IsDigit);
 
         /// <summary>

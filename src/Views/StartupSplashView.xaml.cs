@@ -20,6 +20,17 @@ public partial class StartupSplashView : UserControl
 
     public void SetStatus(string text) => StartupStatus.Text = text;
 
+    /// <summary>
+    /// Starts the looping page turn and loading sweep, honouring the system's animation setting.
+    /// </summary>
+    public void StartAmbientAnimation() => SetMotion(SystemParameters.ClientAreaAnimation);
+
+    /// <summary>
+    /// Ends the splash once startup is done: it fades out when animations are on and disappears at
+    /// once when they are off.
+    /// </summary>
+    public Task CompleteAsync() => DismissAsync(SystemParameters.ClientAreaAnimation);
+
     public void SetMotion(bool enabled)
     {
         // Every animated property is released first, so calling this again never stacks a second

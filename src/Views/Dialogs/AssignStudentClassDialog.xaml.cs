@@ -1,6 +1,5 @@
 using System.Windows;
 using SolleDex.ViewModels;
-using SolleDex.Views.Controls;
 
 namespace SolleDex.Views.Dialogs;
 

@@ -1,7 +1,6 @@
 using System.Threading;
 using System.Windows;
 using SolleDex.ViewModels;
-using SolleDex.Views.Controls;
 
 namespace SolleDex.Views.Dialogs;
 

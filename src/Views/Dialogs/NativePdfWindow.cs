@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using System.IO;
 using Microsoft.Win32;
 
 namespace SolleDex.Views.Dialogs;

@@ -1,0 +1,300 @@
+using System.Collections.ObjectModel;
+using System.Text.RegularExpressions;
+using SolleDex.Models;
+using SolleDex.Services;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Serilog;
+
+namespace SolleDex.ViewModels;
+
+/// <summary>
+/// One page model serves two teacher routes: "Kelas Saya" lists every class the teacher teaches as
+/// homeroom or assistant teacher, and "Data Siswa Kelas" lets the homeroom teacher edit the
+/// students' guardian names (and name, NISN, NIS) of a homeroom class.
+/// </summary>
+public partial class TeacherClassesViewModel : ObservableObject
+{
+    private readonly SupabaseService _service;
+    private readonly Guid _teacherId;
+    private readonly List<ClassStudentRow> _rows = new();
+
+    // The running student load is kept so InitializeAsync can wait for the load that its own
+    // class selection started.
+    private Task _studentsLoad = Task.CompletedTask;
+
+    [ObservableProperty]
+    private ObservableCollection<ClassRoom> _classes = new();
+
+    [ObservableProperty]
+    private ClassRoom? _selectedClass;
+
+    [ObservableProperty]
+    private ObservableCollection<ClassStudentRow> _students = new();
+
+    [ObservableProperty]
+    private bool _isLoading;
+
+    [ObservableProperty]
+    private string _statusMessage = string.Empty;
+
+    [ObservableProperty]
+    private string _guardianMessage = string.Empty;
+
+    [ObservableProperty]
+    private bool _savingGuardianNames;
+
+    public TeacherClassesViewModel(SupabaseService service, Guid teacherId, bool studentData = false)
+    {
+        _service = service;
+        _teacherId = teacherId;
+        IsStudentData = studentData;
+    }
+
+    /// <summary>True on the student-data page, where the guardian grid is shown and saved.</summary>
+    public bool IsStudentData { get; }
+
+    /// <summary>True on the class-list page; the view shows the class table only then.</summary>
+    public bool IsClassList => !IsStudentData;
+
+    public string Title => IsStudentData ? "Data Siswa Kelas" : "Kelas Saya";
+
+    public string Subtitle => IsStudentData
+        ? "Edit nama wali murid siswa di kelas perwalian Anda, lalu klik Simpan."
+        : "Daftar kelas yang Anda ampu sebagai wali kelas atau guru pendamping.";
+
+    /// <summary>Jumlah siswa dengan perubahan yang belum disimpan.</summary>
+    public int DirtyGuardianCount => _rows.Count(row => row.RowChanged);
+    public bool HasDirtyGuardianNames => DirtyGuardianCount > 0;
+    public string GuardianSaveButtonText
+        => SavingGuardianNames ? "Menyimpan…" : $"Simpan Perubahan ({DirtyGuardianCount})";
+
+    public async Task InitializeAsync()
+    {
+        IsLoading = true;
+        StatusMessage = "Memuat kelas...";
+        try
+        {
+            var classes = await _service.GetClassRoomsForTeacherAsync(_teacherId);
+            // The service answers with an empty list on failure and leaves the reason in
+            // LastError, so a failure must be told apart from a teacher with no classes.
+            var loadError = _service.LastError;
+
+            // Guardian names are edited by the homeroom teacher only, so the student-data page
+            // offers just the classes where this teacher is the homeroom teacher.
+            var visible = IsStudentData
+                ? classes.Where(c => c.HomeroomTeacherId == _teacherId)
+                : classes;
+
+            Classes.Clear();
+            foreach (var classRoom in visible.OrderBy(c => c.Name))
+            {
+                Classes.Add(classRoom);
+            }
+
+            if (loadError is not null)
+            {
+                StatusMessage = loadError;
+            }
+            else if (Classes.Count == 0)
+            {
+                StatusMessage = IsStudentData
+                    ? "Anda belum ditetapkan sebagai wali kelas, jadi belum ada data siswa untuk diedit."
+                    : "Belum ada kelas yang Anda ampu.";
+            }
+            else
+            {
+                StatusMessage = IsStudentData ? string.Empty : $"{Classes.Count} kelas";
+            }
+
+            // Setting the selection starts the student load on the student-data page; the same
+            // class is kept after a refresh when it is still in the list.
+            var previous = SelectedClass;
+            SelectedClass = Classes.FirstOrDefault(c => c.Id == previous?.Id) ?? Classes.FirstOrDefault();
+            // Assigning the very same instance raises no change, so in that case the students are
+            // reloaded here instead.
+            if (IsStudentData && SelectedClass is not null && ReferenceEquals(previous, SelectedClass))
+            {
+                _studentsLoad = LoadStudentsAsync(SelectedClass);
+            }
+            await _studentsLoad;
+        }
+        catch (Exception exception)
+        {
+            Log.Error(exception, "Failed to load classes for teacher {TeacherId}", _teacherId);
+            StatusMessage = "Gagal memuat kelas. Periksa koneksi Anda.";
+        }
+        finally
+        {
+            IsLoading = false;
+        }
+    }
+
+    [RelayCommand]
+    private Task RefreshAsync() => InitializeAsync();
+
+    partial void OnSelectedClassChanged(ClassRoom? value)
+    {
+        if (!IsStudentData)
+        {
+            return;
+        }
+
+        // The current rows are replaced by the new load, so edits that were not saved are lost;
+        // the message says so instead of dropping them silently.
+        GuardianMessage = HasDirtyGuardianNames
+            ? "Perubahan yang belum disimpan dibatalkan karena data siswa dimuat ulang."
+            : string.Empty;
+        _studentsLoad = LoadStudentsAsync(value);
+    }
+
+    /// <summary>
+    /// Builds the rows the same way the class detail page does, so the grid and its change flags
+    /// behave the same on both pages. Errors are handled here because the load is also started
+    /// from a property change, where nobody awaits it.
+    /// </summary>
+    private async Task LoadStudentsAsync(ClassRoom? classRoom)
+    {
+        if (classRoom is null)
+        {
+            ReplaceRows([]);
+            return;
+        }
+
+        try
+        {
+            var members = await _service.GetClassMembersAsync(classRoom.Id);
+            // A slower load of a class the user already left must not overwrite the rows of the
+            // class now selected.
+            if (SelectedClass?.Id != classRoom.Id)
+            {
+                return;
+            }
+
+            // Members with no roll number sort last; CreatedAt and Id keep the order stable
+            // across reloads.
+            var rows = members
+                .OrderBy(member => member.RollNumber ?? int.MaxValue)
+                .ThenBy(member => member.CreatedAt)
+                .ThenBy(member => member.Id)
+                .Select((member, index) =>
+                {
+                    var fullName = string.IsNullOrWhiteSpace(member.Student?.FullName)
+                        ? "Tidak diketahui" : member.Student.FullName;
+                    return new ClassStudentRow
+                    {
+                        Number = member.RollNumber ?? index + 1,
+                        StudentId = member.StudentId,
+                        FullName = fullName,
+                        OriginalFullName = fullName,
+                        Nisn = member.Student?.Nisn ?? string.Empty,
+                        OriginalNisn = member.Student?.Nisn ?? string.Empty,
+                        Nis = member.Student?.Nis ?? string.Empty,
+                        OriginalNis = member.Student?.Nis ?? string.Empty,
+                        GuardianName = member.Student?.GuardianName ?? string.Empty,
+                        OriginalGuardianName = member.Student?.GuardianName ?? string.Empty
+                    };
+                })
+                .ToList();
+
+            ReplaceRows(rows);
+            StatusMessage = rows.Count == 0
+                ? $"Belum ada siswa di kelas {classRoom.Name}."
+                : $"{rows.Count} siswa di kelas {classRoom.Name}";
+        }
+        catch (Exception exception)
+        {
+            Log.Error(exception, "Failed to load students of class {ClassId}", classRoom.Id);
+            StatusMessage = "Gagal memuat siswa kelas.";
+        }
+    }
+
+    private void ReplaceRows(List<ClassStudentRow> rows)
+    {
+        _rows.Clear();
+        _rows.AddRange(rows);
+        foreach (var row in rows)
+        {
+            // Only RowChanged is forwarded: it drives the counter, the button text and whether
+            // the save command can run.
+            row.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(ClassStudentRow.RowChanged))
+                {
+                    RaiseDirtyChanged();
+                }
+            };
+        }
+
+        // The same collection instance is refilled so the grid keeps its binding.
+        Students.Clear();
+        foreach (var row in rows)
+        {
+            Students.Add(row);
+        }
+
+        RaiseDirtyChanged();
+    }
+
+    private void RaiseDirtyChanged()
+    {
+        OnPropertyChanged(nameof(DirtyGuardianCount));
+        OnPropertyChanged(nameof(HasDirtyGuardianNames));
+        OnPropertyChanged(nameof(GuardianSaveButtonText));
+        SaveGuardianNamesCommand.NotifyCanExecuteChanged();
+    }
+
+    partial void OnSavingGuardianNamesChanged(bool value)
+    {
+        OnPropertyChanged(nameof(GuardianSaveButtonText));
+    }
+
+    /// <summary>
+    /// Saves only the changed rows in one call, with the same checks and the same RPC as the class
+    /// detail page, so both pages store guardian data alike.
+    /// </summary>
+    [RelayCommand(CanExecute = nameof(HasDirtyGuardianNames))]
+    private async Task SaveGuardianNamesAsync()
+    {
+        var dirty = _rows.Where(row => row.RowChanged).ToList();
+        if (dirty.Count == 0 || SavingGuardianNames || SelectedClass is not { } classRoom)
+        {
+            return;
+        }
+
+        if (dirty.Any(row => row.FullNameChanged && string.IsNullOrWhiteSpace(row.FullName)))
+        {
+            GuardianMessage = "Gagal: Nama lengkap siswa tidak boleh kosong.";
+            return;
+        }
+        // A changed NISN may be left empty; otherwise it must be exactly 10 digits after trimming.
+        if (dirty.Any(row => row.NisnChanged && !string.IsNullOrWhiteSpace(row.Nisn)
+                             && !Regex.IsMatch(row.Nisn.Trim(), @"^[0-9]{10}$")))
+        {
+            GuardianMessage = "Gagal: NISN harus 10 digit angka, atau dikosongkan.";
+            return;
+        }
+
+        SavingGuardianNames = true;
+        GuardianMessage = string.Empty;
+        try
+        {
+            // On failure the edits stay in the rows and remain marked as changed, so the user can
+            // try again without retyping.
+            var payload = dirty.Select(ClassDetailViewModel.BuildGuardianPayloadItem).ToArray();
+            await _service.NativeRpcAsync("bulk_update_guardian_names", new { payload });
+            GuardianMessage = $"{dirty.Count} data siswa tersimpan.";
+            // The reload shows what the server now holds and resets every change flag.
+            await LoadStudentsAsync(classRoom);
+        }
+        catch (Exception exception)
+        {
+            Log.Error(exception, "Failed to save guardian names of class {ClassId}", classRoom.Id);
+            GuardianMessage = "Gagal: " + exception.Message;
+        }
+        finally
+        {
+            SavingGuardianNames = false;
+        }
+    }
+}

@@ -984,6 +984,9 @@ namespace SolleDex.ViewModels
                 case KepalaDirectoryViewModel directory:
                     directory.InitializeAsync();
                     break;
+                case LiveAsesmenViewModel liveAsesmen:
+                    liveAsesmen.InitializeAsync();
+                    break;
                 case RoleCollectionViewModel collection:
                     collection.InitializeAsync();
                     break;

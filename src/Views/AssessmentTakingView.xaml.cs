@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace SolleDex.Views;
+
+public partial class AssessmentTakingView : UserControl
+{
+    public AssessmentTakingView()
+    {
+        InitializeComponent();
+    }
+}

@@ -57,7 +57,7 @@ public partial class MyDutyViewModel : ObservableObject
         IsBusy = true;
         try
         {
-            if (_user.Id == Guid.Empty || _user.Role is not (UserRole.Guru or UserRole.Wali_Kelas))
+            if (_user.Id == Guid.Empty || _user.Role is not (UserRole.Guru or UserRole.GuruPendamping))
                 throw new InvalidOperationException("Masuk dengan akun guru untuk melihat jadwal piket pribadi.");
             // Today is fixed at UTC+8 so dates match the WITA times shown to the user.
             var today = DateOnly.FromDateTime(DateTime.UtcNow.AddHours(8));
@@ -81,7 +81,7 @@ public partial class MyDutyViewModel : ObservableObject
             GroupLimits = [];
             foreach (var period in periods)
             {
-                var cr = await _service.NativeRpcAsync("teacher_duty_calendar_attendance", new { p_calendar_id = (string)period["id"]! });
+                var cr = await _service.NativeRpcAsync("teacher_duty_calendar_attendance", new { calendar = (string)period["id"]! });
                 var clocks = (cr as JArray ?? new JArray()).Select(DutyTaskAttendance.Parse).ToArray();
                 allClocks.AddRange(clocks);
                 if (ReferenceEquals(period, latest))

@@ -770,10 +770,11 @@ namespace SolleDex.Services
                     Encoding.UTF8,
                     "application/json");
 
-                // An existing id means PATCH to that row; otherwise POST creates a new row.
+                // An existing id means PATCH to that row; otherwise POST creates a new row and asks
+                // for it back, since its id is read below.
                 var response = existingId.HasValue
                     ? await _httpClient.PatchAsync(url, content)
-                    : await _httpClient.PostAsync(url, content);
+                    : await _httpClient.SendAsync(new HttpRequestMessage(HttpMethod.Post, url) { Content = content, Headers = { { "Prefer", "return=representation" } } });
 
                 var responseContent = await response.Content.ReadAsStringAsync();
                 if (!response.IsSuccessStatusCode)

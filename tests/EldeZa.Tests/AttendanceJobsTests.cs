@@ -1,6 +1,7 @@
 using ClosedXML.Excel;
 using Newtonsoft.Json.Linq;
 using SolleDex.Models;
+using SolleDex.Services;
 using SolleDex.ViewModels;
 
 namespace EldeZa.Tests;
@@ -203,5 +204,19 @@ public class AttendanceJobsTests
         Assert.Equal((teacher.ToString(), "2025-03-03", "izin"), ((string?)body["teacher_id"], (string?)body["date"], (string?)body["status"]));
         Assert.False(reviewed);
         Assert.Equal("Pengajuan sudah diputuskan.", service.LastError);
+    }
+
+    [Theory]
+    [InlineData("06:00", "07:00", "12:00", "14:00", "23:59", "15", true)]
+    [InlineData("07:00", "07:00", "14:00", "14:00", "23:59", "0", false)]
+    [InlineData("07:30", "07:00", "12:00", "14:00", "23:59", "15", false)]
+    [InlineData("06:00", "7:00", "12:00", "14:00", "23:59", "15", false)]
+    [InlineData("06:00", "07:00", "12:00", "14:00", "23:59", "181", false)]
+    public void MachineSessionWindows_MustRunInOrder_WithAToleranceOfAtMost180Minutes(string windowStart, string start, string windowEnd, string end, string departureEnd, string grace, bool valid)
+    {
+        var saved = Record.Exception(() => TuAttendanceTools.Schedule(start, end, grace, windowStart, windowEnd, departureEnd));
+
+        Assert.Equal(valid, saved is null);
+        if (valid) Assert.Equal(15, (int)JObject.FromObject(TuAttendanceTools.Schedule(start, end, grace, windowStart, windowEnd, departureEnd))["minutes"]!);
     }
 }

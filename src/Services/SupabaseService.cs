@@ -229,7 +229,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
         request.Headers.TryAddWithoutValidation("Prefer", "return=representation");
         request.Content = new StringContent(JsonConvert.SerializeObject(new
         {
-            name = name.Trim(),
+            full_name = name.Trim(),
             phone = string.IsNullOrWhiteSpace(phone) ? null : phone.Trim()
         }), Encoding.UTF8, "application/json");
         using var response = await _httpClient.SendAsync(request);

@@ -179,6 +179,8 @@ namespace SolleDex.ViewModels
                 // Run the same path as a manual login, so the menu, dashboard and follow-up checks
                 // are identical for both.
                 if (success) OnLoginSuccessful(_loginViewModel, EventArgs.Empty);
+                // The login screen stays, so it checks for a newer version for its notice.
+                else _ = _loginViewModel.RefreshUpdateAsync();
             });
         }
 
@@ -603,9 +605,11 @@ namespace SolleDex.ViewModels
             catch (Exception ex) { Log.Warning(ex, "Catatan pembaruan dari server tidak bisa dimuat"); }
 
             // A required update shows the update dialog instead of the what's-new notes, whether
-            // or not those notes were seen.
+            // or not those notes were seen. The check sets the update state (banner and version)
+            // that the dialog's download needs; it reuses the result just fetched.
             if (_updates.IsUpdateRequired && published != null)
             {
+                await CheckForAppUpdateAsync();
                 OnUi(() => OpenUpdateLog(published, autoShow: true));
                 return;
             }

@@ -415,6 +415,9 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
     public async Task<List<TeacherClassSubject>> GetTeacherClassSubjectsAsync(Guid userId)
     {
         var result = new List<TeacherClassSubject>();
+        // Offline, the list saved by the last online load is used, so score entry still opens.
+        if (!ServerReachable)
+            return await _offlineDb.GetMirrorRowAsync<List<TeacherClassSubject>>("teacher_class_subjects", userId.ToString()) ?? result;
         var arr = await GetJsonAsync(
             $"class_subjects?select=id,class_room_id,subject:subjects(name,code),class_room:class_rooms(name)&or=(teacher_id.eq.{userId},assistant_teacher_id.eq.{userId})")
             .ConfigureAwait(false) as JArray;
@@ -430,7 +433,9 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
             });
         }
         // Sorted by class name, then subject name, for display.
-        return result.OrderBy(x => x.ClassName).ThenBy(x => x.SubjectName).ToList();
+        result = result.OrderBy(x => x.ClassName).ThenBy(x => x.SubjectName).ToList();
+        await _offlineDb.SaveMirrorRowAsync("teacher_class_subjects", userId.ToString(), result);
+        return result;
     }
 
     public async Task<List<TeacherSubjectDuty>> GetTeacherSubjectDutiesAsync(Guid teacherId)

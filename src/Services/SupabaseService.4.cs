@@ -19,6 +19,10 @@ namespace SolleDex.Services
         {
             var output = new List<SheetStudent>();
             if (classRoomId == Guid.Empty) return output;
+            // Offline, the roster saved by the last online load is used, so scores can still be
+            // entered for the class.
+            if (!ServerReachable)
+                return await _offlineDb.GetMirrorRowAsync<List<SheetStudent>>("class_students", classRoomId.ToString()) ?? output;
 
             var data = await GetJsonAsync($"class_members?select=student_id,student:profiles!class_members_student_id_fkey(id,full_name,nisn)&class_room_id=eq.{classRoomId}&order=roll_number.asc,created_at.asc,id.asc&limit=1000")
                 .ConfigureAwait(false);
@@ -94,6 +98,7 @@ namespace SolleDex.Services
                     }
                 }
             }
+            await _offlineDb.SaveMirrorRowAsync("class_students", classRoomId.ToString(), output);
             return output;
         }
 

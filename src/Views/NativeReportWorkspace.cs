@@ -319,10 +319,9 @@ internal sealed class NativeReportWorkspace : UserControl
             : [("sign_wali", "TTD wali kelas"), ("submit", "Ajukan ke kepala sekolah"), ("cancel_wali", "Batalkan TTD wali kelas")];
         foreach (var (action, label) in signs)
         {
-            // Admins and teachers are not shown the sign_ buttons from the list they receive: a
-            // teacher gets the homeroom list without sign_wali, and an admin gets the headmaster
-            // list without sign_kepsek. Non-sign actions are always shown.
-            if (!(action.StartsWith("sign_") && _session.CurrentUser?.Role is UserRole.Admin or UserRole.Teacher))
+            // Admins are not shown the sign_ button from the list they receive: an admin gets the
+            // headmaster list without sign_kepsek. Non-sign actions are always shown.
+            if (!(action.StartsWith("sign_") && _session.CurrentUser?.Role is UserRole.Admin))
             {
                 sign.Children.Add(NativeUi.Button(label, () => Run(() => SignActionAsync(action))));
             }

@@ -3,6 +3,8 @@ using Newtonsoft.Json.Linq;
 using SolleDex.Models;
 using SolleDex.Services;
 using SolleDex.ViewModels;
+using SolleDex.Views;
+using PdfSharpCore.Pdf.IO;
 
 namespace EldeZa.Tests;
 
@@ -196,6 +198,20 @@ public class ReportJobsTests
         Assert.Equal("Tanda tangan SAH", verify.Verdict);
         Assert.Contains("Sebagai: Kepala Sekolah", verify.Details);
         Assert.Contains("Siswa: Nadia", verify.Details);
+    }
+
+    [Fact]
+    public void StarDraftPdf_CarriesEveryActivityRowOverAsManyPagesAsItNeeds()
+    {
+        static int Pages(int rows) => PdfReader.Open(new MemoryStream(NativeReportPrint.StarDraft(new JObject
+        {
+            ["student"] = "Nadia", ["note"] = "Pertahankan.",
+            ["rows"] = new JArray(Enumerable.Range(1, rows).Select(i => new JObject { ["activity"] = $"{i}. Datang sebelum 7.30", ["points"] = "100" }))
+        })), PdfDocumentOpenMode.Import).PageCount;
+
+        Assert.Equal(1, Pages(3));
+        Assert.True(Pages(60) >= 2);
+        Assert.Equal("Pilih siswa terlebih dahulu.", Assert.Throws<InvalidOperationException>(() => NativeReportPrint.StarDraft(null)).Message);
     }
 
     /// <summary>

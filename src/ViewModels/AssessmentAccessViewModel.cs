@@ -30,12 +30,13 @@ public partial class AssessmentAccessViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Requires both ownership of the assessment and an administrative role.
+    /// Requires both ownership of the assessment and one of the roles that
+    /// SupabaseService.SetAssessmentActiveAsync accepts.
     /// </summary>
     public bool CanControl => _canManage
         && Assessment != null
         && Assessment.TeacherId == _service.CurrentUser?.Id
-        && (_service.CurrentUser?.Role is UserRole.Admin or UserRole.Super or UserRole.SuperAdmin or UserRole.MasterAdmin);
+        && (_service.CurrentUser?.Role is UserRole.Tu or UserRole.Admin or UserRole.Teacher or UserRole.Principal);
 
     /// <summary>
     /// Compares the display label, so activation stays enabled for any availability other than

@@ -113,6 +113,9 @@ namespace SolleDex.ViewModels
             _teacherId = teacherId;
             CanManage = canManage;
             AssessmentAccess = new AssessmentAccessViewModel(service, canManage);
+            // The list's access column shows the state on the server, so it is read again after
+            // access was opened or closed.
+            AssessmentAccess.AccessChanged += () => _ = LoadAssessmentsAsync();
             QuestionsView = CollectionViewSource.GetDefaultView(Questions);
             QuestionsView.Filter = FilterQuestions;
             // Fire-and-forget: the constructor cannot await, and LoadAssessmentsAsync catches its

@@ -94,6 +94,10 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
                 ["option_b"] = question.OptionB,
                 ["option_c"] = question.OptionC,
                 ["option_d"] = question.OptionD,
+                ["option_a_image"] = question.OptionAImage,
+                ["option_b_image"] = question.OptionBImage,
+                ["option_c_image"] = question.OptionCImage,
+                ["option_d_image"] = question.OptionDImage,
                 ["correct_answer"] = question.CorrectAnswer,
                 ["correct_answers"] = question.CorrectAnswers,
                 ["pairs"] = question.Pairs,
@@ -226,7 +230,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
         {
             await EnsureAuthenticatedAsync();
 
-            var response = await _httpClient.GetAsync("assessments?select=*,teacher:profiles!teacher_id(*),class_room:class_rooms(*)&order=created_at.desc");
+            var response = await _httpClient.GetAsync("assessments?select=*,teacher:profiles!teacher_id(*),class_rooms(*)&order=created_at.desc");
             if (!response.IsSuccessStatusCode)
             {
                 var body = await response.Content.ReadAsStringAsync();

@@ -561,8 +561,10 @@ public partial class QuestionDialogViewModel : ObservableObject
         // a null Id and clears the link.
         Question.StimulusId = QuestionType == "stimulus" ? null : SelectedStimulus?.Id;
         // All answer fields are cleared first so a type change never saves a leftover key from the
-        // previous type; each case below fills only the field its type uses.
-        Question.CorrectAnswer = null;
+        // previous type; each case below fills only the field its type uses. Short-answer and essay
+        // keys are typed straight into CorrectAnswer, so for those types it is kept.
+        if (QuestionType is not ("isian" or "uraian"))
+            Question.CorrectAnswer = null;
         Question.CorrectAnswers = null;
         Question.Pairs = null;
         Question.Statements = null;
@@ -627,8 +629,8 @@ public partial class QuestionDialogViewModel : ObservableObject
                 Question.CorrectAnswer = CorrectOption is "a" or "b" ? CorrectOption : "a";
                 break;
             case "isian":
-                // For "isian" the key is typed straight into CorrectAnswer, which is why it is
-                // read here after the field was cleared above.
+                // For "isian" the key is typed straight into CorrectAnswer, which the clearing
+                // above leaves in place for this type.
                 if (string.IsNullOrWhiteSpace(Question.CorrectAnswer))
                     return "Kunci jawaban wajib diisi untuk soal isian.";
                 Question.CorrectAnswer = Question.CorrectAnswer!.Trim();

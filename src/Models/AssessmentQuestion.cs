@@ -77,13 +77,6 @@ public class AssessmentQuestion
     [JsonProperty("score")]
     public double Score { get; set; } = 1;
 
-    /// <summary>
-    /// Highest score a manual (isian or uraian) question may get; null until it is set.
-    /// </summary>
-    [Column("maximum")]
-    [JsonProperty("maximum")]
-    public double? Maximum { get; set; }
-
     [Column("correct_answers")]
     [JsonProperty("correct_answers")]
     public List<string>? CorrectAnswers { get; set; }

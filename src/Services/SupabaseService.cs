@@ -86,12 +86,13 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
     {
         var sheet = await LoadReviewAsync(assessmentId, attemptId);
         if (!sheet.CanEdit) throw new InvalidOperationException("Hasil ini tidak dapat dirilis.");
-        // Release is blocked while any short-answer (isian) or essay (uraian) question still has a
-        // null Maximum.
+        // Release is blocked while any answered short-answer (isian) or essay (uraian) question
+        // still has no score, the same answers GetAssessmentPendingManualCountsAsync counts.
         if (sheet.Questions.Any(q => q.QuestionType is AssessmentQuestionTypes.Isian
-            or AssessmentQuestionTypes.Uraian && q.Maximum is null))
+            or AssessmentQuestionTypes.Uraian && sheet.Answer(q.Id) is { Score: null } answer
+            && AssessmentAnalysis.HasAnswer(answer.Answer)))
             throw new InvalidOperationException("Selesaikan koreksi isian dan uraian terlebih dahulu.");
-        await NativeRpcAsync("release_assessment_result", new { p_attempt = attemptId });
+        await NativeRpcAsync("release_assessment_result", new { attempt_id = attemptId });
     }
     bool IBulkStudentStore.IsOnline => ServerReachable;
     public bool MaintenanceReviewAllowed { get; private set; }

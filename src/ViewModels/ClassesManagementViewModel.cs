@@ -66,9 +66,9 @@ public partial class ClassesManagementViewModel : ObservableObject
     [RelayCommand]
     private void ToggleBulkSubjects()
     {
-        // Only Admin and Guru users may open or close the bulk subjects panel; anyone else, or no
-        // signed-in user, gets no response.
-        if (_supabaseService.CurrentUser?.Role is not (UserRole.Admin or UserRole.Guru))
+        // Only Admin, Operator and Guru users may open or close the bulk subjects panel; anyone
+        // else, or no signed-in user, gets no response.
+        if (_supabaseService.CurrentUser?.Role is not (UserRole.Admin or UserRole.Operator or UserRole.Guru))
         {
             return;
         }

@@ -172,11 +172,11 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
             .ToList();
         if (students.Count == 0) return students;
 
-        // The alumni list is only fetched online and for Admin or Guru. In every other case the
-        // set stays empty and the filter below is skipped. Ids are compared as strings, ignoring
-        // case.
+        // The alumni list is only fetched online and for Admin, Operator or Guru. In every other
+        // case the set stays empty and the filter below is skipped. Ids are compared as strings,
+        // ignoring case.
         var needAlumniFlag = ServerReachable
-            && CurrentUser?.Role is UserRole.Admin or UserRole.Guru;
+            && CurrentUser?.Role is UserRole.Admin or UserRole.Operator or UserRole.Guru;
         // Both reads start before either is awaited, so they run in parallel. Reading .Result
         // below is only done after WhenAll has completed them.
         var alumniTask = needAlumniFlag ? ReadAlumniIdsAsync() : Task.FromResult(new HashSet<string>(StringComparer.OrdinalIgnoreCase));

@@ -195,7 +195,7 @@ public partial class UserDialogViewModel : ObservableObject
                     return false;
                 }
                 if (string.IsNullOrWhiteSpace(User.Email))
-                    User.Email = User.Nisn + "@solvovel.sch.id";
+                    User.Email = User.Nisn + "@siswa.solvovel.sch.id";
                 if (string.IsNullOrWhiteSpace(User.Password))
                     User.Password = SupabaseService.NewInternalStudentPassword();
             }

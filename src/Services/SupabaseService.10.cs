@@ -551,12 +551,12 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
             if (isNew) semester.Id = Guid.NewGuid();
             var payload = new
             {
-                Id = semester.Id,
-                semester.AcademicYearId,
-                Name = semester.Name.ToString().ToLowerInvariant(),
-                StartDate = semester.StartDate?.ToString("yyyy-MM-dd"),
-                EndDate = semester.EndDate?.ToString("yyyy-MM-dd"),
-                semester.IsActive
+                id = semester.Id,
+                academic_year_id = semester.AcademicYearId,
+                name = semester.Name.ToString().ToLowerInvariant(),
+                start_date = semester.StartDate?.ToString("yyyy-MM-dd"),
+                end_date = semester.EndDate?.ToString("yyyy-MM-dd"),
+                is_active = semester.IsActive
             };
             return await QueueWriteAsync(
                 "semesters",
@@ -570,11 +570,11 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
         // empty afterwards.
         var json = JsonConvert.SerializeObject(new
         {
-            semester.AcademicYearId,
-            Name = semester.Name.ToString().ToLowerInvariant(),
-            StartDate = semester.StartDate?.ToString("yyyy-MM-dd"),
-            EndDate = semester.EndDate?.ToString("yyyy-MM-dd"),
-            semester.IsActive
+            academic_year_id = semester.AcademicYearId,
+            name = semester.Name.ToString().ToLowerInvariant(),
+            start_date = semester.StartDate?.ToString("yyyy-MM-dd"),
+            end_date = semester.EndDate?.ToString("yyyy-MM-dd"),
+            is_active = semester.IsActive
         });
         var content = new StringContent(json, Encoding.UTF8, "application/json");
         HttpResponseMessage response;

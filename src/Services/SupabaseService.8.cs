@@ -143,10 +143,10 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
                 };
                 await QueueWriteAsync("class_members", "upsert", new
                 {
-                    member.Id,
-                    member.ClassRoomId,
-                    member.StudentId,
-                    member.CreatedAt
+                    id = member.Id,
+                    class_room_id = member.ClassRoomId,
+                    student_id = member.StudentId,
+                    created_at = member.CreatedAt
                 }, () => _offlineDb.SaveClassMemberLocalAsync(member));
                 queued++;
             }

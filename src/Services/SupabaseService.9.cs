@@ -441,11 +441,11 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
 
     public async Task<bool> SaveCalendarEventAsync(CalendarEvent calendarEvent)
     {
+        if (calendarEvent.Id == Guid.Empty) calendarEvent.Id = Guid.NewGuid();
+        calendarEvent.UpdatedAt = DateTime.UtcNow;
+        if (calendarEvent.CreatedAt == default) calendarEvent.CreatedAt = calendarEvent.UpdatedAt;
         if (!ServerReachable)
         {
-            if (calendarEvent.Id == Guid.Empty) calendarEvent.Id = Guid.NewGuid();
-            calendarEvent.UpdatedAt = DateTime.UtcNow;
-            if (calendarEvent.CreatedAt == default) calendarEvent.CreatedAt = calendarEvent.UpdatedAt;
             return await QueueWriteAsync("calendar_events", "upsert", calendarEvent,
                 () => _offlineDb.SaveMirrorRowAsync("calendar_events", calendarEvent.Id.ToString(), calendarEvent));
         }
@@ -454,8 +454,9 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
         {
             var content = new StringContent(JsonConvert.SerializeObject(calendarEvent), System.Text.Encoding.UTF8, "application/json");
             // ON CONFLICT (id) — last-write-wins.
-            var response = await _httpClient.PostAsync(
-                "calendar_events?on_conflict=id", content);
+            using var request = new HttpRequestMessage(HttpMethod.Post, "calendar_events?on_conflict=id") { Content = content };
+            request.Headers.TryAddWithoutValidation("Prefer", "resolution=merge-duplicates");
+            var response = await _httpClient.SendAsync(request);
 
             if (response.IsSuccessStatusCode)
             {

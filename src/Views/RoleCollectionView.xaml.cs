@@ -7,7 +7,6 @@ namespace SolleDex.Views
     {
         public RoleCollectionView()
         {
-            // The view has no content of its own.
             InitializeComponent();
         }
     }

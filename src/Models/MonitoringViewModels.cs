@@ -26,13 +26,15 @@ namespace SolleDex.Models
     /// A staff member or parent who still has unfilled monitoring; IsSelected holds the user's
     /// choice of reminder recipients.
     /// </summary>
-    public class PendingMonitoringTarget
+    public class PendingMonitoringTarget : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
     {
+        private bool _isSelected;
+
         public Guid Id { get; set; }
         public string FullName { get; set; } = string.Empty;
         public UserRole Role { get; set; }
         public int PendingCount { get; set; }
-        public bool IsSelected { get; set; }
+        public bool IsSelected { get => _isSelected; set => SetProperty(ref _isSelected, value); }
 
         [NotMapped]
         public string RoleDisplay => Role switch

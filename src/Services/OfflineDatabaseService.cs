@@ -243,7 +243,7 @@ public class OfflineDatabaseService
             "ALTER TABLE assessment_questions ADD COLUMN option_a_image TEXT",
             "ALTER TABLE assessment_questions ADD COLUMN option_b_image TEXT",
             "ALTER TABLE assessment_questions ADD COLUMN option_c_image TEXT",
-            "ALTER TABLE assessment_questions ADD COLUMN option_d_image TEXT", "ALTER TABLE profiles ADD COLUMN email TEXT", "ALTER TABLE profiles ADD COLUMN avatar_url TEXT", "ALTER TABLE sync_queue ADD COLUMN owner_id TEXT", "ALTER TABLE class_members ADD COLUMN roll_number INTEGER" })
+            "ALTER TABLE assessment_questions ADD COLUMN option_d_image TEXT", "ALTER TABLE profiles ADD COLUMN email TEXT", "ALTER TABLE profiles ADD COLUMN avatar_url TEXT", "ALTER TABLE sync_queue ADD COLUMN owner_id TEXT", "ALTER TABLE sync_queue ADD COLUMN status TEXT", "ALTER TABLE sync_queue ADD COLUMN dirty_primary_key TEXT", "ALTER TABLE class_members ADD COLUMN roll_number INTEGER" })
         {
             // Each statement runs on its own, so one existing column does not stop the others from
             // being added.
@@ -1327,7 +1327,7 @@ public class OfflineDatabaseService
     /// period change. They are not limited to the local tables created in InitializeDatabase.
     /// Entries that are not table names are matched the same way, as plain strings.
     /// </summary>
-    public static readonly string[] PeriodInputTables = ["scores", "class_learning_objective_sets", "grades", "submissions", "assignments", "assessment_answers", "assessment_attempts", "assessment_reset_login_requests", "monitoring_entries", "monitoring_records", "attendance", "teacher_attendance", "teacher_leave_requests", "teacher_fingerprint_punches", "student_fingerprint_punches", "rpm_grades", "rpm_submissions", "score_matrix", "rpc/save_monitoring_week", "rpm-files"];
+    public static readonly string[] PeriodInputTables = ["scores", "class_learning_objective_sets", "grades", "submissions", "assignments", "assessment_answers", "assessment_attempts", "assessment_reset_login_requests", "monitoring_entries", "monitoring_records", "attendance", "teacher_attendance", "teacher_leave_requests", "teacher_fingerprint_punches", "student_fingerprint_punches", "rpm_grades", "rpm_submissions", "score_matrix", "rpc/save_monitoring_patch", "rpm-files"];
 
     /// <summary>
     /// Runs one statement against the local database with its values bound as parameters.

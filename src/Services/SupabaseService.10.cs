@@ -152,7 +152,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
             return await QueueWriteAsync(
                 "informations",
                 "delete",
-                new { Id = informationId },
+                new { id = informationId },
                 () => _offlineDb.DeleteMirrorRowAsync("informations", informationId.ToString()));
         }
 
@@ -286,7 +286,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
             await EnsureAuthenticatedAsync();
             var body = new
             {
-                parafed = paraf,
+                paraf_teacher = paraf,
                 parafed_at = DateTime.UtcNow
             };
             var content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
@@ -456,9 +456,9 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
             return await QueueMonitoringWeekAsync();
         }
 
-        // The queue is touched only through rows for this record that are in the 'error' state.
-        // Those rows are switched to the RPC operation with the new payload and set back to
-        // pending. The local mirror is written unsynced either way.
+        // Rows for this record in the 'error' state are switched to the RPC operation with the new
+        // payload and set back to pending; then the patch is queued as the same rpc call the online
+        // path makes, and the local mirror is written unsynced.
         async Task<bool> QueueMonitoringWeekAsync()
         {
             var params2 = new SqliteParameter[]
@@ -471,6 +471,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
                 SET operation = 'rpc_save_monitoring_patch', status = 'pending', payload = @payload, last_error = NULL
                 WHERE table_name = 'monitoring_records' AND dirty_primary_key = @dirty_id AND status = 'error'
             """, params2);
+            await _offlineDb.EnqueueAsync("rpc/save_monitoring_patch", "rpc", json);
             await MirrorMonitoringWeekAsync(record, entries, synced: false);
             return true;
         }

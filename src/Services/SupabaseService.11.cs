@@ -274,7 +274,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
                 user_id = user.Id,
                 type = "info",
                 title = "Pengingat monitoring belum diisi",
-                message = user.Role == UserRole.Guru || user.Role == UserRole.GuruPendamping
+                body = user.Role == UserRole.Guru || user.Role == UserRole.GuruPendamping
                     ? $"Mohon lengkapi monitoring sekolah untuk pekan ke-{period.Week}."
                     : $"Mohon lengkapi monitoring rumah untuk pekan ke-{period.Week}.",
                 payload = new { 

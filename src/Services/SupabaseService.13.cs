@@ -97,9 +97,11 @@ namespace SolleDex.Services
                     Encoding.UTF8,
                     "application/json");
 
-                // The select=* query asks the server to return the inserted row, which is read
-                // back as a one-element array.
-                var response = await _httpClient.PostAsync("rpm_collection_periods?select=*", content);
+                // PostgREST returns the inserted row, as a one-element array, only when asked with
+                // return=representation; select=* picks its columns.
+                using var request = new HttpRequestMessage(HttpMethod.Post, "rpm_collection_periods?select=*") { Content = content };
+                request.Headers.TryAddWithoutValidation("Prefer", "return=representation");
+                var response = await _httpClient.SendAsync(request);
 
                 if (!response.IsSuccessStatusCode)
                 {
@@ -301,7 +303,7 @@ namespace SolleDex.Services
                 // Offline, the stored file is not removed. Only the row delete is queued, and
                 // fileUrl is not kept for later.
                 return await QueueWriteAsync("rpm_submissions", "delete",
-                    new { Id = submissionId },
+                    new { id = submissionId },
                     () => _offlineDb.DeleteMirrorRowAsync("rpm_submissions", submissionId.ToString()));
             }
 
@@ -558,7 +560,9 @@ namespace SolleDex.Services
                     Encoding.UTF8,
                     "application/json");
 
-                var response = await _httpClient.PostAsync("rpm_submissions?select=*", content);
+                using var request = new HttpRequestMessage(HttpMethod.Post, "rpm_submissions?select=*") { Content = content };
+                request.Headers.TryAddWithoutValidation("Prefer", "return=representation");
+                var response = await _httpClient.SendAsync(request);
 
                 if (!response.IsSuccessStatusCode)
                 {

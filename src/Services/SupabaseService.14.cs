@@ -63,7 +63,9 @@ namespace SolleDex.Services
                     graded_by = kepalaId
                 }), Encoding.UTF8, "application/json");
 
-                var response = await _httpClient.PostAsync("rpm_grades?select=*", content);
+                using var request = new HttpRequestMessage(HttpMethod.Post, "rpm_grades?select=*") { Content = content };
+                request.Headers.TryAddWithoutValidation("Prefer", "return=representation");
+                var response = await _httpClient.SendAsync(request);
                 if (!response.IsSuccessStatusCode)
                 {
                     Log.Warning("Failed to grade RPM: {Error}", await response.Content.ReadAsStringAsync());
@@ -72,7 +74,7 @@ namespace SolleDex.Services
 
                 var responseContent = await response.Content.ReadAsStringAsync();
                 var grades = JsonConvert.DeserializeObject<List<RpmGrade>>(responseContent);
-                // The POST asks for the inserted row back through "select=*"; an empty array
+                // The POST asks for the inserted row back (return=representation); an empty array
                 // yields null even though the request succeeded.
                 var result = grades?.FirstOrDefault();
 

@@ -204,7 +204,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
                 var so = Newtonsoft.Json.Linq.JObject.Parse(payloadJson);
                 var bucket = so["bucket"]?.ToString() ?? "rpm-files";
                 var objectPath = so["objectPath"]?.ToString();
-                var localBlobPath = so["localBlobPath"]?.ToString();
+                var localBlobPath = so["blobPath"]?.ToString();
                 var contentType = so["contentType"]?.ToString() ?? "application/octet-stream";
                 // A missing blob file is reported as a failure, not a success, so the entry is not
                 // marked done and the file's loss stays visible.

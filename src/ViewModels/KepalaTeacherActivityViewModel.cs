@@ -52,6 +52,11 @@ namespace SolleDex.ViewModels
         [ObservableProperty]
         private double _averageCompletionRate;
 
+        // Kept from the last load so the monitoring dialog opens on a teacher's class without
+        // another fetch.
+        private List<ClassRoom> _rooms = new();
+        private List<ClassMember> _members = new();
+
         public KepalaTeacherActivityViewModel(SupabaseService supabaseService)
         {
             _supabaseService = supabaseService;
@@ -65,7 +70,7 @@ namespace SolleDex.ViewModels
             try
             {
                 var now = DateTime.Now;
-                var currentWeek = GetWeekOfYear(now);
+                var currentWeek = _supabaseService.GetCurrentMonitoringPeriod().Week;
                 var currentMonth = now.Month;
                 var currentYear = now.Year;
 
@@ -78,8 +83,8 @@ namespace SolleDex.ViewModels
                     .Select(g => g.First())
                     .ToList();
 
-                var rooms = await _supabaseService.GetClassRoomsAsync();
-                var members = await _supabaseService.GetClassMembersAsync();
+                var rooms = _rooms = await _supabaseService.GetClassRoomsAsync();
+                var members = _members = await _supabaseService.GetClassMembersAsync();
                 // Only the current year's rows are fetched, so the Month and WeekNumber matches
                 // below stay within this year.
                 var monitoringRows = await _supabaseService.GetMonitoringYearSummaryAsync(currentYear);
@@ -122,9 +127,9 @@ namespace SolleDex.ViewModels
                 {
                     schoolMonitoringByTeacher.TryGetValue(teacher.Id, out var rows);
                     rows ??= new List<MonitoringRecord>();
-                    // WeekNumber on stored records is compared with GetWeekOfYear, so both must
-                    // use the same week rule for the weekly counts to match.
-                    var activityThisWeek = rows.Count(r => r.WeekNumber == currentWeek);
+                    // Stored records number their weeks within the month (1 to 5), so this week
+                    // is that week number in the current month.
+                    var activityThisWeek = rows.Count(r => r.Month == currentMonth && r.WeekNumber == currentWeek);
                     var activityThisMonth = rows.Count(r => r.Month == currentMonth);
                     var totalStudents = studentsByTeacher.TryGetValue(teacher.Id, out var students) ? students.Count : 0;
                     // With no records there is no date, and the display falls back to "Belum ada".
@@ -191,16 +196,6 @@ namespace SolleDex.ViewModels
                 set.Add(studentId);
         }
 
-        /// <summary>
-        /// ISO-style numbering: weeks start Monday, and week 1 is the first week with at least four
-        /// days in the new year. Early January days can fall in week 52 or 53.
-        /// </summary>
-        private int GetWeekOfYear(DateTime date)
-        {
-            return System.Globalization.CultureInfo.CurrentCulture.Calendar
-                .GetWeekOfYear(date, System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
-        }
-
         [RelayCommand]
         private void Search()
         {
@@ -243,6 +238,35 @@ namespace SolleDex.ViewModels
                 "Detail Aktivitas Guru",
                 System.Windows.MessageBoxButton.OK,
                 System.Windows.MessageBoxImage.Information);
+        }
+
+        /// <summary>
+        /// Opens this month's weekly school monitoring of the teacher's class (the homeroom class
+        /// first), where the head reads and fills in the weeks; a saved week reloads the activity.
+        /// </summary>
+        [RelayCommand]
+        private async Task OpenMonitoringAsync(TeacherActivityItem activity)
+        {
+            if (activity == null) return;
+            var room = _rooms.Where(r => r.HomeroomTeacherId == activity.TeacherId || r.AssistantTeacherId == activity.TeacherId)
+                .OrderBy(r => r.HomeroomTeacherId != activity.TeacherId).FirstOrDefault();
+            if (room == null)
+            {
+                StatusMessage = $"{activity.TeacherName} belum memegang kelas.";
+                return;
+            }
+
+            var students = _members.Where(m => m.ClassRoomId == room.Id && m.Student != null).Select(m => m.Student!).ToList();
+            try
+            {
+                if (await Views.Dialogs.MonitoringEditor.ShowAsync(_supabaseService, room, students, MonitoringType.Sekolah, DateTime.Now.Month, DateTime.Now.Year))
+                    await InitializeAsync();
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Failed to open monitoring for teacher {TeacherId}", activity.TeacherId);
+                StatusMessage = $"Gagal membuka monitoring: {ex.Message}";
+            }
         }
 
         [RelayCommand]

@@ -867,7 +867,7 @@ namespace SolleDex.ViewModels
                 "/kepala/rapor" or "/kepala/raport/mid-semester" => new AcademicReportViewModel(_supabaseService, signatureQueue: true),
                 "/kepala/kelas" => (ObservableObject)new KepalaDirectoryViewModel(_supabaseService, KepalaDirectoryPage.Classes),
                 "/kepala/aktivitas-wali" => new KepalaDirectoryViewModel(_supabaseService, KepalaDirectoryPage.GuardianMonitoring),
-                "/kepala/pengingat-monitoring" => (ObservableObject)new PengingatMonitoringViewModel(_supabaseService, CurrentUser!.Id),
+                "/kepala/pengingat-monitoring" => (ObservableObject)new PengingatMonitoringViewModel(_supabaseService),
                 "/kepala/settings" => new SettingsViewModel(_supabaseService),
                 "/tu/absensi-siswa" => new TuAttendanceViewModel(_supabaseService, TuAttendanceKind.Siswa),
                 "/guru/absensi-siswa" => new TuAttendanceViewModel(_supabaseService, TuAttendanceKind.Siswa),

@@ -17,7 +17,7 @@ namespace SolleDex.ViewModels
         /// view model never replaces it.
         /// </summary>
         private readonly SupabaseService _service;
-        private readonly Guid _schoolId;
+        private Guid _schoolId;
 
         public string Title { get; } = "Pengingat Monitoring";
 
@@ -52,10 +52,9 @@ namespace SolleDex.ViewModels
         /// The period is resolved once here, so a view model kept open across a period boundary
         /// keeps loading and reminding for the old period until recreated.
         /// </summary>
-        public PengingatMonitoringViewModel(SupabaseService service, Guid schoolId)
+        public PengingatMonitoringViewModel(SupabaseService service)
         {
             _service = service;
-            _schoolId = schoolId;
             CurrentPeriod = _service.GetCurrentMonitoringPeriod();
         }
 
@@ -94,6 +93,7 @@ namespace SolleDex.ViewModels
         /// </summary>
         private async Task LoadPendingTargetsAsync()
         {
+            _schoolId = await _service.GetCurrentUserSchoolIdAsync() ?? Guid.Empty;
             var targets = await _service.GetPendingMonitoringTargetsAsync(_schoolId, CurrentPeriod);
             PendingTargets.Clear();
             foreach (var target in targets)

@@ -306,7 +306,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
         {
             foreach (var entry in record["entries"]?.ToObject<List<MonitoringEntry>>() ?? [])
             {
-                entry.ClassId = record.Value<Guid>("class_room_id");
+                entry.ClassId = (Guid)record["class_room_id"]!;
                 entry.WeekNumber = record.Value<int?>("week_number") ?? 0;
                 entries.Add(entry);
             }

@@ -304,7 +304,7 @@ public class MonitoringJobsTests
     }
 
     [Fact]
-    public async Task TeacherInformation_ListsPinnedFirst_AndAnOfflineDeleteReachesTheServer()
+    public async Task TeacherInformation_ListsPinnedFirst_WithEachItemsAudience()
     {
         using var server = new FakeSchoolServer();
         var teacher = await server.SignedInAsAsync(UserRole.Guru);
@@ -313,18 +313,33 @@ public class MonitoringJobsTests
               .On("GET", "/rest/v1/informations", $$$"""
                   [{"id":"{{{info}}}","teacher_id":"{{{teacher.Id}}}","class_room_id":"{{{room}}}","title":"Les","content":"Kamis","created_at":"2025-03-05T08:00:00Z"},
                    {"id":"{{{Guid.NewGuid()}}}","teacher_id":"{{{teacher.Id}}}","title":"Libur","content":"Senin","is_pinned":true,"created_at":"2025-03-01T08:00:00Z"}]
-                  """)
-              .On("DELETE", "/rest/v1/informations", "", status: 204);
+                  """);
         var page = new TeacherInformationViewModel(server.Service, teacher.Id);
-        await page.InitializeAsync();
-        Assert.Equal([("Libur", "Semua kelas"), ("Les", "4A")], page.InformationItems.Select(i => (i.Title, i.AudienceText)));
 
+        await page.InitializeAsync();
+
+        Assert.Equal([("Libur", "Semua kelas"), ("Les", "4A")], page.InformationItems.Select(i => (i.Title, i.AudienceText)));
+        Assert.True(page.ShowList);
+    }
+
+    [Theory]
+    [InlineData("informations")]
+    [InlineData("rpm_submissions")]
+    public async Task OfflineDelete_IsReplayedAgainstTheRowsId(string table)
+    {
+        using var server = new FakeSchoolServer();
+        var user = await server.SignedInAsAsync(UserRole.Guru);
+        var id = Guid.NewGuid();
+        server.On("DELETE", "/rest/v1/" + table, "", status: 204);
         await GoOfflineAsync(server, true);
-        Assert.True(await server.Service.DeleteInformationAsync(info, teacher.Id));
+
+        Assert.True(table == "informations"
+            ? await server.Service.DeleteInformationAsync(id, user.Id)
+            : await server.Service.DeleteRpmSubmissionAsync(id));
         await GoOfflineAsync(server, false);
         await SyncAsync(server);
 
-        Assert.Equal($"/rest/v1/informations?id=eq.{info}", server.To("DELETE", "/rest/v1/informations").Single().PathAndQuery);
+        Assert.Equal($"/rest/v1/{table}?id=eq.{id}", server.To("DELETE", "/rest/v1/" + table).Single().PathAndQuery);
         Assert.Equal(0, await server.OfflineDb.PendingCountAsync());
     }
 

@@ -102,6 +102,7 @@ public class MonitoringJobsTests
         }
         Assert.Equal(2, page.MySubmissions.Count);
         Assert.Equal(2, await server.OfflineDb.PendingCountAsync());
+        Assert.True(File.Exists(await server.Service.GetRpmFileSignedUrlAsync(page.MySubmissions[0].FileUrl!)));
         await GoOfflineAsync(server, false);
         await SyncAsync(server);
 

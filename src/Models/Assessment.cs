@@ -63,11 +63,11 @@ public class Assessment
         {
             if (!IsActive)
                 return "inactive";
-            // Compared against DateTime.UtcNow, so StartsAt and EndsAt must hold UTC values or the
-            // window shifts by the local offset.
-            if (StartsAt.HasValue && StartsAt.Value > DateTime.UtcNow)
+            // Compared against DateTime.UtcNow after conversion, since the server's timestamps are
+            // read as local time.
+            if (StartsAt.HasValue && StartsAt.Value.ToUniversalTime() > DateTime.UtcNow)
                 return "not_started";
-            if (EndsAt.HasValue && EndsAt.Value < DateTime.UtcNow)
+            if (EndsAt.HasValue && EndsAt.Value.ToUniversalTime() < DateTime.UtcNow)
                 return "closed";
             return "available";
         }

@@ -22,6 +22,9 @@ public sealed class NativeApiService
         PooledConnectionIdleTimeout = TimeSpan.FromMinutes(2)
     };
 
+    /// <summary>The school's one HTTPS host, the only one that receives a session or review key.</summary>
+    internal const string SchoolHost = "eldeza.my.id";
+
     public SupabaseService Session { get; }
 
     public NativeApiService(SupabaseService session)
@@ -50,7 +53,7 @@ public sealed class NativeApiService
             throw new InvalidOperationException("Alamat layanan tidak valid.");
         var origin = new Uri(Session.WebBaseUrl.TrimEnd('/') + "/");
         // The token is only sent to this one HTTPS host.
-        if (origin.Scheme != "https" || origin.Host != "eldeza.my.id")
+        if (origin.Scheme != "https" || origin.Host != SchoolHost)
             throw new InvalidOperationException("Alamat server aplikasi belum valid.");
         var token = await Session.GetReportSessionTokenAsync();
         using var client = _createClient();

@@ -17,9 +17,9 @@ public static class StsLogic
     /// title decides by itself; "STS" and "SAS" titles are those components whatever category
     /// they were parked under; otherwise the category decides, with the legacy tugas counted as
     /// formative and ulangan_harian as summative, numbered by the title's trailing digits (0 when
-    /// it has none).
+    /// it has none). Any other category is no component and has no type.
     /// </summary>
-    public static (string Type, int Position) Classify(string category, string title)
+    public static (string? Type, int Position) Classify(string category, string title)
     {
         var text = (title ?? string.Empty).Trim();
         var numbered = Numbered.Match(text);
@@ -31,7 +31,9 @@ public static class StsLogic
         {
             "formatif" or "tugas" => "formatif",
             "sumatif" or "ulangan_harian" => "sumatif",
-            var other => other
+            "sts" => "sts",
+            "sas" => "sas",
+            _ => null
         };
         if (type is "sts" or "sas") return (type, 0);
         var number = TrailingNumber.Match(text);

@@ -177,6 +177,8 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
                 if (!filledRecordIds.Contains(recordId))
                 {
                     var notedBy = (string)r.noted_by;
+                    // A record nobody noted has no teacher to remind, so it is skipped.
+                    if (notedBy is null) continue;
                     if (!teacherMap.ContainsKey(notedBy))
                         teacherMap[notedBy] = (0, UserRole.Guru);
                     var (currentCount, role) = teacherMap[notedBy];

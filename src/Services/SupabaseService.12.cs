@@ -382,8 +382,8 @@ public partial class SupabaseService
             // Filter by time if StartsAt/EndsAt are set
             assessments = assessments.Where(a =>
             {
-                var withinStart = !a.StartsAt.HasValue || a.StartsAt.Value <= now;
-                var withinEnd = !a.EndsAt.HasValue || a.EndsAt.Value >= now;
+                var withinStart = !a.StartsAt.HasValue || a.StartsAt.Value.ToUniversalTime() <= now;
+                var withinEnd = !a.EndsAt.HasValue || a.EndsAt.Value.ToUniversalTime() >= now;
                 return withinStart && withinEnd;
             }).ToList();
 

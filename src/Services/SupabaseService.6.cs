@@ -345,6 +345,14 @@ namespace SolleDex.Services
                         LastError = "Email dan password wajib diisi untuk pengguna baru.";
                         return null;
                     }
+                    // Staff are queued with the school the online path would resolve, and stop
+                    // the same way when there is none; students are created without one.
+                    var schoolId = user.Role == UserRole.Siswa ? null : user.SchoolId ?? await GetCurrentUserSchoolIdAsync();
+                    if (user.Role != UserRole.Siswa && schoolId == null)
+                    {
+                        LastError = "Sekolah tidak ditemukan. Pengguna staf wajib memiliki sekolah.";
+                        return null;
+                    }
                     var now = DateTime.UtcNow;
                     var id = Guid.NewGuid();
                     var profile = new Profile
@@ -366,7 +374,7 @@ namespace SolleDex.Services
                         "rpc",
                         new { p_email = user.Email.Trim().ToLowerInvariant(), p_password = user.Password,
                               p_full_name = user.FullName.Trim(), p_role = RoleToSnakeCase(user.Role),
-                              p_school_id = user.SchoolId, p_check_guru_mapel = true },
+                              p_school_id = schoolId, p_check_guru_mapel = true },
                         () => _offlineDb.SaveProfileAsync(profile),
                         mirrorCleanup: ("profiles", id.ToString()));
                     return profile;

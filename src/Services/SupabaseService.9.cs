@@ -456,7 +456,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
 
         try
         {
-            var content = new StringContent(JsonConvert.SerializeObject(calendarEvent), System.Text.Encoding.UTF8, "application/json");
+            var content = new StringContent(JsonConvert.SerializeObject(calendarEvent, OfflineDatabaseService.ColumnOnlySettings), System.Text.Encoding.UTF8, "application/json");
             // ON CONFLICT (id) — last-write-wins.
             using var request = new HttpRequestMessage(HttpMethod.Post, "calendar_events?on_conflict=id") { Content = content };
             request.Headers.TryAddWithoutValidation("Prefer", "resolution=merge-duplicates");

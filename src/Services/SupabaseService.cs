@@ -101,7 +101,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
         var uri = new Uri(WebBaseUrl.TrimEnd('/') + "/api/maintenance");
         // Only an https address on the one expected host is accepted. This keeps the review key
         // and review token from being sent to any other address that WebBaseUrl might hold.
-        if (uri.Scheme != Uri.UriSchemeHttps || uri.Host != "lms.school.example")
+        if (uri.Scheme != Uri.UriSchemeHttps || uri.Host != NativeApiService.SchoolHost)
             throw new InvalidOperationException("Alamat layanan maintenance tidak valid.");
         return uri;
     }
@@ -184,7 +184,10 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
         using var response = await _httpClient.SendAsync(request);
         if (!response.IsSuccessStatusCode)
             throw new InvalidOperationException("Ringkasan belum dapat dimuat. Pilih Muat ulang.");
-        var total = response.Content.Headers.ContentRange?.Length;
+        // PostgREST writes the range without a unit, which the typed ContentRange header does not
+        // parse, so the raw value is read and the number after its last '/' taken.
+        var range = response.Content.Headers.NonValidated.TryGetValues("Content-Range", out var values) ? values.ToString() : "";
+        long? total = long.TryParse(range[(range.LastIndexOf('/') + 1)..], out var count) ? count : null;
         if (total is null)
             throw new InvalidOperationException("Server belum mengembalikan jumlah data yang lengkap.");
         // A total above int.MaxValue throws OverflowException instead of wrapping.

@@ -81,7 +81,7 @@ namespace SolleDex.ViewModels
                     "Sesi belum dapat dilanjutkan. Periksa status melalui daftar asesmen.");
                 return false;
             }
-            _startTime = attempt.StartedAt.AddSeconds(attempt.PausedTotalSeconds);
+            _startTime = attempt.StartedAt.ToUniversalTime().AddSeconds(attempt.PausedTotalSeconds);
             _connectionDraft.Active = true;
             PersistConnectionDraft();
             await LoadExistingAnswersAsync(_attemptId);
@@ -429,7 +429,7 @@ namespace SolleDex.ViewModels
                     }
 
                     _attemptId = existingAttempt.Id;
-                    _startTime = existingAttempt.StartedAt.AddSeconds(existingAttempt.PausedTotalSeconds);
+                    _startTime = existingAttempt.StartedAt.ToUniversalTime().AddSeconds(existingAttempt.PausedTotalSeconds);
                     StatusMessage = "Melanjutkan asesmen...";
                 }
                 else

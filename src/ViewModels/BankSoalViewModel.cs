@@ -179,11 +179,14 @@ namespace SolleDex.ViewModels
             // Cleared before the null check so switching to no assessment leaves an empty question
             // list.
             Questions.Clear();
-            if (SelectedAssessment == null) return;
+            if (SelectedAssessment is not { } assessment) return;
             IsLoading = true;
             try
             {
-                var questions = await _service.GetQuestionsByAssessmentAsync(SelectedAssessment.Id);
+                var questions = await _service.GetQuestionsByAssessmentAsync(assessment.Id);
+                // A load whose assessment is no longer the selected one adds nothing, so
+                // overlapping loads do not mix or repeat their questions.
+                if (!ReferenceEquals(assessment, SelectedAssessment)) return;
                 // Questions are added in the order produced by AssessmentQuestionLayout.ForEditor,
                 // not the service's order.
                 foreach (var question in AssessmentQuestionLayout.ForEditor(questions))

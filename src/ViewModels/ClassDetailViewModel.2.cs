@@ -117,9 +117,11 @@ public partial class ClassDetailViewModel : ObservableObject
         StatusMessage = "Memuat detail kelas...";
         try
         {
-            // The four loads run at the same time. A failure in any of them lands in the catch
-            // below, so one status message covers them all, and IsLoading is cleared either way.
-            await Task.WhenAll(LoadContextAsync(), LoadEkskulAsync(), LoadStudentsAsync(), LoadSubjectsAsync());
+            // The loads run at the same time, except that the students' rows name their ekskul, so
+            // that list loads first. A failure in any of them lands in the catch below, so one
+            // status message covers them all, and IsLoading is cleared either way.
+            async Task LoadEkskulThenStudentsAsync() { await LoadEkskulAsync(); await LoadStudentsAsync(); }
+            await Task.WhenAll(LoadContextAsync(), LoadEkskulThenStudentsAsync(), LoadSubjectsAsync());
             StatusMessage = string.Empty;
         }
         catch (Exception exception)

@@ -151,7 +151,7 @@ public partial class GuruPelatihanItem : ObservableObject
     {
         get
         {
-            // StartsAt and EndsAt are compared against UTC, so they must be stored in UTC. Both
+            // StartsAt and EndsAt are converted to UTC before they are compared. Both
             // bounds are inclusive: the assessment is open at exactly StartsAt and at exactly
             // EndsAt.
             var now = DateTime.UtcNow;
@@ -160,12 +160,12 @@ public partial class GuruPelatihanItem : ObservableObject
                 return false;
             }
 
-            if (Assessment.StartsAt.HasValue && Assessment.StartsAt.Value > now)
+            if (Assessment.StartsAt.HasValue && Assessment.StartsAt.Value.ToUniversalTime() > now)
             {
                 return false;
             }
 
-            if (Assessment.EndsAt.HasValue && Assessment.EndsAt.Value < now)
+            if (Assessment.EndsAt.HasValue && Assessment.EndsAt.Value.ToUniversalTime() < now)
             {
                 return false;
             }
@@ -189,12 +189,12 @@ public partial class GuruPelatihanItem : ObservableObject
                 return "Nonaktif";
             }
 
-            if (Assessment.StartsAt.HasValue && Assessment.StartsAt.Value > now)
+            if (Assessment.StartsAt.HasValue && Assessment.StartsAt.Value.ToUniversalTime() > now)
             {
                 return "Belum dibuka";
             }
 
-            if (Assessment.EndsAt.HasValue && Assessment.EndsAt.Value < now)
+            if (Assessment.EndsAt.HasValue && Assessment.EndsAt.Value.ToUniversalTime() < now)
             {
                 return "Ditutup";
             }

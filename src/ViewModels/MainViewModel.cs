@@ -1047,9 +1047,12 @@ namespace SolleDex.ViewModels
             // Swapping the page away from an assessment runner disposes it. This is why
             // ExamInterrupted can leave the page as it is: the next navigation cleans up the
             // runner. Setting the same runner again is skipped so the page in view is never
-            // disposed.
+            // disposed. The live page is disposed the same way: WPF reuses its view when the same
+            // menu item is opened again, so the view's Unloaded never stops the old page's polling.
             if (!ReferenceEquals(oldValue, newValue) && oldValue is AssessmentTakingViewModel runner)
                 runner.Dispose();
+            if (!ReferenceEquals(oldValue, newValue) && oldValue is LiveAsesmenViewModel live)
+                live.Dispose();
         }
 
         partial void OnUpdateAvailableChanged(bool value)

@@ -149,7 +149,6 @@ public partial class QuestionDialogViewModel : ObservableObject
             {
                 AssessmentId = assessmentId,
                 QuestionType = "pilihan_ganda",
-                CorrectAnswer = "a",
                 Score = 1,
                 SortOrder = 1,
                 CreatedAt = DateTime.UtcNow

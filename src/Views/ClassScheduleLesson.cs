@@ -12,7 +12,7 @@ public sealed record ClassScheduleLesson(string Id, string SubjectId, string? Te
     /// </summary>
     public static ClassScheduleLesson From(Newtonsoft.Json.Linq.JObject row) =>
         new((string?)row["id"] ?? "", (string?)row["subject_id"] ?? "", (string?)row["teacher_id"], (string?)row["day_of_week"] ?? "", ShortClock((string?)row["start_time"]), ShortClock((string?)row["end_time"]),
-            (string?)row["subject"]?["name"] ?? "Mata pelajaran", (string?)row["teacher"]?["full_name"] ?? "Belum ditentukan", (string?)row["updated_at"] ?? "");
+            (string?)(row["subject"] as Newtonsoft.Json.Linq.JObject)?["name"] ?? "Mata pelajaran", (string?)(row["teacher"] as Newtonsoft.Json.Linq.JObject)?["full_name"] ?? "Belum ditentukan", (string?)row["updated_at"] ?? "");
 
     /// <summary>
     /// Keeps only the first five characters, so "07:30:00" becomes "07:30"; shorter values pass

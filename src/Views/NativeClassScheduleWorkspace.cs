@@ -234,7 +234,7 @@ internal sealed class NativeClassScheduleWorkspace : UserControl
         // `_loadedRoom` is assigned only after the fetch succeeds. Save, Delete and Preview check
         // it to know whether data is present.
         _loadedRoom = room;
-        _subjects = NativeChoice.From(payload["subjects"], s => $"{s["subject"]?["name"]} · {s["teacher"]?["full_name"] ?? "Belum ada guru"}");
+        _subjects = NativeChoice.From(payload["subjects"], s => $"{(s["subject"] as JObject)?["name"]} · {(s["teacher"] as JObject)?["full_name"] ?? "Belum ada guru"}");
         _lessons = ((payload["schedules"] as JArray ?? new JArray()).OfType<JObject>()
             .Select(ClassScheduleLesson.From).ToList());
         // Assigning new ItemsSource values raises selection events, which must neither mark the

@@ -28,6 +28,9 @@ public class AssessmentJobsTests
 
         var question = new QuestionDialogViewModel(server.Service, own, null, "Tambah Soal") { QuestionType = "isian" };
         question.Question.Question = "Proses tumbuhan membuat makanan disebut?";
+        await question.SaveCommand.ExecuteAsync(null);
+        Assert.Equal("Kunci jawaban wajib diisi untuk soal isian.", question.StatusMessage);
+        Assert.Empty(server.To("POST", "/rest/v1/assessment_questions"));
         question.Question.CorrectAnswer = " fotosintesis ";
         await question.SaveCommand.ExecuteAsync(null);
         var sent = JObject.Parse(server.To("POST", "/rest/v1/assessment_questions").Single().Body);

@@ -219,4 +219,18 @@ public class AttendanceJobsTests
         Assert.Equal(valid, saved is null);
         if (valid) Assert.Equal(15, (int)JObject.FromObject(TuAttendanceTools.Schedule(start, end, grace, windowStart, windowEnd, departureEnd))["minutes"]!);
     }
+
+    [Fact]
+    public async Task TuDashboard_TakesEachCountFromTheServersContentRange()
+    {
+        using var server = new FakeSchoolServer();
+        await server.SignedInAsAsync(UserRole.Tu);
+        server.On("GET", "/rest/v1/", r => new(200, "[]", r.PathAndQuery.StartsWith("/rest/v1/class_rooms") ? "0-0/5" : "0-0/12"));
+        var page = new TuDashboardViewModel(server.Service);
+
+        await page.InitializeAsync();
+
+        Assert.Equal(("12", "5"), (page.TotalSiswa, page.TotalKelas));
+        Assert.DoesNotContain("Sebagian", page.StatusMessage);
+    }
 }

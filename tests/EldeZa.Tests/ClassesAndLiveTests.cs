@@ -3,6 +3,7 @@ using Newtonsoft.Json.Linq;
 using SolleDex.Models;
 using SolleDex.ViewModels;
 using SolleDex.ViewModels.Collections;
+using SolleDex.Views;
 
 namespace EldeZa.Tests;
 
@@ -92,5 +93,13 @@ public class ClassesAndLiveTests
         var released = server.To("POST", "/rest/v1/rpc/release_assessment_result").Single();
         Assert.Equal(graded.ToString(), (string?)JObject.Parse(released.Body)["attempt_id"]);
         Assert.Equal("1 nilai dirilis.", page.StatusMessage);
+    }
+
+    [Fact]
+    public void Timetable_ALessonWithNoTeacherOrSubjectYet_ShowsItsPlaceholders()
+    {
+        var lesson = ClassScheduleLesson.From(JObject.Parse("""{"id":"1","day_of_week":"senin","start_time":"07:30:00","end_time":"08:10:00","subject":null,"teacher":null}"""));
+
+        Assert.Equal(("Mata pelajaran", "Belum ditentukan", "07:30–08:10"), (lesson.Subject, lesson.Teacher, lesson.Clock));
     }
 }

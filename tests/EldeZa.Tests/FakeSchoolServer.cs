@@ -86,26 +86,33 @@ public sealed class FakeSchoolServer : IDisposable
             HttpListenerContext context;
             try { context = await _listener.GetContextAsync(); }
             catch { return; }
-            using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
-            var request = new Request(context.Request.HttpMethod, context.Request.Url!.PathAndQuery,
-                await reader.ReadToEndAsync(), context.Request.Headers["Authorization"], context.Request.Headers["Prefer"]);
-            var path = context.Request.Url.AbsolutePath;
-            Reply reply;
-            if (path == "/auth/v1/health") reply = new Reply(Healthy ? 200 : 503, "{}");
-            else
-            {
-                lock (Requests) Requests.Add(request);
-                Func<Request, Reply>? answer;
-                lock (_routes) answer = _routes.FirstOrDefault(r => r.Method == request.Method && path.StartsWith(r.Path, StringComparison.Ordinal)).Answer;
-                reply = answer?.Invoke(request) ?? new Reply(404, """{"message":"not found"}""");
-            }
-            var bytes = Encoding.UTF8.GetBytes(reply.Body);
-            context.Response.StatusCode = reply.Status;
-            context.Response.ContentType = "application/json";
-            if (reply.ContentRange != null) context.Response.Headers["Content-Range"] = reply.ContentRange;
-            await context.Response.OutputStream.WriteAsync(bytes);
-            context.Response.Close();
+            // Each request is answered on its own, as the real server does, so a slow answer does
+            // not hold back the others.
+            _ = Task.Run(() => AnswerAsync(context));
         }
+    }
+
+    private async Task AnswerAsync(HttpListenerContext context)
+    {
+        using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
+        var request = new Request(context.Request.HttpMethod, context.Request.Url!.PathAndQuery,
+            await reader.ReadToEndAsync(), context.Request.Headers["Authorization"], context.Request.Headers["Prefer"]);
+        var path = context.Request.Url.AbsolutePath;
+        Reply reply;
+        if (path == "/auth/v1/health") reply = new Reply(Healthy ? 200 : 503, "{}");
+        else
+        {
+            lock (Requests) Requests.Add(request);
+            Func<Request, Reply>? answer;
+            lock (_routes) answer = _routes.FirstOrDefault(r => r.Method == request.Method && path.StartsWith(r.Path, StringComparison.Ordinal)).Answer;
+            reply = answer?.Invoke(request) ?? new Reply(404, """{"message":"not found"}""");
+        }
+        var bytes = Encoding.UTF8.GetBytes(reply.Body);
+        context.Response.StatusCode = reply.Status;
+        context.Response.ContentType = "application/json";
+        if (reply.ContentRange != null) context.Response.Headers["Content-Range"] = reply.ContentRange;
+        await context.Response.OutputStream.WriteAsync(bytes);
+        context.Response.Close();
     }
 
     public void Dispose()

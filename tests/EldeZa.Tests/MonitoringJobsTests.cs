@@ -281,7 +281,8 @@ public class MonitoringJobsTests
               .On("GET", "/rest/v1/class_rooms", $$$"""[{"id":"{{{Guid.NewGuid()}}}","name":"4A"}]""")
               .On("GET", "/rest/v1/monitoring_records", $$$"""
                   [{"id":"{{{Guid.NewGuid()}}}","student_id":"{{{Guid.NewGuid()}}}","noted_by":"{{{budi}}}","type":"sekolah"},
-                   {"id":"{{{filled}}}","student_id":"{{{Guid.NewGuid()}}}","noted_by":"{{{Guid.NewGuid()}}}","type":"sekolah"}]
+                   {"id":"{{{filled}}}","student_id":"{{{Guid.NewGuid()}}}","noted_by":"{{{Guid.NewGuid()}}}","type":"sekolah"},
+                   {"id":"{{{Guid.NewGuid()}}}","student_id":"{{{Guid.NewGuid()}}}","noted_by":null,"type":"sekolah"}]
                   """)
               .On("GET", "/rest/v1/monitoring_entries", $$$"""[{"monitoring_record_id":"{{{filled}}}"}]""")
               .On("GET", "/rest/v1/profiles", $$$"""[{"id":"{{{budi}}}","full_name":"Pak Budi","role":"guru"}]""")

@@ -108,14 +108,15 @@ public class ReportJobsTests
                 [{"class_subject_id":"{{{Ipa}}}","student_id":"{{{Nadia}}}","category":"formatif","title":"Formatif 1","score":80},
                  {"class_subject_id":"{{{Ipa}}}","student_id":"{{{Nadia}}}","category":"formatif","title":"Formatif 2","score":90},
                  {"class_subject_id":"{{{Ipa}}}","student_id":"{{{Nadia}}}","category":"sts","title":"STS","score":75},
-                 {"class_subject_id":"{{{Ipa}}}","student_id":"{{{Fajar}}}","category":"sumatif","title":"Sumatif 1","score":70}]
+                 {"class_subject_id":"{{{Ipa}}}","student_id":"{{{Fajar}}}","category":"sumatif","title":"Sumatif 1","score":70},
+                 {"class_subject_id":"{{{Ipa}}}","student_id":"{{{Fajar}}}","category":"praktik","title":"Praktik 1","score":85}]
                 """);
         var page = new OperatorNilaiLiveViewModel(server.Service);
 
         await page.LoadTeachersAsync();
 
         // IPA expects 2 students × (2 objectives + 1 summative + STS + SAS) = 10 slots, music with
-        // no plan and no scores 2 × (6 + 3 + 2) = 22.
+        // no plan and no scores 2 × (6 + 3 + 2) = 22. A score of an unknown category fills no slot.
         Assert.Equal("4 dari 32 slot nilai terisi", page.OverallLabel);
         Assert.Equal([("Pak Budi", 12, 2), ("Bu Ani", 40, 1)], page.Teachers.Select(t => (t.FullName, t.Percent, t.SubjectCount)));
 

@@ -56,6 +56,17 @@ public class SchoolDataJobsTests
         Assert.Equal(("guru", school.ToString()), ((string?)create["p_role"], (string?)create["p_school_id"]));
         Assert.Equal("Pengguna berhasil dibuat.", dialog.StatusMessage);
 
+        // Offline, the new staff account is queued under the same school.
+        server.Healthy = false;
+        await server.Network.CheckAsync();
+        var offline = new UserDialogViewModel(server.Service, null, UserRole.Tu, "Tambah");
+        (offline.User.FullName, offline.User.Email, offline.User.Password) = ("Bu Luring", "luring@sekolah.test", "rahasia2");
+        await offline.SaveCommand.ExecuteAsync(null);
+        var queued = JObject.Parse((await server.OfflineDb.GetPendingAsync()).Single().Payload);
+        Assert.Equal(("tu", school.ToString()), ((string?)queued["p_role"], (string?)queued["p_school_id"]));
+        server.Healthy = true;
+        await server.Network.CheckAsync();
+
         Assert.True(await server.Service.ResetUserPasswordAsync(tu, "katasandi9"));
         Assert.True(await server.Service.ResetSigningPinAsync(tu));
         Assert.Equal(tu.ToString(), (string?)Body(server, "POST", "/rest/v1/rpc/reset_user_password")["p_user_id"]);
@@ -190,11 +201,11 @@ public class SchoolDataJobsTests
         await server.SignedInAsAsync(UserRole.Operator);
         var year = Guid.NewGuid();
         var room = new ClassRoom { Id = Guid.NewGuid(), SchoolId = Guid.NewGuid(), AcademicYearId = year, Name = "4A", GradeLevel = "4" };
-        var nadia = Guid.NewGuid();
+        Guid nadia = Guid.NewGuid(), pramuka = Guid.NewGuid();
         server.On("GET", "/rest/v1/academic_years", $$$"""[{"id":"{{{year}}}","name":"2025/2026"}]""")
               .On("GET", "/rest/v1/schools", """[{"name":"SD Nusa"}]""")
-              .On("GET", "/rest/v1/extracurriculars", "[]")
-              .On("GET", "/rest/v1/student_extracurriculars", "[]")
+              .On("GET", "/rest/v1/extracurriculars", _ => { Thread.Sleep(300); return new(200, $$$"""[{"id":"{{{pramuka}}}","name":"Pramuka"}]"""); })
+              .On("GET", "/rest/v1/student_extracurriculars", $$$"""[{"student_id":"{{{nadia}}}","extracurricular_id":"{{{pramuka}}}"}]""")
               .On("GET", "/rest/v1/class_subjects", $$$"""[{"id":"{{{Guid.NewGuid()}}}","subject_id":"{{{Guid.NewGuid()}}}","subject":{"name":"Matematika","code":"MTK"},"teacher":{"full_name":"Pak Budi"}}]""")
               .On("GET", "/rest/v1/class_members", $$$"""
                   [{"id":"{{{Guid.NewGuid()}}}","class_room_id":"{{{room.Id}}}","student_id":"{{{nadia}}}","roll_number":2,"student":{"full_name":"Nadia","guardian_name":"Bu Rina"}},
@@ -207,6 +218,7 @@ public class SchoolDataJobsTests
 
         Assert.Equal("SD Nusa · 2025/2026", detail.Subtitle);
         Assert.Equal(["Fajar", "Nadia"], detail.Students.Select(s => s.FullName));
+        Assert.Equal(["—", "Pramuka"], detail.Students.Select(s => s.EkskulSummary));
         Assert.Equal(("Matematika (MTK)", "Pak Budi"), (detail.Subjects.Single().DisplayName, detail.Subjects.Single().TeacherName));
 
         detail.Students[1].GuardianName = "Bu Rina Wati";
@@ -374,6 +386,8 @@ public class SchoolDataJobsTests
         var saves = server.To("POST", "/rest/v1/calendar_events").ToList();
         Assert.All(saves, s => Assert.Equal(("/rest/v1/calendar_events?on_conflict=id", "resolution=merge-duplicates"), (s.PathAndQuery, s.Prefer)));
         var ids = saves.Select(s => (string)JObject.Parse(s.Body)["id"]!).ToList();
+        string[] columns = ["id", "title", "description", "event_type", "event_date", "end_date", "is_all_day", "location", "color", "created_by", "created_at", "updated_at"];
+        Assert.All(saves, s => Assert.Subset(columns.ToHashSet(), JObject.Parse(s.Body).Properties().Select(p => p.Name).ToHashSet()));
         Assert.Equal(3, ids.Distinct().Count());
         Assert.DoesNotContain(Guid.Empty.ToString(), ids);
         Assert.Equal(page.Events[0].Id.ToString(), ids[2]);

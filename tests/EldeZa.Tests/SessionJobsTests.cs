@@ -151,6 +151,11 @@ public class SessionJobsTests
         Assert.Equal("Alamat layanan maintenance tidak valid.", error.Message);
         Assert.False(server.Service.MaintenanceReviewAllowed);
         Assert.DoesNotContain(server.Requests, r => r.Body.Contains("kunci-rahasia"));
+
+        // The school's own web API host, the one the report pages use, is the one it goes to.
+        typeof(SupabaseService).GetField("_storageApiUrl", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(server.Service, "https://eldeza.my.id");
+        var endpoint = typeof(SupabaseService).GetMethod("MaintenanceEndpoint", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(server.Service, null);
+        Assert.Equal("https://eldeza.my.id/api/maintenance", endpoint?.ToString());
     }
 
     [Theory]

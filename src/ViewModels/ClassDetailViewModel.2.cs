@@ -247,9 +247,36 @@ public partial class ClassDetailViewModel : ObservableObject
 
         var ekskulNameById = _allEkskul.ToDictionary(e => e.Id, e => e.Name);
 
+        var ordered = BuildStudentRows(members, studentId => BuildEkskulSummary(studentId, ekskulNameById));
+
+        _allStudents.Clear();
+        _allStudents.AddRange(ordered);
+        ForwardRowChanged(ordered, () =>
+        {
+            OnPropertyChanged(nameof(DirtyGuardianCount));
+            OnPropertyChanged(nameof(HasDirtyGuardianNames));
+            OnPropertyChanged(nameof(GuardianSaveButtonText));
+            SaveGuardianNamesCommand.NotifyCanExecuteChanged();
+        });
+        StudentCount = ordered.Count;
+        StudentHeading = $"Siswa dalam Kelas ({ordered.Count})";
+        HasStudents = ordered.Count > 0;
+
+        // The current search text is applied again after a reload, so the visible list stays
+        // filtered.
+        ApplyStudentFilter();
+    }
+
+    /// <summary>
+    /// The teacher's student-data page builds its guardian grid here too, so the rows and their
+    /// change flags behave the same on both pages.
+    /// </summary>
+    internal static List<ClassStudentRow> BuildStudentRows(
+        IEnumerable<ClassMember> members, Func<Guid, string> ekskulSummary)
+    {
         // Members with no roll number sort last. CreatedAt and then Id break ties, so the order
         // stays the same across reloads.
-        var ordered = members
+        return members
             .OrderBy(member => member.RollNumber ?? int.MaxValue)
             .ThenBy(member => member.CreatedAt)
             .ThenBy(member => member.Id)
@@ -272,15 +299,17 @@ public partial class ClassDetailViewModel : ObservableObject
                     OriginalNis = member.Student?.Nis ?? string.Empty,
                     GuardianName = member.Student?.GuardianName ?? string.Empty,
                     OriginalGuardianName = member.Student?.GuardianName ?? string.Empty,
-                    EkskulSummary = BuildEkskulSummary(member.StudentId, ekskulNameById)
+                    EkskulSummary = ekskulSummary(member.StudentId)
                 };
                 return m;
             })
             .ToList();
+    }
 
-        _allStudents.Clear();
-        _allStudents.AddRange(ordered);
-        foreach (var s in ordered)
+    /// <summary>The teacher's student-data page watches its rows through here too.</summary>
+    internal static void ForwardRowChanged(IEnumerable<ClassStudentRow> rows, Action rowChanged)
+    {
+        foreach (var s in rows)
         {
             // Rows are rebuilt on every load, so the handler is attached to each fresh row. Only
             // RowChanged is forwarded, which refreshes the counter, the button text and the save
@@ -289,20 +318,10 @@ public partial class ClassDetailViewModel : ObservableObject
             {
                 if (e.PropertyName == nameof(ClassStudentRow.RowChanged))
                 {
-                    OnPropertyChanged(nameof(DirtyGuardianCount));
-                    OnPropertyChanged(nameof(HasDirtyGuardianNames));
-                    OnPropertyChanged(nameof(GuardianSaveButtonText));
-                    SaveGuardianNamesCommand.NotifyCanExecuteChanged();
+                    rowChanged();
                 }
             };
         }
-        StudentCount = ordered.Count;
-        StudentHeading = $"Siswa dalam Kelas ({ordered.Count})";
-        HasStudents = ordered.Count > 0;
-
-        // The current search text is applied again after a reload, so the visible list stays
-        // filtered.
-        ApplyStudentFilter();
     }
 
     private string BuildEkskulSummary(Guid studentId, Dictionary<Guid, string> ekskulNameById)
@@ -361,17 +380,10 @@ public partial class ClassDetailViewModel : ObservableObject
         }
 
         // Validasi field yang diubah ... sebelum kirim
-        if (dirty.Any(s => s.FullNameChanged && string.IsNullOrWhiteSpace(s.FullName)))
+        var validationMessage = ValidateGuardianRows(dirty);
+        if (validationMessage is not null)
         {
-            GuardianMessage = "Gagal: Nama lengkap siswa tidak boleh kosong.";
-            return;
-        }
-        // A changed NISN may be left empty. Otherwise, after trimming, it must be exactly 10 ASCII
-        // digits, so " 0012345678 " passes and "12345" fails.
-        if (dirty.Any(s => s.NisnChanged && !string.IsNullOrWhiteSpace(s.Nisn)
-                           && !Regex.IsMatch(s.Nisn.Trim(), @"^[0-9]{10}$")))
-        {
-            GuardianMessage = "Gagal: NISN harus 10 digit angka, atau dikosongkan.";
+            GuardianMessage = validationMessage;
             return;
         }
 
@@ -381,9 +393,7 @@ public partial class ClassDetailViewModel : ObservableObject
         {
             // All changed rows go out in one RPC call, and the list is reloaded only after it
             // succeeds. On failure the edits stay in the rows and remain dirty.
-            var payload = dirty.Select(BuildGuardianPayloadItem).ToArray();
-            await _supabaseService.NativeRpcAsync("bulk_update_guardian_names", new { payload });
-            GuardianMessage = $"{dirty.Count} data siswa tersimpan.";
+            GuardianMessage = await SendGuardianRowsAsync(_supabaseService, dirty);
             await LoadStudentsAsync();
         }
         catch (Exception exception)
@@ -394,6 +404,38 @@ public partial class ClassDetailViewModel : ObservableObject
         {
             SavingGuardianNames = false;
         }
+    }
+
+    /// <summary>
+    /// Returns the message that stops the save, or null when every changed row may be sent. The
+    /// teacher's student-data page checks its rows here too, so both pages refuse the same input.
+    /// </summary>
+    internal static string? ValidateGuardianRows(IReadOnlyCollection<ClassStudentRow> dirty)
+    {
+        if (dirty.Any(s => s.FullNameChanged && string.IsNullOrWhiteSpace(s.FullName)))
+        {
+            return "Gagal: Nama lengkap siswa tidak boleh kosong.";
+        }
+        // A changed NISN may be left empty. Otherwise, after trimming, it must be exactly 10 ASCII
+        // digits, so " 0012345678 " passes and "12345" fails.
+        if (dirty.Any(s => s.NisnChanged && !string.IsNullOrWhiteSpace(s.Nisn)
+                           && !Regex.IsMatch(s.Nisn.Trim(), @"^[0-9]{10}$")))
+        {
+            return "Gagal: NISN harus 10 digit angka, atau dikosongkan.";
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// Sends the changed rows and returns the message shown after a successful save. Both guardian
+    /// pages save through here, so they store guardian data through the same RPC.
+    /// </summary>
+    internal static async Task<string> SendGuardianRowsAsync(
+        SupabaseService service, IReadOnlyCollection<ClassStudentRow> dirty)
+    {
+        var payload = dirty.Select(BuildGuardianPayloadItem).ToArray();
+        await service.NativeRpcAsync("bulk_update_guardian_names", new { payload });
+        return $"{dirty.Count} data siswa tersimpan.";
     }
 
     /// <summary>

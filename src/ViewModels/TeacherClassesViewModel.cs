@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Text.RegularExpressions;
 using SolleDex.Models;
 using SolleDex.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -149,7 +148,7 @@ public partial class TeacherClassesViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Builds the rows the same way the class detail page does, so the grid and its change flags
+    /// Builds the rows with the class detail page's own code, so the grid and its change flags
     /// behave the same on both pages. Errors are handled here because the load is also started
     /// from a property change, where nobody awaits it.
     /// </summary>
@@ -171,31 +170,9 @@ public partial class TeacherClassesViewModel : ObservableObject
                 return;
             }
 
-            // Members with no roll number sort last; CreatedAt and Id keep the order stable
-            // across reloads.
-            var rows = members
-                .OrderBy(member => member.RollNumber ?? int.MaxValue)
-                .ThenBy(member => member.CreatedAt)
-                .ThenBy(member => member.Id)
-                .Select((member, index) =>
-                {
-                    var fullName = string.IsNullOrWhiteSpace(member.Student?.FullName)
-                        ? "Tidak diketahui" : member.Student.FullName;
-                    return new ClassStudentRow
-                    {
-                        Number = member.RollNumber ?? index + 1,
-                        StudentId = member.StudentId,
-                        FullName = fullName,
-                        OriginalFullName = fullName,
-                        Nisn = member.Student?.Nisn ?? string.Empty,
-                        OriginalNisn = member.Student?.Nisn ?? string.Empty,
-                        Nis = member.Student?.Nis ?? string.Empty,
-                        OriginalNis = member.Student?.Nis ?? string.Empty,
-                        GuardianName = member.Student?.GuardianName ?? string.Empty,
-                        OriginalGuardianName = member.Student?.GuardianName ?? string.Empty
-                    };
-                })
-                .ToList();
+            // The student-data page does not load extracurriculars, so every row gets the "—" that
+            // marks none.
+            var rows = ClassDetailViewModel.BuildStudentRows(members, _ => "—");
 
             ReplaceRows(rows);
             StatusMessage = rows.Count == 0
@@ -213,18 +190,7 @@ public partial class TeacherClassesViewModel : ObservableObject
     {
         _rows.Clear();
         _rows.AddRange(rows);
-        foreach (var row in rows)
-        {
-            // Only RowChanged is forwarded: it drives the counter, the button text and whether
-            // the save command can run.
-            row.PropertyChanged += (_, e) =>
-            {
-                if (e.PropertyName == nameof(ClassStudentRow.RowChanged))
-                {
-                    RaiseDirtyChanged();
-                }
-            };
-        }
+        ClassDetailViewModel.ForwardRowChanged(rows, RaiseDirtyChanged);
 
         // The same collection instance is refilled so the grid keeps its binding.
         Students.Clear();
@@ -250,8 +216,8 @@ public partial class TeacherClassesViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Saves only the changed rows in one call, with the same checks and the same RPC as the class
-    /// detail page, so both pages store guardian data alike.
+    /// Saves only the changed rows in one call, through the class detail page's own checks and RPC,
+    /// so both pages store guardian data alike.
     /// </summary>
     [RelayCommand(CanExecute = nameof(HasDirtyGuardianNames))]
     private async Task SaveGuardianNamesAsync()
@@ -262,16 +228,10 @@ public partial class TeacherClassesViewModel : ObservableObject
             return;
         }
 
-        if (dirty.Any(row => row.FullNameChanged && string.IsNullOrWhiteSpace(row.FullName)))
+        var validationMessage = ClassDetailViewModel.ValidateGuardianRows(dirty);
+        if (validationMessage is not null)
         {
-            GuardianMessage = "Gagal: Nama lengkap siswa tidak boleh kosong.";
-            return;
-        }
-        // A changed NISN may be left empty; otherwise it must be exactly 10 digits after trimming.
-        if (dirty.Any(row => row.NisnChanged && !string.IsNullOrWhiteSpace(row.Nisn)
-                             && !Regex.IsMatch(row.Nisn.Trim(), @"^[0-9]{10}$")))
-        {
-            GuardianMessage = "Gagal: NISN harus 10 digit angka, atau dikosongkan.";
+            GuardianMessage = validationMessage;
             return;
         }
 
@@ -281,9 +241,7 @@ public partial class TeacherClassesViewModel : ObservableObject
         {
             // On failure the edits stay in the rows and remain marked as changed, so the user can
             // try again without retyping.
-            var payload = dirty.Select(ClassDetailViewModel.BuildGuardianPayloadItem).ToArray();
-            await _service.NativeRpcAsync("bulk_update_guardian_names", new { payload });
-            GuardianMessage = $"{dirty.Count} data siswa tersimpan.";
+            GuardianMessage = await ClassDetailViewModel.SendGuardianRowsAsync(_service, dirty);
             // The reload shows what the server now holds and resets every change flag.
             await LoadStudentsAsync(classRoom);
         }

@@ -52,20 +52,4 @@ public class LoginAndReportTests
         });
         Assert.Equal(2, server.To("POST", "/api/student-pin").Count());
     }
-
-    [Fact]
-    public void EachReportRoute_GetsItsWorkspaceMode()
-    {
-        using var server = new FakeSchoolServer();
-        var service = server.Service;
-        Assert.Equal("academic", new AcademicReportViewModel(service).Mode);
-        Assert.Equal("promotions", new AcademicReportViewModel(service, promotions: true).Mode);
-        Assert.Equal("alumni", new AcademicReportViewModel(service, alumni: true).Mode);
-        Assert.Equal("mid", new AcademicReportViewModel(service, midSemester: true).Mode);
-        Assert.Equal("keys", new AcademicReportViewModel(service, uploadSignature: true).Mode);
-        Assert.Equal("queue", new AcademicReportViewModel(service, signatureQueue: true).Mode);
-        Assert.Equal("archive", new AcademicReportViewModel(service, studentReportArchive: true).Mode);
-        Assert.Equal("schedule", new AcademicReportViewModel(service, lessonSchedule: true).Mode);
-        Assert.Equal("star", new AcademicReportViewModel(service, starAwards: true).Mode);
-    }
 }

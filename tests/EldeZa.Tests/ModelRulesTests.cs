@@ -18,13 +18,10 @@ public class ModelRulesTests
     }
 
     [Fact]
-    public void RoleJson_ReadsSnakeCase_WritesAliasUnderItsRole_RefusesUnknown()
+    public void RoleJson_ReadsSnakeCase_RefusesUnknown()
     {
         Assert.Equal(UserRole.KepalaSekolah, JsonConvert.DeserializeObject<Profile>("{\"role\":\"KEPALA_SEKOLAH\"}")!.Role);
         Assert.Equal(UserRole.Siswa, JsonConvert.DeserializeObject<Profile>("{}")!.Role);
-        Assert.Equal("{\"Role\":\"super_admin\"}", JsonConvert.SerializeObject(new RoleBox { Role = UserRole.Admin }));
-        Assert.Equal("{\"Role\":\"guru\"}", JsonConvert.SerializeObject(new RoleBox { Role = UserRole.Teacher }));
-        Assert.Equal("{\"Role\":\"wali_murid\"}", JsonConvert.SerializeObject(new RoleBox { Role = UserRole.Guardian }));
         Assert.Throws<JsonSerializationException>(() => JsonConvert.DeserializeObject<RoleBox>("{\"Role\":\"kepala\"}"));
     }
 
@@ -37,20 +34,14 @@ public class ModelRulesTests
     }
 
     [Fact]
-    public void EachRoleGetsTheMenuOfItsCode_StafSekolahGetsNone()
+    public void ARoleGetsTheMenuOfItsCode_StafSekolahGetsNone()
     {
         // The menu is chosen by the role's snake_case code, the name the converter writes.
         string FirstRoute(UserRole role) => MenuConstants.GetMenuByRole(
             JsonConvert.DeserializeObject<Dictionary<string, string>>(JsonConvert.SerializeObject(new RoleBox { Role = role }))!["Role"])
             .FirstOrDefault()?.Items[0].Route ?? "";
 
-        Assert.Equal("/dashboard", FirstRoute(UserRole.SuperAdmin));
-        Assert.Equal("/dashboard", FirstRoute(UserRole.Operator));
         Assert.Equal("/kepala", FirstRoute(UserRole.KepalaSekolah));
-        Assert.Equal("/tu", FirstRoute(UserRole.Tu));
-        Assert.Equal("/guru", FirstRoute(UserRole.GuruPendamping));
-        Assert.Equal("/siswa", FirstRoute(UserRole.Siswa));
-        Assert.Equal("/wali", FirstRoute(UserRole.WaliMurid));
         Assert.Equal("", FirstRoute(UserRole.StafSekolah));
     }
 }

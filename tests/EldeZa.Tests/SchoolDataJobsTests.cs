@@ -169,18 +169,22 @@ public class SchoolDataJobsTests
         using var server = new FakeSchoolServer();
         await server.SignedInAsAsync(UserRole.Operator);
         server.On("GET", "/rest/v1/school_members", $$$"""[{"school_id":"{{{Guid.NewGuid()}}}"}]""")
-              .On("GET", "/rest/v1/subjects", "[]");
+              .On("GET", "/rest/v1/subjects", $$$"""[{"id":"{{{Guid.NewGuid()}}}","name":"Matematika","code":"MTK"}]""");
         // The page's constructor only groups the list through WPF's CollectionViewSource, which
         // cannot load here, so the page is built without it and given the fields it sets.
         var page = (ClassesManagementViewModel)RuntimeHelpers.GetUninitializedObject(typeof(ClassesManagementViewModel));
         const BindingFlags field = BindingFlags.NonPublic | BindingFlags.Instance;
         typeof(ClassesManagementViewModel).GetField("_supabaseService", field)!.SetValue(page, server.Service);
-        typeof(ClassesManagementViewModel).GetField("_classes", field)!.SetValue(page, new ObservableCollection<ClassRoom>());
+        typeof(ClassesManagementViewModel).GetField("_classes", field)!.SetValue(page,
+            new ObservableCollection<ClassRoom> { new() { Id = Guid.NewGuid(), Name = "4A", GradeLevel = "Kelas 4" } });
 
         page.ToggleBulkSubjectsCommand.Execute(null);
 
         Assert.True(page.IsBulkSubjectsOpen);
         await page.BulkSubjects!.LoadSubjectsCommand.ExecutionTask!;
+        var classChoice = Assert.Single(page.BulkSubjects.ClassChoices);
+        Assert.Equal(("4A", "4"), (classChoice.Label, classChoice.Level));
+        Assert.Equal("Matematika (MTK)", Assert.Single(page.BulkSubjects.SubjectChoices).Label);
     }
 
     [Fact]

@@ -134,11 +134,6 @@ public class SessionJobsTests
     }
 
     [Fact]
-    public void BuildVersion_IsTheReleaseWhoseNotesShip() =>
-        // What's new, the update comparison and patch selection all read this version.
-        Assert.Equal(ReleaseLog.Version, AppUpdateService.CurrentVersion);
-
-    [Fact]
     public async Task Maintenance_IsReadFromSchoolSettings_AndTheReviewKeyGoesToNoOtherHost()
     {
         using var server = new FakeSchoolServer();

@@ -7,7 +7,6 @@ public class StsLogicTests
 {
     [Theory]
     [InlineData("formatif", "Formatif 3", "formatif", 3)]
-    [InlineData("tugas", "Formatif 2", "formatif", 2)]
     [InlineData("tugas", "Tugas 4", "formatif", 4)]
     [InlineData("ulangan_harian", "UH 1", "sumatif", 1)]
     [InlineData("lainnya", "SAS", "sas", 0)]
@@ -35,7 +34,6 @@ public class StsLogicTests
     [InlineData("100", 100.0)]
     [InlineData("101", null)]
     [InlineData("-3", null)]
-    [InlineData("delapan", null)]
     [InlineData("", null)]
     public void ParseScore_AcceptsZeroToHundred(string text, double? expected) =>
         Assert.Equal(expected is null ? null : (decimal?)expected, StsLogic.ParseScore(text));

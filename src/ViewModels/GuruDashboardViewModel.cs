@@ -72,8 +72,8 @@ public partial class GuruDashboardViewModel : ObservableObject
             ActiveAssessments = assessments.FindAll(a => a.IsAvailable).Count;
             // StartsAt and EndsAt are nullable, and a lifted comparison with null is false, so an
             // assessment missing either bound is never counted here. GuruPelatihanItem.IsAvailable
-            // treats a missing bound as open instead.
-            PendingReview = assessments.FindAll(a => a.StartsAt <= DateTime.UtcNow && a.EndsAt >= DateTime.UtcNow).Count;
+            // treats a missing bound as open instead. Both are converted to UTC before the comparison.
+            PendingReview = assessments.FindAll(a => a.StartsAt?.ToUniversalTime() <= DateTime.UtcNow && a.EndsAt?.ToUniversalTime() >= DateTime.UtcNow).Count;
 
             MyClasses.Clear();
             foreach (var c in classes)

@@ -60,8 +60,8 @@ namespace SolleDex.ViewModels
                 TotalSiswa = siswaList.Count;
                 TotalKelas = kelasList.Count;
                 // An assessment counts as open when flagged active and it has no end time or its
-                // end time is not before the current UTC time.
-                AsesmenAktif = assessments.Count(a => a.IsActive && (!a.EndsAt.HasValue || a.EndsAt.Value >= DateTime.UtcNow));
+                // end time, converted to UTC, is not before the current UTC time.
+                AsesmenAktif = assessments.Count(a => a.IsActive && (!a.EndsAt.HasValue || a.EndsAt.Value.ToUniversalTime() >= DateTime.UtcNow));
 
                 // The collections are cleared and refilled in place rather than replaced, so bound
                 // views keep the same instances.

@@ -155,7 +155,7 @@ public class AssessmentJobsTests
         var assessment = Guid.NewGuid();
         server.On("GET", "/rest/v1/assessments", $$$"""
                   [{"id":"{{{assessment}}}","title":"Pelatihan AKM","teacher_id":"{{{Guid.NewGuid()}}}","target_role":"guru",
-                    "duration_minutes":30,"assessment_questions":[{"count":2}]}]
+                    "duration_minutes":30,"assessment_questions":[{"count":2}],"starts_at":"{{{UtcIn(-1)}}}","ends_at":"{{{UtcIn(1)}}}"}]
                   """)
               .On("GET", "/rest/v1/assessment_attempts", "[]")
               .On("GET", "/rest/v1/assessment_questions", $$$"""[{"id":"{{{Guid.NewGuid()}}}","assessment_id":"{{{assessment}}}","score":2}]""")
@@ -179,6 +179,29 @@ public class AssessmentJobsTests
         Assert.Equal("ab12cd", (string?)JObject.Parse(server.To("POST", "/rest/v1/rpc/verify_assessment_token").Single().Body)["p_token"]);
         Assert.Equal("AB12CD", (string?)JObject.Parse(server.To("POST", "/rest/v1/rpc/start_assessment_attempt").Single().Body)["p_token"]);
         Assert.True(closed);
+    }
+
+    // The server writes times in UTC; the tests run in WITA (AssemblyInfo.cs).
+    private static string UtcIn(int hours) => DateTime.UtcNow.AddHours(hours).ToString("yyyy-MM-ddTHH:mm:ss") + "+00:00";
+
+    [Fact]
+    public async Task Dashboards_CountOnlyTheAssessmentOpenNow()
+    {
+        using var server = new FakeSchoolServer();
+        var teacher = await server.SignedInAsAsync(UserRole.Guru);
+        server.On("GET", "/rest/v1/assessment_collaborators", "[]")
+              .On("GET", "/rest/v1/assessments", $$$"""
+                  [{"id":"{{{Guid.NewGuid()}}}","title":"UH IPA","is_active":true,"starts_at":"{{{UtcIn(-1)}}}","ends_at":"{{{UtcIn(1)}}}"},
+                   {"id":"{{{Guid.NewGuid()}}}","title":"UH IPS","is_active":true,"starts_at":"{{{UtcIn(-4)}}}","ends_at":"{{{UtcIn(-2)}}}"}]
+                  """);
+        var guru = new GuruDashboardViewModel(server.Service, teacher.Id);
+        var kepala = new KepalaDashboardViewModel(server.Service);
+
+        await guru.InitializeAsync();
+        await kepala.InitializeAsync();
+
+        Assert.Equal(1, guru.PendingReview);
+        Assert.Equal(1, kepala.AsesmenAktif);
     }
 
     [Fact]

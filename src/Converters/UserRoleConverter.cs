@@ -11,17 +11,16 @@ public class UserRoleConverter : JsonConverter<UserRole>
 {
     public override UserRole ReadJson(JsonReader reader, Type objectType, UserRole existingValue, bool hasExistingValue, JsonSerializer serializer)
     {
-        // A JSON null or an empty role reads as SuperAdmin, so a missing role field yields that
-        // role rather than an error.
+        // A JSON null or an empty role throws rather than mapping to any role.
         if (reader.TokenType == JsonToken.Null)
         {
-            return UserRole.SuperAdmin;
+            throw new JsonSerializationException("Role value is null");
         }
 
         var str = reader.Value?.ToString();
         if (string.IsNullOrEmpty(str))
         {
-            return UserRole.SuperAdmin;
+            throw new JsonSerializationException("Role value is empty");
         }
 
         // Matching ignores case, and unknown role names throw instead of mapping to a default.

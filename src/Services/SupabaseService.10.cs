@@ -376,14 +376,13 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
             var beforeEntry = baselineEntries?.FirstOrDefault(x => x.IndicatorId == entry.IndicatorId);
             var days = new Dictionary<string, int?>();
 
-            // A day is sent only when it has a value and that value differs from the baseline. A
-            // day set back to null is never sent, and with no baseline every non-null day counts
-            // as changed.
+            // A day is sent only when its value differs from the baseline. A day set back to null
+            // is sent as null, and with no baseline every non-null day counts as changed.
             void addDay(string key, int? value, int? baseline)
             {
-                if (!value.HasValue) return;
+                if (!value.HasValue && !baseline.HasValue) return;
                 if (value == baseline) return;
-                days[key] = value.Value;
+                days[key] = value;
             }
 
             addDay("senin", entry.Senin, beforeEntry?.Senin);

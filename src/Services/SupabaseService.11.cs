@@ -27,7 +27,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
             await EnsureAuthenticatedAsync();
             var data = entries.Select(x => new
             {
-                id = x.Id == Guid.Empty ? Guid.NewGuid() : x.Id,
+                id = x.Id == Guid.Empty ? (x.Id = Guid.NewGuid()) : x.Id,
                 monitoring_record_id = recordId,
                 indicator_id = x.IndicatorId,
                 senin = x.Senin,

@@ -163,6 +163,7 @@ public async Task<bool> LoginAsync(string email, string password)
                     ["report_date"] = date,
                     ["homeroom_notes"] = string.IsNullOrWhiteSpace(notes) ? null : notes.Trim()
                 };
+                foreach (var kv in days) raporFields[kv.Key] = kv.Value;
                 // on_conflict names the four key columns so a second save for the same student,
                 // class, year and semester updates that row instead of failing as a duplicate.
                 using var req = new HttpRequestMessage(HttpMethod.Post,

@@ -475,7 +475,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
             var throughUtc = throughLocalDay.Date.AddDays(1).AddTicks(-1).ToUniversalTime();
             // The fixed format with a literal Z matches the UTC value above. Milliseconds are
             // kept, so the bound still sits at .999 of the last second.
-            var throughStr = throughUtc.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+            var throughStr = throughUtc.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
             var select = "student_id,category,title,score,student:profiles!scores_student_id_fkey(full_name,nisn)";
             var url = $"scores?select={select}&class_subject_id=eq.{classSubjectId}" +
                       $"&graded_by=eq.{teacherId}" +

@@ -3,7 +3,7 @@ using System; using System.Linq;
 using System.Text.RegularExpressions; using Newtonsoft.Json.Linq;
 public static class TuAttendanceTools {
     public static string? WitaDate(string? value)=>DateTimeOffset.TryParse(value, out var d)?d.ToOffset(TimeSpan.FromHours(8)).ToString("yyyy-MM-dd"):null;
-    public static string Clock(string? value, string fallback)=>value?.Length>=5 && TimeOnly.TryParse(value,out var t)?t.ToString("HH:mm"):fallback;
+    public static string Clock(string? value, string fallback)=>value?.Length>=5 && TimeOnly.TryParse(value,out var t)?t.ToString("HH:mm",System.Globalization.CultureInfo.InvariantCulture):fallback;
     public static string Stamp(JToken value)=>DateTimeOffset.TryParse((string?)value,out var t)?t.ToOffset(TimeSpan.FromHours(8)).ToString("HH:mm"):"—";
     public static string Timestamp(JToken value)=>DateTimeOffset.TryParse((string?)value,out var t)?t.ToOffset(TimeSpan.FromHours(8)).ToString("dd MMM yyyy HH:mm"):"—";
     public static string Delay(string? checkIn,DateOnly date,string? schedule,bool? late){

@@ -637,7 +637,7 @@ public partial class TuAttendanceViewModel : ObservableObject
             // the default time.
             string arrival = mark?["on_duty"]?.Value<bool?>() == true || duty is not null
                 ? calendarLimit is null
-                    ? (duty is null ? defaultArrival : TimeOnly.Parse(defaultArrival).AddMinutes(-(int?)duty["early_minutes"] ?? 0).ToString("HH:mm"))
+                    ? (duty is null ? defaultArrival : TimeOnly.Parse(defaultArrival).AddMinutes(-(int?)duty["early_minutes"] ?? 0).ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture))
                     : TuAttendanceTools.Clock(calendarLimit, defaultArrival)
                 : defaultArrival;
             // A departure stored on the mark wins. Otherwise people on duty use that weekday's
@@ -937,7 +937,7 @@ public partial class TuAttendanceViewModel : ObservableObject
                 : "record_teacher_manual_arrivals", new
             {
                 p_date = SelectedDate.Value.ToString("yyyy-MM-dd"),
-                p_clock = clock.ToString("HH:mm"),
+                p_clock = clock.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture),
                 p_people = selected,
                 p_reason = ManualArrivalReason.Trim(),
                 p_overwrite = ManualArrivalOverwrite

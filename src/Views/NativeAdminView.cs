@@ -111,7 +111,7 @@ public sealed class NativeAdminView : ContentControl
             _body.Children.Add(NativeUi.Text("Peserta adalah seluruh guru dan guru pendamping aktif saat agenda dibuat. Absensi awalnya tertutup.", 14));
             var title = NativeUi.Input(_body, "Nama kegiatan"); title.MaxLength = 160;
             var kind = NativeUi.Combo(_body, "Jenis kegiatan", ["Rapat", "Upacara", "Imtak", "Lainnya"]); kind.SelectedIndex = 0;
-            var time = NativeUi.Input(_body, "Waktu kegiatan (yyyy-MM-dd HH:mm, WITA)", DateTime.UtcNow.AddHours(8).ToString("yyyy-MM-dd HH:mm"));
+            var time = NativeUi.Input(_body, "Waktu kegiatan (yyyy-MM-dd HH:mm, WITA)", DateTime.UtcNow.AddHours(8).ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture));
             var location = NativeUi.Input(_body, "Lokasi"); location.MaxLength = 240;
             var description = NativeUi.Input(_body, "Keterangan", multi: true); description.MaxLength = 2000;
             _body.Children.Add(NativeUi.Button("Simpan agenda", () => Run(async () =>
@@ -141,7 +141,7 @@ public sealed class NativeAdminView : ContentControl
                 else
                 {
                     // Defaults the deadline to 30 minutes from now in WITA.
-                    var deadline = NativeUi.Input(body, "Batas akhir absensi (yyyy-MM-dd HH:mm, WITA)", DateTime.UtcNow.AddHours(8).AddMinutes(30).ToString("yyyy-MM-dd HH:mm"));
+                    var deadline = NativeUi.Input(body, "Batas akhir absensi (yyyy-MM-dd HH:mm, WITA)", DateTime.UtcNow.AddHours(8).AddMinutes(30).ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture));
                     body.Children.Add(NativeUi.Button("Buka absensi", () => Run(async () => { await _vm.Service.NativeRpcAsync("set_activity_window", new { p_agenda_id = id, p_open = true, p_closes_at = ActivityTime(deadline.Text).ToString("O") }); await LoadAsync(); _status.Text = "Absensi dibuka."; }), true));
                 }
                 body.Children.Add(NativeUi.Text("Rekap peserta", 20));

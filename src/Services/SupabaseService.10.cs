@@ -133,6 +133,8 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
             LastError = "Gagal menyimpan informasi.";
             var body = await response.Content.ReadAsStringAsync();
             Log.Warning("Information save failed: {StatusCode} {Body}", response.StatusCode, body);
+            if (isNew)
+                information.Id = Guid.Empty;
             return null;
         }
         catch (Exception ex)

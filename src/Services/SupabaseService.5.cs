@@ -69,6 +69,7 @@ namespace SolleDex.Services
             {
                 await EnsureAuthenticatedAsync();
                 var id = assessment.Id == Guid.Empty ? Guid.NewGuid() : assessment.Id;
+                var isNew = assessment.Id == Guid.Empty;
                 var data = new
                 {
                     id,
@@ -110,6 +111,8 @@ namespace SolleDex.Services
                 }
                 var error = await response.Content.ReadAsStringAsync();
                 Log.Warning("Failed to save assessment {AssessmentId}: {StatusCode} {Error}", assessment.Id, response.StatusCode, error);
+                if (isNew)
+                    assessment.Id = Guid.Empty;
                 return false;
             }
             catch (Exception ex) when (IsConnectionError(ex))
@@ -296,6 +299,7 @@ namespace SolleDex.Services
             {
                 await EnsureAuthenticatedAsync();
                 var id = record.Id == Guid.Empty ? Guid.NewGuid() : record.Id;
+                var isNew = record.Id == Guid.Empty;
                 var data = new
                 {
                     id,
@@ -333,6 +337,8 @@ namespace SolleDex.Services
                 }
                 var error = await response.Content.ReadAsStringAsync();
                 Log.Warning("Failed to save monitoring record {RecordId}: {StatusCode} {Error}", record.Id, response.StatusCode, error);
+                if (isNew)
+                    record.Id = Guid.Empty;
             }
             catch (Exception ex) when (IsConnectionError(ex))
             {
@@ -464,6 +470,7 @@ namespace SolleDex.Services
                 var response = await _httpClient.DeleteAsync($"academic_years?id=eq.{academicYearId}");
                 if (response.IsSuccessStatusCode)
                 {
+                    await _offlineDb.DeleteMirrorRowAsync("academic_years", academicYearId.ToString());
                     Log.Information("Successfully deleted academic year {AcademicYearId}", academicYearId);
                     return true;
                 }

@@ -145,6 +145,8 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
             {
                 var error = await response.Content.ReadAsStringAsync();
                 Serilog.Log.Warning("Failed to save question {QuestionId}: {StatusCode} {Error}", question.Id, response.StatusCode, error);
+                if (isNew)
+                    question.Id = Guid.Empty;
                 return false;
             }
         }

@@ -515,11 +515,11 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
             // object already carries it and no server response body is needed.
             if (classRoom.Id == Guid.Empty)
             {
-                classRoom.Id = Guid.NewGuid();
+                var newId = Guid.NewGuid();
                 classRoom.CreatedAt = DateTime.UtcNow;
                 var createData = new
                 {
-                    id = classRoom.Id,
+                    id = newId,
                     school_id = classRoom.SchoolId,
                     academic_year_id = classRoom.AcademicYearId,
                     name = classRoom.Name.Trim(),
@@ -532,8 +532,8 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
                 var content = new StringContent(JsonConvert.SerializeObject(createData), Encoding.UTF8, "application/json");
                 var response = await _httpClient.PostAsync("class_rooms", content);
 
-                // On failure the generated id and CreatedAt stay set on the caller's object, so
-                // passing the same object again goes down the update path instead of creating it.
+                // On failure the id stays empty on the caller's object, so passing the same
+                // object again tries the create once more.
                 if (!response.IsSuccessStatusCode)
                 {
                     var error = await response.Content.ReadAsStringAsync();
@@ -542,6 +542,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
                     return null;
                 }
 
+                classRoom.Id = newId;
                 return classRoom;
             }
 
@@ -648,15 +649,15 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
         {
             await EnsureAuthenticatedAsync();
 
-            // As with classrooms, the id is set before the POST, so a failed create leaves the
-            // object with an id and a retry becomes an update.
+            // As with classrooms, the id is set on the object only after the POST succeeds, so a
+            // retry after a failed create tries the create again.
             if (year.Id == Guid.Empty)
             {
-                year.Id = Guid.NewGuid();
+                var newId = Guid.NewGuid();
                 year.CreatedAt = DateTime.UtcNow;
                 var createData = new
                 {
-                    id = year.Id,
+                    id = newId,
                     school_id = year.SchoolId,
                     name = year.Name.Trim(),
                     start_date = year.StartDate,
@@ -676,6 +677,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
                     return null;
                 }
 
+                year.Id = newId;
                 return year;
             }
 

@@ -2,6 +2,7 @@ using SolleDex.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Net.Http;
+using System.Globalization;
 
 namespace SolleDex.Services;
 
@@ -318,7 +319,14 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
 
             var obj = JObject.Parse(json);
             DateTime? updatedAt = null;
-            if (DateTime.TryParse(obj["token_updated_at"]?.ToString(), out var parsedAt))
+            var tokenAt = obj["token_updated_at"];
+            if (tokenAt?.Type == JTokenType.Date)
+            {
+                var at = (DateTime)tokenAt;
+                updatedAt = at.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(at, DateTimeKind.Utc) : at.ToUniversalTime();
+            }
+            else if (DateTime.TryParse(tokenAt?.ToString(), CultureInfo.InvariantCulture,
+                         DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var parsedAt))
             {
                 updatedAt = DateTime.SpecifyKind(parsedAt, DateTimeKind.Utc);
             }

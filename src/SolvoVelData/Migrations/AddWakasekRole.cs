@@ -16,7 +16,7 @@ namespace SolvoVelData.Migrations
             // SQLite cannot alter a CHECK constraint in place, so the table is rebuilt; foreign
             // keys are off so dropping Pengguna does not fail or cascade on rows that reference
             // it.
-            migrationBuilder.Sql("PRAGMA foreign_keys=OFF;");
+            migrationBuilder.Sql("PRAGMA foreign_keys=OFF;", suppressTransaction: true);
 
             // Same columns, foreign keys and constraint names as the existing table, with
             // 'wakasek' added to the Peran CHECK list; any column added to Pengguna must also be
@@ -71,7 +71,7 @@ FROM ""Pengguna"";
 
             // Foreign keys are turned back on only after the rebuilt table and its indexes are in
             // place.
-            migrationBuilder.Sql("PRAGMA foreign_keys=ON;");
+            migrationBuilder.Sql("PRAGMA foreign_keys=ON;", suppressTransaction: true);
         }
 
         /// <summary>
@@ -80,7 +80,7 @@ FROM ""Pengguna"";
         protected override void Down(MigrationBuilder migrationBuilder)
         {
             // Rollback: kembalikan constraint tanpa 'wakasek'
-            migrationBuilder.Sql("PRAGMA foreign_keys=OFF;");
+            migrationBuilder.Sql("PRAGMA foreign_keys=OFF;", suppressTransaction: true);
 
             migrationBuilder.Sql(@"
 CREATE TABLE IF NOT EXISTS ""__new_Pengguna"" (
@@ -127,7 +127,7 @@ WHERE ""Peran"" != 'wakasek';
             migrationBuilder.Sql(@"CREATE INDEX IF NOT EXISTS ""IX_Pengguna_SiswaId"" ON ""Pengguna"" (""SiswaId"");");
             migrationBuilder.Sql(@"CREATE INDEX IF NOT EXISTS ""IX_Pengguna_WalisantriId"" ON ""Pengguna"" (""WalisantriId"");");
 
-            migrationBuilder.Sql("PRAGMA foreign_keys=ON;");
+            migrationBuilder.Sql("PRAGMA foreign_keys=ON;", suppressTransaction: true);
         }
     }
 }

@@ -212,7 +212,14 @@ public partial class AcademicYearsViewModel : ObservableObject
                 foreach (var ay in activeYears)
                 {
                     ay.IsActive = false;
-                    await _supabaseService.SaveAcademicYearAsync(ay);
+                    if (await _supabaseService.SaveAcademicYearAsync(ay) is null)
+                    {
+                        ay.IsActive = true;
+                        UpdateStatistics();
+                        ApplyFilters();
+                        StatusMessage = _supabaseService.LastError ?? "Gagal mengubah status tahun ajaran.";
+                        return;
+                    }
                 }
             }
 

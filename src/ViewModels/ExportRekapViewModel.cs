@@ -401,6 +401,7 @@ public partial class ExportRekapViewModel : ObservableObject
     {
         // Suspend so clearing SelectedStudent below does not fire OnSelectedStudentChanged and
         // start a preview for no student.
+        var requestedClass = SelectedClassOption;
         _suspend++;
         try
         {
@@ -421,6 +422,7 @@ public partial class ExportRekapViewModel : ObservableObject
             }
 
             var members = await _service.GetClassMembersAsync(SelectedClassOption.Id);
+            if (!ReferenceEquals(requestedClass, SelectedClassOption)) return;
             var students = members
                 .Where(member => member.Student != null)
                 .OrderBy(member => member.RollNumber ?? int.MaxValue)
@@ -461,14 +463,17 @@ public partial class ExportRekapViewModel : ObservableObject
             _suspend--;
             NotifyPreviewState();
         }
+
+        if (!ReferenceEquals(requestedClass, SelectedClassOption) && SelectedClassOption != null)
+            await LoadStudentsAsync();
     }
 
     private bool BelongsToSelectedStudent(ExportRow row)
     {
         if (SelectedStudent == null) return false;
-        // Matches by Id when the row has one; otherwise, or on an Id mismatch, falls back to a
-        // case-insensitive name comparison.
-        if (row.StudentId != Guid.Empty && row.StudentId == SelectedStudent.Id) return true;
+        // Matches by Id when the row has one; otherwise falls back to a case-insensitive name
+        // comparison.
+        if (row.StudentId != Guid.Empty) return row.StudentId == SelectedStudent.Id;
         return string.Equals(row.StudentName, SelectedStudent.Name, StringComparison.CurrentCultureIgnoreCase);
     }
 

@@ -86,9 +86,9 @@ public partial class KalenderViewModel : ObservableObject
             foreach (var item in data.OrderBy(x => x.EventDate))
                 Events.Add(item);
             EventCount = Events.Count;
-            HasEvents = EventCount == 0;
+            HasEvents = EventCount > 0;
             UpdateSelectedDateEvents();
-            if (HasEvents)
+            if (!HasEvents)
             {
                 StatusMessage = "Belum ada event bulan ini.";
             }

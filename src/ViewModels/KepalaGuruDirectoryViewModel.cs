@@ -152,9 +152,9 @@ namespace SolleDex.ViewModels
                 TotalGuru = Teachers.Count;
                 // Set to the same count as TotalGuru; no activity-based filtering is applied here.
                 TotalGuruAktif = Teachers.Count;
-                // Sums per-teacher room sets, so a room with both a homeroom and an assistant
-                // teacher counts twice; for example 3 rooms, each with both teachers set, give 6.
-                TotalKelas = classCountsByTeacher.Values.Sum(ids => ids.Count);
+                // Counts distinct room ids across the per-teacher sets, so a room with both a
+                // homeroom and an assistant teacher counts once.
+                TotalKelas = classCountsByTeacher.Values.SelectMany(ids => ids).Distinct().Count();
                 // Counts every assessment fetched, including ones whose TeacherId matches no
                 // listed teacher.
                 TotalAsesmen = allAssessments.Count;

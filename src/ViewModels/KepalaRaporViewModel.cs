@@ -41,12 +41,16 @@ public partial class KepalaRaporViewModel : ObservableObject
 
     partial void OnSemesterChanged(string value) => _ = InitializeAsync();
 
+    private int _loadVersion;
+
     public async Task InitializeAsync()
     {
         // A blank year skips loading and leaves the previous list and message in place.
         if (string.IsNullOrWhiteSpace(AcademicYear)) return;
+        var version = ++_loadVersion;
         IsLoading = true;
         var items = await _service.GetRaporApprovalsAsync(AcademicYear.Trim(), Semester);
+        if (version != _loadVersion) return;
         Approvals.Clear();
         // Rows are shown sorted by class name, whatever order the service returns them in.
         foreach (var item in items.OrderBy(a => a.ClassName))

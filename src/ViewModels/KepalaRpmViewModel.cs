@@ -13,6 +13,7 @@ public partial class KepalaRpmViewModel : ObservableObject
     private readonly SupabaseService _supabaseService;
     private readonly Guid _kepalaId;
     private bool _suppressPeriodLoad;
+    private int _loadVersion;
 
     [ObservableProperty] private ObservableCollection<RpmCollectionPeriod> _periods = [];
     [ObservableProperty] private RpmCollectionPeriod? _selectedPeriod;
@@ -136,6 +137,7 @@ public partial class KepalaRpmViewModel : ObservableObject
     {
         // The list is cleared before any await, so if a query fails the screen shows no teachers
         // and stale counts rather than rows from the previous period.
+        var version = ++_loadVersion;
         TeacherReviews.Clear();
         if (SelectedPeriod == null)
         {
@@ -147,6 +149,7 @@ public partial class KepalaRpmViewModel : ObservableObject
         var submissions = await _supabaseService.GetRpmSubmissionsAsync(SelectedPeriod.Id);
         var guru = await _supabaseService.GetUsersByRoleAsync(UserRole.Guru);
         var gp = await _supabaseService.GetUsersByRoleAsync(UserRole.GuruPendamping);
+        if (version != _loadVersion) return;
 
         // A user returned by both role queries would otherwise be listed and counted twice;
         // GroupBy by Id keeps only the first occurrence.
@@ -365,27 +368,34 @@ public partial class KepalaRpmViewModel : ObservableObject
     [RelayCommand]
     private async Task ViewFile(RpmTeacherReview? review)
     {
-        var fileUrl = review?.FileUrl;
-        if (review == null || string.IsNullOrWhiteSpace(fileUrl)) return;
+        try
+        {
+            var fileUrl = review?.FileUrl;
+            if (review == null || string.IsNullOrWhiteSpace(fileUrl)) return;
 
-        var url = await _supabaseService.GetRpmFileSignedUrlAsync(fileUrl);
-        if (string.IsNullOrWhiteSpace(url)) return;
+            var url = await _supabaseService.GetRpmFileSignedUrlAsync(fileUrl);
+            if (string.IsNullOrWhiteSpace(url)) return;
 
-        // "—" is the placeholder for a missing label, so the name is taken from the stored path
-        // instead.
-        var fileName = string.IsNullOrWhiteSpace(review.FileLabel) || review.FileLabel == "—"
-            ? Path.GetFileName(fileUrl)
-            : review.FileLabel;
+            // "—" is the placeholder for a missing label, so the name is taken from the stored path
+            // instead.
+            var fileName = string.IsNullOrWhiteSpace(review.FileLabel) || review.FileLabel == "—"
+                ? Path.GetFileName(fileUrl)
+                : review.FileLabel;
 
-        var dispatcher = System.Windows.Application.Current?.Dispatcher;
-        var openPreview = () => Views.Dialogs.RpmFilePreviewWindow.ShowPreview(fileName, url);
+            var dispatcher = System.Windows.Application.Current?.Dispatcher;
+            var openPreview = () => Views.Dialogs.RpmFilePreviewWindow.ShowPreview(fileName, url);
 
-        // The preview window must be created on the UI thread; the check runs it directly when
-        // there is no dispatcher or when this thread already owns it.
-        if (dispatcher == null || dispatcher.CheckAccess())
-            openPreview();
-        else
-            dispatcher.Invoke(openPreview);
+            // The preview window must be created on the UI thread; the check runs it directly when
+            // there is no dispatcher or when this thread already owns it.
+            if (dispatcher == null || dispatcher.CheckAccess())
+                openPreview();
+            else
+                dispatcher.Invoke(openPreview);
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "Failed to open RPM file");
+        }
     }
 }
 

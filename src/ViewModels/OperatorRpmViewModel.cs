@@ -493,14 +493,21 @@ public partial class OperatorRpmViewModel : ObservableObject
 
         // The preview window has to be created on the UI thread; with no Application or Dispatcher
         // it is shown directly.
-        var dispatcher = System.Windows.Application.Current?.Dispatcher;
-        if (dispatcher is null || dispatcher.CheckAccess())
+        try
         {
-            Views.Dialogs.RpmFilePreviewWindow.ShowPreview(fileName, url);
-            return;
-        }
+            var dispatcher = System.Windows.Application.Current?.Dispatcher;
+            if (dispatcher is null || dispatcher.CheckAccess())
+            {
+                Views.Dialogs.RpmFilePreviewWindow.ShowPreview(fileName, url);
+                return;
+            }
 
-        dispatcher.Invoke(() => Views.Dialogs.RpmFilePreviewWindow.ShowPreview(fileName, url));
+            dispatcher.Invoke(() => Views.Dialogs.RpmFilePreviewWindow.ShowPreview(fileName, url));
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "Failed to open RPM file");
+        }
     }
 
     [RelayCommand]

@@ -434,6 +434,8 @@ namespace SolleDex.ViewModels
             };
             ActiveRoute = DashboardRoute(CurrentUser.Role);
             CurrentViewModel = _dashboardViewModel;
+            // A freshly built dashboard has no data yet, so it always loads.
+            _forceDashboardReload = true;
             // Not awaited, so the dashboard page appears before its data does.
             _ = LoadDashboardData();
         }

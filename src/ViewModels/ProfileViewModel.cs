@@ -274,7 +274,17 @@ public partial class ProfileViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private async Task RefreshDataAsync() => await LoadProfileAsync();
+    private async Task RefreshDataAsync()
+    {
+        try
+        {
+            await LoadProfileAsync();
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = $"Error: {ex.Message}";
+        }
+    }
 
     partial void OnUserProfileChanged(Profile? value)
     {

@@ -427,6 +427,8 @@ public partial class RaporKelasViewModel : ObservableObject
         // The class is reloaded even after a failed call. If that reload also fails, its message
         // replaces the RPC error.
         await LoadClassAsync();
+        if (!success && !StatusMessage.StartsWith("Gagal", StringComparison.Ordinal))
+            StatusMessage = "Gagal: " + error;
     }
 
     [RelayCommand]
@@ -452,7 +454,7 @@ public partial class RaporKelasViewModel : ObservableObject
             // by a newer generation sets no message, so it counts as success.
             if (StatusMessage.StartsWith("Gagal", StringComparison.Ordinal)) return;
             // Only entries that carry a value are counted as synced scores.
-            var synced = _sheet?.Scores.Count(x => x.Score.HasValue) ?? 0;
+            var synced = _sheet?.Scores?.Count(x => x.Score.HasValue) ?? 0;
             StatusMessage = synced > 0
                 ? $"Tersinkronisasi {synced} data nilai dari guru mapel ke lembar rapor."
                 : "Belum ada nilai dari guru mapel untuk kelas ini.";

@@ -307,9 +307,14 @@ public partial class TeacherMonitoringViewModel : ObservableObject
 	{
 		// School indicators are fetched once and cached for the life of the view model. An empty
 		// result is fetched again on the next load.
+		int version = _loadVersion;
 		if (_schoolIndicators.Count == 0)
 		{
-			_schoolIndicators.AddRange(await _service.GetMonitoringIndicatorsAsync(MonitoringType.Sekolah));
+			var fetched = await _service.GetMonitoringIndicatorsAsync(MonitoringType.Sekolah);
+			if (_schoolIndicators.Count == 0)
+			{
+				_schoolIndicators.AddRange(fetched);
+			}
 		}
 
 		var student = SelectedStudent;
@@ -335,6 +340,11 @@ public partial class TeacherMonitoringViewModel : ObservableObject
 		int month = SelectedMonthOption?.Value ?? DateTime.Now.Month;
 		int year = SelectedYearOption?.Value ?? DateTime.Now.Year;
 		var records = await _service.GetMonitoringRecordsAsync(room.Id, week, month, year);
+		if (version != _loadVersion)
+		{
+			return;
+		}
+
 		MonitoringRecord? record = records.FirstOrDefault(r => r.StudentId == student.Id
 		    && r.Type == MonitoringType.Sekolah);
 
@@ -455,11 +465,19 @@ public partial class TeacherMonitoringViewModel : ObservableObject
 		// viewed.
 		if (type == MonitoringType.Rumah && _homeIndicators.Count == 0)
 		{
-			_homeIndicators.AddRange(await _service.GetMonitoringIndicatorsAsync(MonitoringType.Rumah));
+			var fetched = await _service.GetMonitoringIndicatorsAsync(MonitoringType.Rumah);
+			if (_homeIndicators.Count == 0)
+			{
+				_homeIndicators.AddRange(fetched);
+			}
 		}
 		if (type == MonitoringType.Sekolah && _schoolIndicators.Count == 0)
 		{
-			_schoolIndicators.AddRange(await _service.GetMonitoringIndicatorsAsync(MonitoringType.Sekolah));
+			var fetched = await _service.GetMonitoringIndicatorsAsync(MonitoringType.Sekolah);
+			if (_schoolIndicators.Count == 0)
+			{
+				_schoolIndicators.AddRange(fetched);
+			}
 		}
 
 		var records = await _service.GetStudentMonitoringHistoryAsync(room.Id, student.StudentId,

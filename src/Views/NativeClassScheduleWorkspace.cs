@@ -58,7 +58,7 @@ internal sealed class NativeClassScheduleWorkspace : UserControl
             if (_dirty) _status.Text = "Pratinjau memakai jadwal yang sudah tersimpan. Simpan isian yang sedang diedit untuk menyertakannya.";
             var preview = new ClassSchedulePreviewWindow(
                 _loadedRoom.Label,
-                (string?)_loadedRoom.Data["year"]?["name"] ?? "",
+                (string?)(_loadedRoom.Data["year"] as JObject)?["name"] ?? "",
                 _lessons.ToArray());
             var owner = Application.Current.MainWindow;
             // The main window is set as owner only when it is visible, since a hidden window
@@ -243,7 +243,7 @@ internal sealed class NativeClassScheduleWorkspace : UserControl
         _subject.ItemsSource = _subjects;
         _grid.ItemsSource = _lessons;
         _setting = false;
-        _count.Text = $"{room.Label} · {_lessons.Count} jadwal · {(string?)room.Data["year"]?["name"] ?? "Tahun ajaran belum tersedia"}";
+        _count.Text = $"{room.Label} · {_lessons.Count} jadwal · {(string?)(room.Data["year"] as JObject)?["name"] ?? "Tahun ajaran belum tersedia"}";
         _empty.Visibility = _lessons.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         // ResetForm runs after every load, so any form state left over from the previous class or
         // lesson is discarded.

@@ -759,7 +759,7 @@ internal sealed class NativeReportWorkspace : UserControl
         var payload = new JObject
         {
             ["action"] = action, ["classId"] = ClassId, ["year"] = Year, ["semester"] = Semester,
-            ["note"] = _note.Text.Trim(), ["expectedUpdatedAt"] = expectedUpdatedAtOverride ?? (string)_bundle?["updated_at"]
+            ["note"] = _note.Text.Trim(), ["expectedUpdatedAt"] = starDocument is not null ? expectedUpdatedAtOverride : expectedUpdatedAtOverride ?? (string)_bundle?["updated_at"]
         };
         if (_kind == "star")
         {

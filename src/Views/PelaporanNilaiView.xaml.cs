@@ -133,7 +133,8 @@ public partial class NilaiStsView : UserControl
             e.Handled = true;
             return;
         }
-        if (e.Key == System.Windows.Input.Key.Delete)
+        // Delete inside a score editor removes characters as usual unless several cells are selected.
+        if (e.Key == System.Windows.Input.Key.Delete && (Ancestor<TextBox>(e.OriginalSource as System.Windows.DependencyObject) is null || MatrixGrid.SelectedCells.Count > 1))
         {
             DeleteSelectedCells();
             e.Handled = true;

@@ -10,8 +10,14 @@ namespace SolleDex.Views
     /// <summary>Membangun tabel rapor: partisi kelompok mapel, dua tingkat kolom FORMATIF/SUMATIF, kolom STS dan SAS.</summary>
     public static class RaporTableBuilder
     {
-        static readonly Brush Line = new SolidColorBrush(Color.FromRgb(0x11, 0x18, 0x27));
-        static readonly Brush Band = new SolidColorBrush(Color.FromRgb(0xF3, 0xF4, 0xF6));
+        static readonly Brush Line = Frozen(new SolidColorBrush(Color.FromRgb(0x11, 0x18, 0x27)));
+        static readonly Brush Band = Frozen(new SolidColorBrush(Color.FromRgb(0xF3, 0xF4, 0xF6)));
+
+        private static Brush Frozen(Brush b)
+        {
+            b.Freeze();
+            return b;
+        }
 
         /// <param name="umum">DataTable mapel umum (boleh null)</param>
         /// <param name="mulok">DataTable muatan lokal (boleh null)</param>

@@ -51,6 +51,8 @@ public class AttendanceJobsTests
     [Fact]
     public async Task DutyRotaPage_LoadsTeachersPlansRulesAndTheDutyCalendar_AndSavesADuty()
     {
+        // An Indonesian Windows writes times with a period; the times the page sends back keep the colon.
+        System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("id-ID");
         using var server = new FakeSchoolServer();
         var tu = await server.SignedInAsAsync(UserRole.Tu);
         Guid first = Guid.NewGuid(), second = Guid.NewGuid(), calendar = Guid.NewGuid();

@@ -18,11 +18,12 @@ public class ModelRulesTests
     }
 
     [Fact]
-    public void RoleJson_ReadsSnakeCase_RefusesUnknown()
+    public void RoleJson_ReadsSnakeCase_RefusesUnknownOrNull()
     {
         Assert.Equal(UserRole.KepalaSekolah, JsonConvert.DeserializeObject<Profile>("{\"role\":\"KEPALA_SEKOLAH\"}")!.Role);
         Assert.Equal(UserRole.Siswa, JsonConvert.DeserializeObject<Profile>("{}")!.Role);
         Assert.Throws<JsonSerializationException>(() => JsonConvert.DeserializeObject<RoleBox>("{\"Role\":\"kepala\"}"));
+        Assert.Throws<JsonSerializationException>(() => JsonConvert.DeserializeObject<Profile>("{\"role\":null}"));
     }
 
     [Fact]

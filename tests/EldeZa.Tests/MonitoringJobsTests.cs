@@ -173,6 +173,12 @@ public class MonitoringJobsTests
         Assert.Null(patch["entries"]![read.ToString()]);
         Assert.Equal(0, await server.OfflineDb.PendingCountAsync());
 
+        // Clearing that day again sends it as null, so the server drops the saved value too.
+        page.ScoreRows[0].Senin = MonitoringScoreRow.Choices[0];
+        await page.SaveScoresCommand.ExecuteAsync(null);
+        var cleared = JObject.Parse(server.To("POST", "/rest/v1/rpc/save_monitoring_patch").Last().Body);
+        Assert.Equal(JTokenType.Null, cleared["entries"]![pray.ToString()]!["senin"]!.Type);
+
         // The teacher's sign-off on a home week is written under the name the history reads back.
         Assert.True(await server.Service.SetMonitoringParafAsync(record, true));
         Assert.True(JsonConvert.DeserializeObject<MonitoringRecord>(server.To("PATCH", "/rest/v1/monitoring_records").Single().Body)!.ParafTeacher);

@@ -315,12 +315,13 @@ public class SchoolDataJobsTests
         using var server = new FakeSchoolServer();
         await server.SignedInAsAsync(UserRole.Operator);
         var school = Guid.NewGuid();
+        var creates = 0;
         server.On("GET", "/rest/v1/academic_years", """
                   [{"id":"a0000000-0000-4000-8000-000000000001","name":"2024/2025","start_date":"2024-07-15","is_active":false},
                    {"id":"a0000000-0000-4000-8000-000000000002","name":"2025/2026","start_date":"2025-07-14","is_active":true}]
                   """)
               .On("GET", "/rest/v1/school_members", $$$"""[{"school_id":"{{{school}}}"}]""")
-              .On("POST", "/rest/v1/academic_years", "", status: 201)
+              .On("POST", "/rest/v1/academic_years", _ => new(++creates == 1 ? 500 : 201, ""))
               .On("POST", "/rest/v1/semesters", "", status: 201);
         var page = new AcademicYearsViewModel(server.Service);
 
@@ -330,8 +331,12 @@ public class SchoolDataJobsTests
 
         var dialog = new AcademicYearDialogViewModel(server.Service, null!, "Tambah");
         dialog.AcademicYear.Name = "2026/2027";
+        // A refused create stays a create when the operator saves again.
         await dialog.SaveCommand.ExecuteAsync(null);
-        var year = Body(server, "POST", "/rest/v1/academic_years");
+        Assert.Equal("Gagal membuat tahun ajaran.", dialog.StatusMessage);
+        await dialog.SaveCommand.ExecuteAsync(null);
+        Assert.Equal(2, server.To("POST", "/rest/v1/academic_years").Count());
+        var year = JObject.Parse(server.To("POST", "/rest/v1/academic_years").Last().Body);
         Assert.Equal((school.ToString(), "2026/2027"), ((string?)year["school_id"], (string?)year["name"]));
 
         var semester = new Semester { AcademicYearId = dialog.AcademicYear.Id, Name = SemesterName.Ganjil, StartDate = new DateTime(2026, 7, 13), IsActive = true };

@@ -37,23 +37,23 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
     public async Task<AssessmentReviewSheet> LoadReviewAsync(Guid assessmentId, Guid attemptId)
     {
         await EnsureNativeSessionAsync();
-        var assessment0 = NativeReadAsync($"assessments?id=eq.{assessmentId}&select=*&limit=1");
-        var attempt0 = NativeReadAsync($"assessment_attempts?id=eq.{attemptId}&assessment_id=eq.{assessmentId}&select=*,student:profiles!student_id(*)&limit=1");
-        var questions0 = GetAssessmentAnalysisQuestionsAsync(assessmentId);
-        var answers0 = GetAssessmentAnalysisAnswersAsync(new[] { attemptId });
+        var assessmentTask = NativeReadAsync($"assessments?id=eq.{assessmentId}&select=*&limit=1");
+        var attemptTask = NativeReadAsync($"assessment_attempts?id=eq.{attemptId}&assessment_id=eq.{assessmentId}&select=*,student:profiles!student_id(*)&limit=1");
+        var questionsTask = GetAssessmentAnalysisQuestionsAsync(assessmentId);
+        var answersTask = GetAssessmentAnalysisAnswersAsync(new[] { attemptId });
         // The four reads start before any is awaited so they run at once. Awaiting each task again
         // after WhenAll returns its result or rethrows its own exception.
-        await Task.WhenAll(assessment0, attempt0, questions0, answers0);
+        await Task.WhenAll(assessmentTask, attemptTask, questionsTask, answersTask);
         // SingleOrDefault throws if more than one row comes back; the limit=1 in the query keeps
         // it to one row. An empty result becomes the not-found error.
-        var assessment = (await assessment0).ToObject<List<Assessment>>()?.SingleOrDefault()
+        var assessment = (await assessmentTask).ToObject<List<Assessment>>()?.SingleOrDefault()
             ?? throw new InvalidOperationException("Asesmen tidak ditemukan atau tidak dapat diakses.");
         // The attempt is filtered by assessment id as well, so an attempt from another assessment
         // reads as not found rather than being shown under this one.
-        var attempt = (await attempt0).ToObject<List<AssessmentAttempt>>()?.SingleOrDefault()
+        var attempt = (await attemptTask).ToObject<List<AssessmentAttempt>>()?.SingleOrDefault()
             ?? throw new InvalidOperationException("Hasil peserta tidak ditemukan pada asesmen ini.");
-        var questions = await questions0;
-        var answers = await answers0;
+        var questions = await questionsTask;
+        var answers = await answersTask;
         // Editing is allowed for the assessment's own teacher, or for any Tu or Admin user. With
         // no signed-in user it is never allowed.
         bool canEdit = CurrentUser != null && (CurrentUser.Id == assessment.TeacherId

@@ -201,11 +201,11 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
             }
             if (operation == "storage")
             {
-                var so = Newtonsoft.Json.Linq.JObject.Parse(payloadJson);
-                var bucket = so["bucket"]?.ToString() ?? "rpm-files";
-                var objectPath = so["objectPath"]?.ToString();
-                var localBlobPath = so["blobPath"]?.ToString();
-                var contentType = so["contentType"]?.ToString() ?? "application/octet-stream";
+                var storagePayload = Newtonsoft.Json.Linq.JObject.Parse(payloadJson);
+                var bucket = storagePayload["bucket"]?.ToString() ?? "rpm-files";
+                var objectPath = storagePayload["objectPath"]?.ToString();
+                var localBlobPath = storagePayload["blobPath"]?.ToString();
+                var contentType = storagePayload["contentType"]?.ToString() ?? "application/octet-stream";
                 // A missing blob file is reported as a failure, not a success, so the entry is not
                 // marked done and the file's loss stays visible.
                 if (string.IsNullOrEmpty(objectPath) || string.IsNullOrEmpty(localBlobPath) || !System.IO.File.Exists(localBlobPath))
@@ -240,17 +240,17 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
                 return (false, $"{(int)delResponse.StatusCode}: {TruncateError(delBody)}");
             }
 
-            var url2 = table;
+            var writeUrl = table;
             var requestMethod = HttpMethod.Post;
             if (operation == "update")
             {
                 var updObj = Newtonsoft.Json.Linq.JObject.Parse(payloadJson);
                 var updId = updObj["id"]?.ToString();
                 if (string.IsNullOrEmpty(updId)) return (false, "Payload update tanpa id");
-                url2 = table + "?id=eq." + Uri.EscapeDataString(updId);
+                writeUrl = table + "?id=eq." + Uri.EscapeDataString(updId);
                 requestMethod = HttpMethod.Patch;
             }
-            using var request = new HttpRequestMessage(requestMethod, url2);
+            using var request = new HttpRequestMessage(requestMethod, writeUrl);
             request.Content = new StringContent(payloadJson, Encoding.UTF8, "application/json");
             // With the merge-duplicates preference, an insert of an existing key updates the row
             // instead of failing. Plain inserts leave the header off.
@@ -324,11 +324,11 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
         try
         {
             // Config lives beside the executable
-            var appDataConfigPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "appsettings.json");
+            var configPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "appsettings.json");
             
-            if (File.Exists(appDataConfigPath))
+            if (File.Exists(configPath))
             {
-                var config = Newtonsoft.Json.JsonConvert.DeserializeObject<dynamic>(File.ReadAllText(appDataConfigPath));
+                var config = Newtonsoft.Json.JsonConvert.DeserializeObject<dynamic>(File.ReadAllText(configPath));
                 _supabaseUrl = (string?)config?.Supabase?.Url ?? "";
                 _supabaseKey = (string?)config?.Supabase?.AnonKey ?? "";
                 _storageApiUrl = (string?)config?.Storage?.ApiUrl ?? "";

@@ -85,12 +85,10 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
 
             private static void SetChangedDay(IDictionary<string, int?> days, string day, int? value, int? previous)
         {
-            int? nullable = value;
-            int? nullable2 = previous;
             // Writes the day only when value and previous differ, counting null as different from
             // 0, so a null-to-0 or 0-to-null change is still recorded and unchanged days are left
             // out of the dictionary.
-            if (!(nullable.GetValueOrDefault() == nullable2.GetValueOrDefault() & nullable.HasValue == nullable2.HasValue))
+            if (value != previous)
             {
                 days[day] = value;
             }
@@ -119,7 +117,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
 
     public async Task<List<ExportRow>> GetReportDataAsync(Guid? classId, bool schoolWide, int month, int year)
     {
-        var returnResult = new List<ExportRow>();
+        var rows = new List<ExportRow>();
         string classFilter = classId.HasValue
             ? $"&class_id=eq.{Uri.EscapeDataString(classId.Value.ToString())}"
             : "";
@@ -138,18 +136,18 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
 
         // --- Fetch attendance ---
         string attUrl = $"attendance?month=eq.{month}&year=eq.{year}&deleted_at=is.null{classFilter}";
-        const string attSel = "class_id,student_id,day,reason,profiles(full_name,classes:class_id(name,academic_year))";
+        const string attendanceSelect = "class_id,student_id,day,reason,profiles(full_name,classes:class_id(name,academic_year))";
         // cadangan lama untuk dukung tahun ajaran lama yang belum dimigrasikan
-        const string attSelLegacy = "class_id,student_id,day,reason,profiles(full_name,classes:class_id(name))";
-        string attUrl2 = attUrl + $"&select={attSel}";
-        string attUrl2Legacy = attUrl + $"&select={attSelLegacy}";
+        const string legacyAttendanceSelect = "class_id,student_id,day,reason,profiles(full_name,classes:class_id(name))";
+        string attendanceUrl = attUrl + $"&select={attendanceSelect}";
+        string legacyAttendanceUrl = attUrl + $"&select={legacyAttendanceSelect}";
 
-        string attResponse = await _httpClient.GetStringAsync(attUrl2);
+        string attResponse = await _httpClient.GetStringAsync(attendanceUrl);
         var attData = JArray.Parse(attResponse);
         // Jika 0 baris, mungkin kolom academic_year belum ada — coba query lama
         if (attData.Count == 0)
         {
-            attResponse = await _httpClient.GetStringAsync(attUrl2Legacy);
+            attResponse = await _httpClient.GetStringAsync(legacyAttendanceUrl);
             attData = JArray.Parse(attResponse);
         }
 
@@ -157,7 +155,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
         {
             var profile = row["profiles"];
             var cls = profile?["classes"];
-            returnResult.Add(new ExportRow
+            rows.Add(new ExportRow
             {
                 ClassName = cls?["name"]?.ToString() ?? "",
                 StudentName = profile?["full_name"]?.ToString() ?? "",
@@ -205,7 +203,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
             // months place the same entry week differently.
             int exportWeek = NormalizeMonitoringWeek(entry.Indicator?.WeekNumber ?? 0, entry.WeekNumber, monthDayCount: DateTime.DaysInMonth(year, month));
 
-            returnResult.Add(new ExportRow
+            rows.Add(new ExportRow
             {
                 ClassName = "",
                 StudentName = "",
@@ -235,7 +233,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
             // than clamped.
             if (wk >= 1 && wk <= 5)
             {
-                returnResult.Add(new ExportRow
+                rows.Add(new ExportRow
                 {
                     ClassName = "",
                     StudentName = "",
@@ -248,7 +246,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
 
         // Ordering keys: class, student, type label, week, sort order, then indicator name.
         // List.Sort is not stable, so rows equal on all six keys may appear in any order.
-        returnResult.Sort((a, b) =>
+        rows.Sort((a, b) =>
         {
             int classCompare = string.Compare(a.ClassName, b.ClassName, StringComparison.CurrentCultureIgnoreCase);
             if (classCompare != 0) return classCompare;
@@ -263,7 +261,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
             return string.Compare(a.Indicator, b.Indicator, StringComparison.CurrentCultureIgnoreCase);
         });
 
-        return returnResult;
+        return rows;
     }
 
     /// <summary>

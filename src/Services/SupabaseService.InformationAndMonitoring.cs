@@ -462,7 +462,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
         // path makes, and the local mirror is written unsynced.
         async Task<bool> QueueMonitoringWeekAsync()
         {
-            var params2 = new SqliteParameter[]
+            var parameters = new SqliteParameter[]
             {
                 new("@payload", json),
                 new("@dirty_id", record.Id.ToString("N"))
@@ -471,7 +471,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
                 UPDATE sync_queue
                 SET operation = 'rpc_save_monitoring_patch', status = 'pending', payload = @payload, last_error = NULL
                 WHERE table_name = 'monitoring_records' AND dirty_primary_key = @dirty_id AND status = 'error'
-            """, params2);
+            """, parameters);
             await _offlineDb.EnqueueAsync("rpc/save_monitoring_patch", "rpc", json);
             await MirrorMonitoringWeekAsync(record, entries, synced: false);
             return true;

@@ -253,8 +253,8 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
 				foreach (var a in snapshot) {
 					try {
 						await _offlineDb.SaveAssessmentLocalAsync(a, isSynced: true).ConfigureAwait(false);
-					} catch (Exception wid) {
-						Serilog.Log.Warning(wid, "Failed to cache assessment {AssessmentId} locally", a.Id);
+					} catch (Exception cacheError) {
+						Serilog.Log.Warning(cacheError, "Failed to cache assessment {AssessmentId} locally", a.Id);
 					}
 				}
 			});
@@ -655,8 +655,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
             if (!updateResponse.IsSuccessStatusCode)
             {
                 // Try to extract a readable message
-                string? msg = ExtractGoTrueError(updateBody);
-                return (false, msg ?? "Gagal mengubah password. Password lama mungkin salah.");
+                return (false, ExtractGoTrueError(updateBody) ?? "Gagal mengubah password. Password lama mungkin salah.");
             }
 
             Serilog.Log.Information("Password changed successfully for user {UserId}", CurrentUser?.Id);

@@ -163,7 +163,7 @@ namespace SolleDex.Services
 
             foreach (var row in rows)
             {
-                var row0 = new StsScoreRow
+                var score = new StsScoreRow
                 {
                     ClassSubjectId = G(row["class_subject_id"]),
                     StudentId = G(row["student_id"]),
@@ -171,11 +171,11 @@ namespace SolleDex.Services
                     Title = S(row["title"]) ?? string.Empty,
                     Score = D(row["score"])
                 };
-                all.Add(row0);
+                all.Add(score);
                 // Each fetched row is written through to the mirror. This keeps the offline path
                 // returning what was last seen online. Mirror rows for scores deleted on the
                 // server are not removed here.
-                await _offlineDb.SaveMirrorRowAsync("sts_scores", StsScoreMirrorKey(row0), row0);
+                await _offlineDb.SaveMirrorRowAsync("sts_scores", StsScoreMirrorKey(score), score);
             }
             return all;
         }
@@ -196,7 +196,7 @@ namespace SolleDex.Services
         {
             // Builds the upsert payload. Every row carries graded_by and the target class subject,
             // and a null score is sent as null rather than omitted.
-            Dictionary<string, object?> StsScoreRow0(Guid studentId, string category, string title, decimal? score) =>
+            Dictionary<string, object?> ScorePayload(Guid studentId, string category, string title, decimal? score) =>
                 new Dictionary<string, object?>
                 {
                     ["class_subject_id"] = classSubjectId,
@@ -218,11 +218,11 @@ namespace SolleDex.Services
                     // Titles are 1-based: the value at formatif[0] becomes "Formatif 1". The array
                     // length, not formatifCount, decides how many titles are written.
                     for (var i = 0; i < item.formatif.Length; i++)
-                        writes.Add(StsScoreRow0(item.studentId, "formatif", $"Formatif {i + 1}", item.formatif[i]));
+                        writes.Add(ScorePayload(item.studentId, "formatif", $"Formatif {i + 1}", item.formatif[i]));
                     for (var i = 0; i < item.sumatif.Length; i++)
-                        writes.Add(StsScoreRow0(item.studentId, "sumatif", $"Sumatif {i + 1}", item.sumatif[i]));
-                    writes.Add(StsScoreRow0(item.studentId, "sts", "STS", item.sts));
-                    writes.Add(StsScoreRow0(item.studentId, "sas", "SAS", item.sas));
+                        writes.Add(ScorePayload(item.studentId, "sumatif", $"Sumatif {i + 1}", item.sumatif[i]));
+                    writes.Add(ScorePayload(item.studentId, "sts", "STS", item.sts));
+                    writes.Add(ScorePayload(item.studentId, "sas", "SAS", item.sas));
                 }
                 // If no items were given, nothing is queued, and this still counts as success.
                 if (writes.Count == 0) return (true, null);
@@ -251,11 +251,11 @@ namespace SolleDex.Services
                 foreach (var item in items)
                 {
                     for (var i = 0; i < item.formatif.Length; i++)
-                        rows.Add(StsScoreRow0(item.studentId, "formatif", $"Formatif {i + 1}", item.formatif[i]));
+                        rows.Add(ScorePayload(item.studentId, "formatif", $"Formatif {i + 1}", item.formatif[i]));
                     for (var i = 0; i < item.sumatif.Length; i++)
-                        rows.Add(StsScoreRow0(item.studentId, "sumatif", $"Sumatif {i + 1}", item.sumatif[i]));
-                    rows.Add(StsScoreRow0(item.studentId, "sts", "STS", item.sts));
-                    rows.Add(StsScoreRow0(item.studentId, "sas", "SAS", item.sas));
+                        rows.Add(ScorePayload(item.studentId, "sumatif", $"Sumatif {i + 1}", item.sumatif[i]));
+                    rows.Add(ScorePayload(item.studentId, "sts", "STS", item.sts));
+                    rows.Add(ScorePayload(item.studentId, "sas", "SAS", item.sas));
                 }
                 if (rows.Count == 0) return (true, null);
 
@@ -431,7 +431,7 @@ namespace SolleDex.Services
                 p_class = classRoomId,
                 p_year = academicYear,
                 p_semester = semester
-            })).Item1 is not JObject root)
+            })).Data is not JObject root)
             {
                 return null;
             }

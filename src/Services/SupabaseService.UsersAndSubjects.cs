@@ -220,11 +220,11 @@ namespace SolleDex.Services
                     return true;
                 }
 
-                var rqBody = await response.Content.ReadAsStringAsync();
+                var responseBody = await response.Content.ReadAsStringAsync();
                 Log.Warning("Password reset rejected for {UserId}: {StatusCode}", userId, response.StatusCode);
                 // The RPC error format is tried first, then the GoTrue auth error format, then a
                 // fixed fallback. LastError is therefore always set on failure.
-                LastError = ExtractRpcErrorMessage(rqBody) ?? ExtractGoTrueError(rqBody) ?? "Gagal mereset password.";
+                LastError = ExtractRpcErrorMessage(responseBody) ?? ExtractGoTrueError(responseBody) ?? "Gagal mereset password.";
                 return false;
             }
             catch (Exception ex)
@@ -464,7 +464,7 @@ namespace SolleDex.Services
                     // Siswa: try recovering a soft-deleted account first; when none is found
                     // fall back to creating a new one.
                     HttpResponseMessage? response = null;
-                    string rqBody = "";
+                    string responseBody = "";
                     bool recoveredAccount = false;
                     if (user.Role == UserRole.Siswa)
                     {
@@ -477,9 +477,9 @@ namespace SolleDex.Services
                         var recoverContent = new StringContent(
                             JsonConvert.SerializeObject(recoverBody), Encoding.UTF8, "application/json");
                         response = await _httpClient.PostAsync("rpc/recover_deleted_student_account", recoverContent);
-                        rqBody = await response.Content.ReadAsStringAsync();
+                        responseBody = await response.Content.ReadAsStringAsync();
                         // Retry recovery with the legacy synthetic email for a 10-digit NISN.
-                        if (response.IsSuccessStatusCode && rqBody.Trim() == "null"
+                        if (response.IsSuccessStatusCode && responseBody.Trim() == "null"
                             && System.Text.RegularExpressions.Regex.IsMatch(user.Nisn ?? "", "^[0-9]{10}$")
                             && user.Email.Trim().Equals(user.Nisn + "@siswa.solvovel.sch.id",
                                 StringComparison.OrdinalIgnoreCase))
@@ -492,16 +492,16 @@ namespace SolleDex.Services
                                     p_full_name = user.FullName.Trim(), p_password = user.Password }),
                                 Encoding.UTF8, "application/json");
                             response = await _httpClient.PostAsync("rpc/recover_deleted_student_account", legacyRecovery);
-                            rqBody = await response.Content.ReadAsStringAsync();
+                            responseBody = await response.Content.ReadAsStringAsync();
                         }
                         // This flag must be computed before the null check below resets the
                         // response. It decides later whether a failed profile patch may delete the
                         // account: a recovered account is never rolled back.
                         recoveredAccount = response.IsSuccessStatusCode
-                            && Guid.TryParse(rqBody.Trim().Trim('"'), out _);
+                            && Guid.TryParse(responseBody.Trim().Trim('"'), out _);
                         // No deleted account was found under either email. Clearing the response
                         // sends control into the normal create RPC below.
-                        if (response.IsSuccessStatusCode && rqBody.Trim() == "null")
+                        if (response.IsSuccessStatusCode && responseBody.Trim() == "null")
                         {
                             response.Dispose();
                             response = null;
@@ -510,18 +510,18 @@ namespace SolleDex.Services
                     if (response == null)
                     {
                         response = await _httpClient.PostAsync("rpc/create_user_with_role", content);
-                        rqBody = await response.Content.ReadAsStringAsync();
+                        responseBody = await response.Content.ReadAsStringAsync();
                     }
 
                     if (!response.IsSuccessStatusCode)
                     {
-                        Log.Warning("Failed to create user: {StatusCode} {Error}", response.StatusCode, rqBody);
-                        LastError = ExtractGoTrueError(rqBody) ?? "Gagal membuat pengguna baru.";
+                        Log.Warning("Failed to create user: {StatusCode} {Error}", response.StatusCode, responseBody);
+                        LastError = ExtractGoTrueError(responseBody) ?? "Gagal membuat pengguna baru.";
                         return null;
                     }
 
                     // RPC returns user_id as JSON string, need to parse
-                    if (Guid.TryParse(rqBody.Trim().Trim('"'), out Guid userId))
+                    if (Guid.TryParse(responseBody.Trim().Trim('"'), out Guid userId))
                     {
                         // Students with a NISN: write NISN, phone and guardian name; a new
                         // account is rolled back if that fails.
@@ -548,9 +548,9 @@ namespace SolleDex.Services
                             var nisnResponse = await _httpClient.PatchAsync($"profiles?id=eq.{userId}", nisnContent);
                             if (!nisnResponse.IsSuccessStatusCode)
                             {
-                                var nisnNotOk = await nisnResponse.Content.ReadAsStringAsync();
+                                var nisnError = await nisnResponse.Content.ReadAsStringAsync();
                                 Log.Warning("Failed to set NISN for new student {UserId}: {StatusCode} {Error}",
-                                    userId, nisnResponse.StatusCode, nisnNotOk);
+                                    userId, nisnResponse.StatusCode, nisnError);
                                 if (recoveredAccount)
                                 {
                                     LastError = "Akun dipulihkan, tetapi data siswa gagal diperbarui. Muat ulang daftar siswa untuk memeriksanya.";
@@ -633,8 +633,8 @@ namespace SolleDex.Services
 
                     if (!response.IsSuccessStatusCode)
                     {
-                        var rqBody = await response.Content.ReadAsStringAsync();
-                        Log.Warning("Failed to update user {UserId}: {StatusCode} {Error}", user.Id, response.StatusCode, rqBody);
+                        var responseBody = await response.Content.ReadAsStringAsync();
+                        Log.Warning("Failed to update user {UserId}: {StatusCode} {Error}", user.Id, response.StatusCode, responseBody);
                         LastError = "Gagal memperbarui pengguna.";
                         return null;
                     }
@@ -678,11 +678,11 @@ namespace SolleDex.Services
         public async Task<List<SchoolSubject>> GetSchoolSubjectsAsync(Guid schoolId)
         {
             var list = new List<SchoolSubject>();
-            var jt = await GetJsonAsync(
+            var json = await GetJsonAsync(
                 $"subjects?select=id,name,code,category&school_id=eq.{schoolId}&order=name.asc&limit=500").ConfigureAwait(false);
             // Anything other than a JSON array, such as an error or an offline null, produces an
             // empty list. Results are capped at 500 and ordered by name on the server.
-            if (jt is not JArray arr) return list;
+            if (json is not JArray arr) return list;
             foreach (var s in arr)
                 list.Add(new SchoolSubject
                 {
@@ -707,19 +707,19 @@ namespace SolleDex.Services
                 "subject:subjects(name,code)," +
                 "teacher:profiles!class_subjects_teacher_id_fkey(full_name)," +
                 "assistant:profiles!class_subjects_assistant_teacher_id_fkey(full_name)";
-            var jt = await GetJsonAsync(
+            var json = await GetJsonAsync(
                 $"class_subjects?select={full}&class_room_id=eq.{classRoomId}" +
                 $"&order=created_at.asc&limit=200").ConfigureAwait(false);
             // A non-array result from the full embed triggers the base embed without teacher
             // names. Those rows then show the "Belum ditentukan" and "—" placeholders.
-            if (jt is not JArray arr)
+            if (json is not JArray arr)
             {
-                var jt2 = await GetJsonAsync(
+                var fallbackJson = await GetJsonAsync(
                     $"class_subjects?select=id,subject_id,teacher_id,assistant_teacher_id,subject:subjects(name,code)" +
                     $"&class_room_id=eq.{classRoomId}&order=created_at.asc&limit=200").ConfigureAwait(false);
                 // If both queries fail, the empty list is returned and the page shows no subjects.
-                if (jt2 is not JArray arr2) return list;
-                arr = arr2;
+                if (fallbackJson is not JArray fallbackRows) return list;
+                arr = fallbackRows;
             }
             foreach (var a in arr)
             {

@@ -237,7 +237,7 @@ public class OfflineDatabaseService
         command.ExecuteNonQuery();
 
         // Migration: tambah kolom baru (no-op jika sudah ada)
-        foreach (var col in new[] { "ALTER TABLE assessment_questions ADD COLUMN correct_answers TEXT",
+        foreach (var alterSql in new[] { "ALTER TABLE assessment_questions ADD COLUMN correct_answers TEXT",
             "ALTER TABLE assessment_questions ADD COLUMN pairs TEXT",
             "ALTER TABLE assessment_questions ADD COLUMN statements TEXT",
             "ALTER TABLE assessment_questions ADD COLUMN option_a_image TEXT",
@@ -247,7 +247,7 @@ public class OfflineDatabaseService
         {
             // Each statement runs on its own, so one existing column does not stop the others from
             // being added.
-            try { var cmd = connection.CreateCommand(); cmd.CommandText = col; cmd.ExecuteNonQuery(); }
+            try { var cmd = connection.CreateCommand(); cmd.CommandText = alterSql; cmd.ExecuteNonQuery(); }
             catch (SqliteException) { }
         }
 

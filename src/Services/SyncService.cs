@@ -147,14 +147,14 @@ public class SyncService : IDisposable
             IsSyncing = true;
             StateChanged?.Invoke();
             int pushed = 0;
-            bool stopForAccountChange = false;
+            bool stopPush = false;
             for (int queuedIndex = 0; queuedIndex < pending.Count; queuedIndex++)
             {
                 // Re-checked before every item because login state or connectivity can change
                 // while earlier items are awaited; the rest stays queued for the next pass.
                 if (_supabase.CurrentUser?.Id != ownerId || !_network.IsOnline)
                 {
-                    stopForAccountChange = true;
+                    stopPush = true;
                     break;
                 }
                 var item = pending[queuedIndex];
@@ -164,7 +164,7 @@ public class SyncService : IDisposable
                 if (item.OwnerId is not null && item.OwnerId != _supabase.CurrentUser?.Id.ToString())
                 {
                     await _offlineDb.MarkFailedAsync(item.Id, "Masuk dengan akun yang membuat perubahan ini untuk menyinkronkannya.");
-                    stopForAccountChange = true;
+                    stopPush = true;
                     break;
                 }
                 var result = await _supabase.ReplayQueueAsync(item.Table, item.Operation, item.Payload);
@@ -175,7 +175,7 @@ public class SyncService : IDisposable
                     // setelah tabel periode terkirim, periksa ulang periode sekolah; bila berubah, hentikan pengiriman
                     if (item.Table is "academic_years" or "semesters" && await _supabase.CheckSchoolPeriodAsync())
                     {
-                        stopForAccountChange = true;
+                        stopPush = true;
                         break;
                     }
                 }
@@ -184,21 +184,21 @@ public class SyncService : IDisposable
                     // A failed item halts the loop so later changes are not sent ahead of the one
                     // they may depend on.
                     await _offlineDb.MarkFailedAsync(item.Id, result.error ?? "Gagal tanpa keterangan");
-                    stopForAccountChange = true;
+                    stopPush = true;
                 }
                 Step($"Mengirim {queuedIndex + 1} dari {pending.Count} perubahan");
-                if (stopForAccountChange) break; // berhenti; sisanya dicoba lagi pada sinkronisasi berikutnya
+                if (stopPush) break; // berhenti; sisanya dicoba lagi pada sinkronisasi berikutnya
             }
             var remaining = await _offlineDb.PendingCountAsync();
             // Pulling over unsent changes could overwrite them locally, so the mirror is refreshed
             // only after the queue fully drains.
-            if (!stopForAccountChange && remaining == 0) await PullMirrorAsync(() => Step("Memperbarui data di perangkat"));
-            if (!stopForAccountChange && remaining == 0) LastSyncAt = DateTime.Now;
+            if (!stopPush && remaining == 0) await PullMirrorAsync(() => Step("Memperbarui data di perangkat"));
+            if (!stopPush && remaining == 0) LastSyncAt = DateTime.Now;
             LastSyncMessage = remaining > 0
                 ? $"{pushed} perubahan terkirim; {remaining} masih tersimpan di perangkat dan menunggu sinkronisasi."
                 : pushed > 0 ? $"{pushed} perubahan tersinkron ke server." : pending.Count > 0 ? "Sebagian perubahan belum berhasil dikirim; akan dicoba lagi." : "Data sudah mutakhir.";
             Log.Information("Sinkronisasi selesai: {Pushed} perubahan dikirim", pushed);
-            if (!stopForAccountChange && remaining == 0)
+            if (!stopPush && remaining == 0)
             {
                 ReportProgress(100, LastSyncMessage);
                 // Keeps the finished bar visible briefly before the finally block hides it.
@@ -244,15 +244,15 @@ public class SyncService : IDisposable
             // data guru yang masuk: siswa, nilai STS dan TP tiap kelas-mapel, lalu penilaian beserta soalnya
             if (_supabase.CurrentUser is { } me)
             {
-                foreach (var tcs in await _supabase.GetTeacherClassSubjectsAsync(me.Id))
+                foreach (var classSubject in await _supabase.GetTeacherClassSubjectsAsync(me.Id))
                 {
                     // Stops fetching per-class data once offline or after a user switch, so
                     // another user's classes are not fetched with the new session.
                     if (!_network.IsOnline) break;
                     if (_supabase.CurrentUser?.Id != me.Id) break;
-                    await _supabase.GetClassStudentsAsync(tcs.ClassRoomId);
-                    await _supabase.GetStsScoresAsync(new[] { tcs.Id });
-                    await _supabase.GetLearningObjectivesAsync(tcs.Id);
+                    await _supabase.GetClassStudentsAsync(classSubject.ClassRoomId);
+                    await _supabase.GetStsScoresAsync(new[] { classSubject.Id });
+                    await _supabase.GetLearningObjectivesAsync(classSubject.Id);
                 }
                 foreach (var a in await _supabase.GetAssessmentsByTeacherAsync(me.Id))
                 {

@@ -25,8 +25,8 @@ public partial class SupabaseService
         var subjectsTask = NativeReadAllAsync("class_subjects?select=id,class_room_id,teacher_id,assistant_teacher_id&order=id");
         var objectiveSetsTask = NativeReadAllAsync("class_learning_objective_sets?select=class_subject_id,objectives&order=class_subject_id");
         var membersTask = NativeReadAllAsync("class_members?select=class_room_id,student_id&order=id");
-        var assessmentsTask = NativeReadAllAsync("scores?select=class_subject_id,category,title&score=not.is.null&order=id");
-        await Task.WhenAll(subjectsTask, objectiveSetsTask, membersTask, assessmentsTask).ConfigureAwait(false);
+        var scoresTask = NativeReadAllAsync("scores?select=class_subject_id,category,title&score=not.is.null&order=id");
+        await Task.WhenAll(subjectsTask, objectiveSetsTask, membersTask, scoresTask).ConfigureAwait(false);
 
         var subjects = subjectsTask.Result;
 
@@ -52,7 +52,7 @@ public partial class SupabaseService
             }
         }
 
-        // The flattened plan drives how many STS columns to expect.
+        // The flattened plan drives how many Formatif columns to expect.
         var objectivesPerSubject = new Dictionary<Guid, int>();
         var objectiveSets = objectiveSetsTask.Result;
         if (objectiveSets != null)
@@ -67,24 +67,24 @@ public partial class SupabaseService
             }
         }
 
-        // Highest STS/STAS number seen per subject — the fallback column count
+        // Highest Formatif/Sumatif number seen per subject — the fallback column count
         // for subjects without a plan.
-        var assessments = assessmentsTask.Result ?? new JArray();
-        var stsCount = new Dictionary<Guid, int>();
-        var stasCount = new Dictionary<Guid, int>();
-        foreach (var a in assessments)
+        var scores = scoresTask.Result ?? new JArray();
+        var formatifCount = new Dictionary<Guid, int>();
+        var sumatifCount = new Dictionary<Guid, int>();
+        foreach (var score in scores)
         {
-            var subjectId = G(a["class_subject_id"]);
-            var (kind, itemNumber) = StsLogic.Classify(S(a["category"]) ?? "", S(a["title"]) ?? "");
+            var subjectId = G(score["class_subject_id"]);
+            var (kind, itemNumber) = StsLogic.Classify(S(score["category"]) ?? "", S(score["title"]) ?? "");
             if (kind == "formatif" && itemNumber > 0)
             {
                 // The column count is the highest item number seen, not the number of rows, e.g.
                 // scores for items 1, 2 and 5 give 5 columns.
-                stsCount[subjectId] = Math.Max(stsCount.GetValueOrDefault(subjectId), itemNumber);
+                formatifCount[subjectId] = Math.Max(formatifCount.GetValueOrDefault(subjectId), itemNumber);
             }
             else if (kind == "sumatif" && itemNumber > 0)
             {
-                stasCount[subjectId] = Math.Max(stasCount.GetValueOrDefault(subjectId), itemNumber);
+                sumatifCount[subjectId] = Math.Max(sumatifCount.GetValueOrDefault(subjectId), itemNumber);
             }
         }
 
@@ -95,25 +95,25 @@ public partial class SupabaseService
             var classId = G(subject["class_room_id"]);
             var rosterSize = membersPerClass.TryGetValue(classId, out var roster) ? roster.Count : 0;
 
-            int stsColumns;
+            int formatifColumns;
             var plannedObjectives = objectivesPerSubject.GetValueOrDefault(id);
             // A plan with objectives overrides observed scores; without one, observed numbers are
             // used, else a default of 6.
             if (plannedObjectives <= 0)
             {
-                var seenSts = stsCount.GetValueOrDefault(id);
-                stsColumns = seenSts > 0 ? seenSts : 6;
+                var seenFormatif = formatifCount.GetValueOrDefault(id);
+                formatifColumns = seenFormatif > 0 ? seenFormatif : 6;
             }
             else
             {
-                stsColumns = plannedObjectives;
+                formatifColumns = plannedObjectives;
             }
 
-            var seenStas = stasCount.GetValueOrDefault(id);
-            var stasColumns = seenStas > 0 ? seenStas : 3;
-            // The extra 2 are per-student cells outside STS and STAS. E.g. 6 STS and 3 STAS
-            // columns with a roster of 30 expect 30 × 11 = 330 cells.
-            var expectedPerStudent = stsColumns + stasColumns + 2;
+            var seenSumatif = sumatifCount.GetValueOrDefault(id);
+            var sumatifColumns = seenSumatif > 0 ? seenSumatif : 3;
+            // The extra 2 are per-student cells outside Formatif and Sumatif. E.g. 6 Formatif and
+            // 3 Sumatif columns with a roster of 30 expect 30 × 11 = 330 cells.
+            var expectedPerStudent = formatifColumns + sumatifColumns + 2;
 
             var entry = new ScoreProgressEntry
             {
@@ -134,10 +134,10 @@ public partial class SupabaseService
 
         // Every classified non-null score adds one, including item number 0 and duplicates, so
         // Filled can exceed Expected; scores for unknown subjects are skipped.
-        foreach (var a in assessments)
+        foreach (var score in scores)
         {
-            var subjectId = G(a["class_subject_id"]);
-            if (StsLogic.Classify(S(a["category"]) ?? "", S(a["title"]) ?? "").Item1 != null
+            var subjectId = G(score["class_subject_id"]);
+            if (StsLogic.Classify(S(score["category"]) ?? "", S(score["title"]) ?? "").Type != null
                 && entriesBySubject.TryGetValue(subjectId, out var entry))
             {
                 entry.Filled += 1;

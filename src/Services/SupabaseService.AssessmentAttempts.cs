@@ -55,7 +55,7 @@ public partial class SupabaseService
 
     /// <summary>POSTs to /rpc/{name}, returning whether it succeeded and surfacing the server's
     /// message on failure through LastError.</summary>
-    private async Task<bool> AssessmentRpcAsync(string name, object payload)
+    private async Task<bool> PostRpcAsync(string name, object payload)
     {
         LastError = null;
         if (!ServerReachable)

@@ -301,7 +301,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
         ?? throw new InvalidOperationException("Jam masuk sekolah belum diatur.");
 
     public Task<bool> SaveTeacherDutyAsync(Guid teacherId, int weekday, int early, DateOnly from) =>
-        AssessmentRpcAsync("save_teacher_duty", new
+        PostRpcAsync("save_teacher_duty", new
         {
             p_teacher_id = teacherId,
             p_weekday = weekday,
@@ -310,17 +310,17 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
         });
 
     public Task<bool> EndTeacherDutyAsync(Guid planId) =>
-        AssessmentRpcAsync("end_teacher_duty", new { p_plan_id = planId });
+        PostRpcAsync("end_teacher_duty", new { p_plan_id = planId });
 
     public Task<bool> SaveTeacherDutyRulesAsync(string time, int grace) =>
-        AssessmentRpcAsync("save_teacher_attendance_rules", new { p_check_in_time = time, p_late_grace = grace });
+        PostRpcAsync("save_teacher_attendance_rules", new { p_check_in_time = time, p_late_grace = grace });
 
     public Task<bool> SubmitTeacherLeaveAsync(DateOnly date, string kind, string note) =>
-        AssessmentRpcAsync("submit_teacher_attendance_leave",
+        PostRpcAsync("submit_teacher_attendance_leave",
             new { p_date = date.ToString("yyyy-MM-dd"), p_kind = kind, p_note = note });
 
     public Task<bool> ReviewTeacherLeaveAsync(Guid requestId, bool approve) =>
-        AssessmentRpcAsync("review_teacher_leave_request",
+        PostRpcAsync("review_teacher_leave_request",
             new { p_id = requestId, p_approve = approve });
 
     public async Task<bool> RequestAssessmentResumeAsync(Guid assessmentId, Guid participantId)
@@ -367,7 +367,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
 
         // The resume request is sent only when the attempt exists, is not submitted, and any
         // needed pause has gone through.
-        return await AssessmentRpcAsync("submit_reset_login_request",
+        return await PostRpcAsync("submit_reset_login_request",
             new { p_assessment_id = assessmentId, p_note = "Meminta izin melanjutkan sesi dari aplikasi desktop." });
     }
 

@@ -49,8 +49,8 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
             foreach (var item in arr)
             {
                 var classSubject = Embed(item["class_subject"]);
-                var graderName = Person(item["grader"]);
-                var teacherName = Person(classSubject?["teacher"]);
+                var graderName = PersonName(item["grader"]);
+                var teacherName = PersonName(classSubject?["teacher"]);
                 var score = D(item["score"]);
                 // A missing or unparsable timestamp leaves updatedAt at default, which the row
                 // builder below replaces with the current UTC time, so such rows sort as if just
@@ -69,7 +69,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
                         : graderName!,
                     ClassName = S(Embed(classSubject?["class_room"])?["name"]) ?? "Kelas",
                     SubjectName = S(Embed(classSubject?["subject"])?["name"]) ?? "Mapel",
-                    StudentName = Person(item["student"]) is { Length: > 0 } sn ? sn : "Siswa",
+                    StudentName = PersonName(item["student"]) is { Length: > 0 } sn ? sn : "Siswa",
                     CategoryLabel = ScoreCategoryLabel(S(item["category"])),
                     Title = S(item["title"]) ?? "",
                     ScoreText = score == null ? "—" : score.Value.ToString("0.##"),
@@ -127,7 +127,7 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
     /// Returns an empty string, never null, for a missing or null person, so callers test with
     /// IsNullOrWhiteSpace or a length check instead of a null check.
     /// </summary>
-    private static string? Person(JToken? token)
+    private static string? PersonName(JToken? token)
     {
         if (token == null || token.Type == JTokenType.Null) return "";
         if (token is JArray a) token = a.FirstOrDefault();

@@ -724,8 +724,8 @@ namespace SolleDex.Services
             foreach (var a in arr)
             {
                 var subj = a["subject"];
-                var teacherName = Person(a["teacher"]);
-                var assistantName = Person(a["assistant"]);
+                var teacherName = PersonName(a["teacher"]);
+                var assistantName = PersonName(a["assistant"]);
                 list.Add(new ClassSubjectAssignment
                 {
                     Id = G(a["id"]),

@@ -429,12 +429,12 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
         {
             await EnsureAuthenticatedAsync();
 
-            var cResponse = await _httpClient.GetAsync(
+            var membersResponse = await _httpClient.GetAsync(
                 $"class_members?student_id=eq.{studentId}&select=class_room_id");
-            if (!cResponse.IsSuccessStatusCode) return [];
+            if (!membersResponse.IsSuccessStatusCode) return [];
 
             var members = JsonConvert.DeserializeObject<List<ClassMember>>(
-                await cResponse.Content.ReadAsStringAsync()) ?? [];
+                await membersResponse.Content.ReadAsStringAsync()) ?? [];
             // Distinct keeps the in.() filter below free of repeated room ids.
             var classRoomIds = members.Select(m => m.ClassRoomId).Distinct().ToList();
 
@@ -446,13 +446,13 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
 
             // Ids are joined with commas for PostgREST's in.(...) list, e.g. "in.(a,b)".
             var ids = string.Join(",", classRoomIds);
-            var aResponse = await _httpClient.GetAsync(
+            var assessmentsResponse = await _httpClient.GetAsync(
                 $"assessments?class_room_id=in.({ids})" +
                 "&select=*,class_room:class_rooms(*),teacher:profiles!teacher_id(*)&order=created_at.desc");
 
-            if (!aResponse.IsSuccessStatusCode) return [];
+            if (!assessmentsResponse.IsSuccessStatusCode) return [];
 
-            var json = await aResponse.Content.ReadAsStringAsync();
+            var json = await assessmentsResponse.Content.ReadAsStringAsync();
             return JsonConvert.DeserializeObject<List<Assessment>>(json) ?? [];
         }
         catch (Exception ex)
@@ -563,8 +563,8 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
             await EnsureAuthenticatedAsync();
             // An exception from GetStudentGuardiansAsync is caught by this method's catch and
             // turns into an empty list.
-            var students = await GetStudentGuardiansAsync(guardianId);
-            var studentIds = students.Select(g => g.StudentId).Distinct().ToList();
+            var guardianLinks = await GetStudentGuardiansAsync(guardianId);
+            var studentIds = guardianLinks.Select(g => g.StudentId).Distinct().ToList();
 
             if (!studentIds.Any()) return [];
 

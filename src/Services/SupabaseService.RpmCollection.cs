@@ -134,7 +134,7 @@ namespace SolleDex.Services
             {
                 // The offline payload carries the id so the queued update can target the row when
                 // it is replayed. The online patch puts the id in the URL instead.
-                var loc = new
+                var change = new
                 {
                     id = periodId,
                     title = formModel.Title,
@@ -144,7 +144,7 @@ namespace SolleDex.Services
                     is_active = formModel.IsActive,
                     updated_at = DateTime.UtcNow
                 };
-                return await QueueWriteAsync("rpm_collection_periods", "update", loc,
+                return await QueueWriteAsync("rpm_collection_periods", "update", change,
                     async () =>
                     {
                         var row = await _offlineDb.GetMirrorRowAsync<RpmCollectionPeriod>("rpm_collection_periods", periodId.ToString());
@@ -594,8 +594,8 @@ namespace SolleDex.Services
             {
                 // Only the file, notes and updated_at fields change. The status is left as it is,
                 // so a resubmission does not reset an approval or rejection here.
-                var loc = new { id = submissionId, file_url = formModel.FileUrl, file_name = formModel.FileName, notes = formModel.Notes, updated_at = DateTime.UtcNow };
-                return await QueueWriteAsync("rpm_submissions", "update", loc,
+                var change = new { id = submissionId, file_url = formModel.FileUrl, file_name = formModel.FileName, notes = formModel.Notes, updated_at = DateTime.UtcNow };
+                return await QueueWriteAsync("rpm_submissions", "update", change,
                     async () =>
                     {
                         var row = await _offlineDb.GetMirrorRowAsync<RpmSubmission>("rpm_submissions", submissionId.ToString());
@@ -653,8 +653,8 @@ namespace SolleDex.Services
                 var newStatus = approve ? "approved" : "rejected";
                 // Offline, approved_by stays null when there is no current user. Online it becomes
                 // Guid.Empty instead.
-                var loc = new { id = submissionId, status = newStatus, operator_notes = operatorNotes, approved_by = CurrentUser?.Id, approved_at = DateTime.UtcNow, updated_at = DateTime.UtcNow };
-                return await QueueWriteAsync("rpm_submissions", "update", loc,
+                var change = new { id = submissionId, status = newStatus, operator_notes = operatorNotes, approved_by = CurrentUser?.Id, approved_at = DateTime.UtcNow, updated_at = DateTime.UtcNow };
+                return await QueueWriteAsync("rpm_submissions", "update", change,
                     async () =>
                     {
                         var row = await _offlineDb.GetMirrorRowAsync<RpmSubmission>("rpm_submissions", submissionId.ToString());

@@ -78,7 +78,7 @@ public static class WorkspaceAppearance
         var resources = app.Resources;
         // Snapshot taken after any prior restore, so derived styles are based on the shell's own
         // styles, not on earlier clones.
-        var beginning = Flatten(resources);
+        var shellStyles = Flatten(resources);
         var preexistingKeys = resources.Keys.Cast<object>().ToHashSet();
         // Changes are staged first and applied in one pass below, so a failure while building
         // styles leaves the application resources untouched.
@@ -100,7 +100,7 @@ public static class WorkspaceAppearance
             // Derive every shared style reachable from the application dictionary.
             // BasedOn is dynamic application state; object type is the reliable
             // discriminator rather than the X:Key naming convention.
-            foreach (var pair in beginning)
+            foreach (var pair in shellStyles)
             {
                 // Styles without a TargetType cannot be cloned with BasedOn here and are left as
                 // they are.

@@ -251,7 +251,7 @@ public sealed class AppUpdateService
         var exe = Path.Combine(AppContext.BaseDirectory, "EldeZa.exe");
         // A patch installer is pointed at the current install folder with /DIR. A full installer
         // uses its own default location.
-        var dir = _downloadedPatch
+        var dirArgument = _downloadedPatch
             ? " /DIR=\"" + AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + "\""
             : "";
         var script = Path.Combine(allowedRoot, "apply-update.cmd");
@@ -259,7 +259,7 @@ public sealed class AppUpdateService
         // installer runs. The app is started again only if its exe still exists afterwards.
         File.WriteAllText(script, "@echo off\r\n" +
             "ping -n 3 127.0.0.1 > nul\r\n" +
-            $"\"{fullInstaller}\" /VERYSILENT /SUPPRESSMSGBOXES /NORESTART /CLOSEAPPLICATIONS{dir}\r\n" +
+            $"\"{fullInstaller}\" /VERYSILENT /SUPPRESSMSGBOXES /NORESTART /CLOSEAPPLICATIONS{dirArgument}\r\n" +
             $"if exist \"{exe}\" start \"\" \"{exe}\"\r\n");
         Process.Start(new ProcessStartInfo
         {

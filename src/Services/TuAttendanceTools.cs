@@ -7,16 +7,15 @@ public static class TuAttendanceTools {
     public static string Stamp(JToken value)=>DateTimeOffset.TryParse((string?)value,out var t)?t.ToOffset(TimeSpan.FromHours(8)).ToString("HH:mm"):"—";
     public static string Timestamp(JToken value)=>DateTimeOffset.TryParse((string?)value,out var t)?t.ToOffset(TimeSpan.FromHours(8)).ToString("dd MMM yyyy HH:mm"):"—";
     public static string Delay(string? checkIn,DateOnly date,string? schedule,bool? late){
-        if(!DateTimeOffset.TryParse(checkIn,out var device)||!TimeOnly.TryParse(schedule,out var lesson))return "—";
+        if(!DateTimeOffset.TryParse(checkIn,out var checkInAt)||!TimeOnly.TryParse(schedule,out var scheduledTime))return "—";
         // The schedule time is read as UTC+8 on the given date, whatever offset the device stamp
         // carries.
-        var expected=new DateTimeOffset(date.ToDateTime(lesson),TimeSpan.FromHours(8));
+        var expected=new DateTimeOffset(date.ToDateTime(scheduledTime),TimeSpan.FromHours(8));
         // Both sides are floored to whole minutes before subtracting, so 07:30:59 against a 07:30
         // schedule counts as 0 minutes, on time.
-        var minutes=Math.Floor(device.ToUnixTimeMilliseconds()/60000.0)-Math.Floor(expected.ToUnixTimeMilliseconds()/60000.0);
+        var minutes=Math.Floor(checkInAt.ToUnixTimeMilliseconds()/60000.0)-Math.Floor(expected.ToUnixTimeMilliseconds()/60000.0);
         if(minutes<=0)return "Tepat waktu";
-        var text=minutes.ToString("0");
-        return (late is true?"Terlambat ":"Lewat jadwal ")+text+" menit"+(late is true?"":" · dalam toleransi");
+        return (late is true?"Terlambat ":"Lewat jadwal ")+minutes.ToString("0")+" menit"+(late is true?"":" · dalam toleransi");
     }
     public static object Schedule(string start,string end,string minutes,string windowStart,string windowEnd,string departureEnd){
         // Times must be zero-padded HH:mm so ordinal compare matches clock order; attendance

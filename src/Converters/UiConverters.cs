@@ -39,10 +39,9 @@ public class BoolToColorConverter : System.Windows.Data.IValueConverter
         }
 
         // Default colors
-        var result = value is bool boolResult && boolResult
+        return value is bool boolResult && boolResult
             ? new SolidColorBrush(Color.FromRgb(5, 150, 105))
             : new SolidColorBrush(Color.FromRgb(156, 163, 175));
-        return result;
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -16,10 +16,7 @@ namespace SolleDex.Converters
         /// </summary>
         public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
         {
-            UserRole role;
-            if (value is UserRole enumRole)
-                role = enumRole;
-            else
+            if (value is not UserRole role)
                 return string.Empty;
 
             // Roles without a case here fall back to the enum member name, so a newly added role

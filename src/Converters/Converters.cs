@@ -149,9 +149,8 @@ public class CorrectAnswerSummaryConverter : IValueConverter
             case "tabel_benar_salah":
                 // Only the number of statements is summarised, e.g. 4 statements gives "4
                 // pernyataan".
-                var statements = q.Statements;
-                return statements is { Count: > 0 }
-                    ? $"{q.Statements!.Count} pernyataan"
+                return q.Statements is { Count: > 0 } statements
+                    ? $"{statements.Count} pernyataan"
                     : "";
 
             case "menjodohkan":

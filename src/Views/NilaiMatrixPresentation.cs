@@ -36,13 +36,13 @@ namespace SolleDex.Views
                     name.SetValue(TextBlock.FontWeightProperty, FontWeights.SemiBold);
                     name.SetValue(TextBlock.TextWrappingProperty, TextWrapping.Wrap);
                     content.AppendChild(name);
-                    var nis = new FrameworkElementFactory(typeof(TextBlock));
+                    var nisn = new FrameworkElementFactory(typeof(TextBlock));
                     // The row is bound through an indexer, "[Nisn]", so a missing key depends on
                     // the row type's indexer behaviour.
-                    nis.SetBinding(TextBlock.TextProperty, new Binding("[Nisn]") { StringFormat = "NISN: {0}" });
-                    nis.SetValue(TextBlock.FontSizeProperty, 10.0);
-                    nis.SetValue(TextBlock.ForegroundProperty, Brush("#477382"));
-                    content.AppendChild(nis);
+                    nisn.SetBinding(TextBlock.TextProperty, new Binding("[Nisn]") { StringFormat = "NISN: {0}" });
+                    nisn.SetValue(TextBlock.FontSizeProperty, 10.0);
+                    nisn.SetValue(TextBlock.ForegroundProperty, Brush("#477382"));
+                    content.AppendChild(nisn);
                     e.Column = new DataGridTemplateColumn
                     {
                         Header = "Nama Siswa", Width = NameWidth, IsReadOnly = true,
@@ -72,32 +72,32 @@ namespace SolleDex.Views
                     // Only the four summary properties get coloured text and a tinted cell. "No"
                     // and any other unmatched property get plain centred text.
                     var highlight = e.PropertyName is "MaxTpScore" or "MinTpScore" or "DescMax" or "DescMin";
-                    var shortDescription = e.PropertyName is "DescMax" or "DescMin";
-                    var inputStyle = new Style(typeof(TextBlock));
-                    inputStyle.Setters.Add(new Setter(TextBlock.TextWrappingProperty, TextWrapping.Wrap));
-                    inputStyle.Setters.Add(new Setter(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center));
-                    inputStyle.Setters.Add(new Setter(FrameworkElement.MarginProperty, new Thickness(8)));
-                    inputStyle.Setters.Add(new Setter(TextBlock.TextAlignmentProperty, shortDescription ? TextAlignment.Left : TextAlignment.Center));
+                    var isDescription = e.PropertyName is "DescMax" or "DescMin";
+                    var cellTextStyle = new Style(typeof(TextBlock));
+                    cellTextStyle.Setters.Add(new Setter(TextBlock.TextWrappingProperty, TextWrapping.Wrap));
+                    cellTextStyle.Setters.Add(new Setter(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center));
+                    cellTextStyle.Setters.Add(new Setter(FrameworkElement.MarginProperty, new Thickness(8)));
+                    cellTextStyle.Setters.Add(new Setter(TextBlock.TextAlignmentProperty, isDescription ? TextAlignment.Left : TextAlignment.Center));
                     // MinTpScore uses the same orange as the "Perlu Bimbingan" header text.
                     // MaxTpScore and both descriptions use Ink.
-                    if (highlight) inputStyle.Setters.Add(new Setter(TextBlock.ForegroundProperty, e.PropertyName == "MinTpScore" ? Brush("#A04B10") : Ink));
+                    if (highlight) cellTextStyle.Setters.Add(new Setter(TextBlock.ForegroundProperty, e.PropertyName == "MinTpScore" ? Brush("#A04B10") : Ink));
                     var column = new DataGridTextColumn
                     {
                         Binding = new Binding("[" + e.PropertyName + "]"),
                         Header = e.PropertyName,
                         IsReadOnly = true,
                         SortMemberPath = e.PropertyName,
-                        Width = e.PropertyName == "No" ? NoWidth : shortDescription ? DescriptionWidth : SummaryScoreWidth,
-                        ElementStyle = inputStyle
+                        Width = e.PropertyName == "No" ? NoWidth : isDescription ? DescriptionWidth : SummaryScoreWidth,
+                        ElementStyle = cellTextStyle
                     };
                     if (highlight)
                     {
-                        var weightStyle = new Style(typeof(DataGridCell));
+                        var tintStyle = new Style(typeof(DataGridCell));
                         // Max and DescMax take the green tint, and the MIN pair takes the amber
                         // one, matching the two grouped header bands.
-                        weightStyle.Setters.Add(new Setter(Control.BackgroundProperty, e.PropertyName is "MaxTpScore" or "DescMax" ? Max : Min));
-                        weightStyle.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(0)));
-                        column.CellStyle = weightStyle;
+                        tintStyle.Setters.Add(new Setter(Control.BackgroundProperty, e.PropertyName is "MaxTpScore" or "DescMax" ? Max : Min));
+                        tintStyle.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(0)));
+                        column.CellStyle = tintStyle;
                     }
                     e.Column = column;
                     break;

@@ -47,9 +47,9 @@ public static class SubjectReportOrderEditor
         }
         void Move(int delta)
         {
-            int index=list.SelectedIndex,copy=index+delta;
-            if(!loaded||loading||index<0||copy<0||copy>=rows.Count)return;
-            rows.Move(index,copy);list.SelectedIndex=copy;dirty=true;SetState();
+            int index=list.SelectedIndex,target=index+delta;
+            if(!loaded||loading||index<0||target<0||target>=rows.Count)return;
+            rows.Move(index,target);list.SelectedIndex=target;dirty=true;SetState();
         }
         list.SelectionChanged+=(_,_)=>SetState();
         up.Click+=(_,_)=>Move(-1);

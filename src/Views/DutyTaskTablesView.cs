@@ -74,11 +74,11 @@ public sealed class DutyTaskTablesView : UserControl
             _root.Children.Add(Text("Buat jadwal bulan berikutnya. Tekan Rolling jadwal untuk membuka pratinjau sebelum menyimpan."));
             return;
         }
-        var attendance = _model?.TaskCalendarMembers ?? Array.Empty<DutyTaskMember>();
-        if (attendance.Count == 0) return;
+        var members = _model?.TaskCalendarMembers ?? Array.Empty<DutyTaskMember>();
+        if (members.Count == 0) return;
         // Editing is limited to duty staff on a non-preview period. Refresh reloads whichever
         // period is current when it runs.
-        _root.Children.Add(new DutyAttendanceTableView { Service = _model?.DutyService, CalendarId = _model?.TaskCalendarPeriodId, CanEdit = (_model?.IsTu ?? false) && _model.TaskCalendarPeriodId != "preview", Refresh = async () => { var id = _model?.TaskCalendarPeriodId; if (id is not null) await _model!.SelectDutyTaskPeriodAsync(id); }, Members = attendance, Limits = _model?.TaskCalendarLimits });
+        _root.Children.Add(new DutyAttendanceTableView { Service = _model?.DutyService, CalendarId = _model?.TaskCalendarPeriodId, CanEdit = (_model?.IsTu ?? false) && _model.TaskCalendarPeriodId != "preview", Refresh = async () => { var id = _model?.TaskCalendarPeriodId; if (id is not null) await _model!.SelectDutyTaskPeriodAsync(id); }, Members = members, Limits = _model?.TaskCalendarLimits });
     }
     private void ResizeCards()
     {

@@ -101,8 +101,8 @@ internal sealed class NativeReportWorkspace : UserControl
                         ["no"] = index + 1,
                         ["name"] = subject.Name,
                         ["isLocalContent"] = subject.IsMulok,
-                        ["formatif"] = new JArray(Enumerable.Range(1, Math.Clamp(sheet.FormatifColumnCount, 0, 30)).Select(i => (decimal?)Find("formatif", i))),
-                        ["sumatif"] = new JArray(Enumerable.Range(1, Math.Clamp(sumatifCount, 1, 30)).Select(i => (decimal?)Find("sumatif", i))),
+                        ["formatif"] = new JArray(Enumerable.Range(1, Math.Clamp(sheet.FormatifColumnCount, 0, 30)).Select(i => Find("formatif", i))),
+                        ["sumatif"] = new JArray(Enumerable.Range(1, Math.Clamp(sumatifCount, 1, 30)).Select(i => Find("sumatif", i))),
                         ["sts"] = Find("sts"),
                         ["sas"] = Find("sas")
                     };
@@ -1013,8 +1013,8 @@ internal sealed class NativeReportWorkspace : UserControl
         if (!Guid.TryParse(ClassId, out _)) { throw new InvalidOperationException("Pilih kelas."); }
         // The class id is captured so "Perbarui daftar" keeps listing the same class even if the
         // selector changes while the window is open.
-        var guid = ClassId;
-        var result = await _api.JsonAsync($"/api/storage/raport?{NativeApiService.Query(("classId", guid))}");
+        var classId = ClassId;
+        var result = await _api.JsonAsync($"/api/storage/raport?{NativeApiService.Query(("classId", classId))}");
         var panel = NativeUi.Panel();
         var notice = NativeUi.Text("PDF resmi mengikuti status TTD terbaru. Tautan unduhan berlaku sementara.");
         panel.Children.Add(notice);
@@ -1036,7 +1036,7 @@ internal sealed class NativeReportWorkspace : UserControl
         {
             try
             {
-                var refreshed = await _api.JsonAsync($"/api/storage/raport?{NativeApiService.Query(("classId", guid))}");
+                var refreshed = await _api.JsonAsync($"/api/storage/raport?{NativeApiService.Query(("classId", classId))}");
                 grid.ItemsSource = refreshed["files"] as JArray ?? [];
                 notice.Text = "Daftar arsip diperbarui.";
             }

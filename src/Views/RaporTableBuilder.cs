@@ -30,45 +30,45 @@ namespace SolleDex.Views
             if (src == null) return grid;
 
             // --- struktur kolom dinamis ---
-            int f = src.Columns.Cast<DataColumn>().Count(c => IsIndexed(c.ColumnName, 'F'));
-            int sm = src.Columns.Cast<DataColumn>().Count(c => IsIndexed(c.ColumnName, 'S'));
+            int formatifCount = src.Columns.Cast<DataColumn>().Count(c => IsIndexed(c.ColumnName, 'F'));
+            int sumatifCount = src.Columns.Cast<DataColumn>().Count(c => IsIndexed(c.ColumnName, 'S'));
             bool withSas = src.Columns.Contains("SAS");
             // 0 No | 1 Mata Pelajaran | F.. | S.. | STS [| SAS]
             int sasSpan = withSas ? 2 : 1;
             // Worked example: with F1..F3, S1..S2 and SAS, cols = 2 + 3 + 2 + 2 = 9, which is the
             // span of each group title row.
-            int cols = 2 + f + sm + sasSpan;
+            int cols = 2 + formatifCount + sumatifCount + sasSpan;
 
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(34) });        // No: lebar tetap
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }); // Mapel: fleksibel
             // One fixed-width column per formative and summative index, plus STS and optionally
             // SAS.
-            for (int i = 0; i < f + sm + sasSpan; i++)
+            for (int i = 0; i < formatifCount + sumatifCount + sasSpan; i++)
                 grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(34) }); // nilai: lebar tetap
 
             int row = 0;
 
-            // Baris header 1: [No][Mata Pelajaran][Asesmen Formatif (span f)][Asesmen Sumatif (span s)][STS][SAS]
+            // Baris header 1: [No][Mata Pelajaran][Asesmen Formatif (span formatifCount)][Asesmen Sumatif (span sumatifCount)][STS][SAS]
             AddRow(grid);
             // Both header rows are created up front because No, Mata Pelajaran, STS and SAS span
             // two rows.
             AddRow(grid);
             Cell(grid, "No", 0, 0, 2, 1, bold: true, center: true, bg: ScoreHeaderColors.NamaBg, fg: ScoreHeaderColors.NamaFg);
             Cell(grid, "Mata Pelajaran", 0, 1, 2, 1, bold: true, center: false, bg: ScoreHeaderColors.NamaBg, fg: ScoreHeaderColors.NamaFg);
-            if (f > 0) Cell(grid, "Asesmen Formatif", 0, 2, 1, f, bold: true, center: true, bg: ScoreHeaderColors.FormatifBandBg, fg: ScoreHeaderColors.FormatifBandFg);
-            // The summative band starts right after the f formative columns, so an empty formative
+            if (formatifCount > 0) Cell(grid, "Asesmen Formatif", 0, 2, 1, formatifCount, bold: true, center: true, bg: ScoreHeaderColors.FormatifBandBg, fg: ScoreHeaderColors.FormatifBandFg);
+            // The summative band starts right after the formatifCount formative columns, so an empty formative
             // set shifts it to column 2.
-            if (sm > 0) Cell(grid, "Asesmen Sumatif", 0, 2 + f, 1, sm, bold: true, center: true, bg: ScoreHeaderColors.SumatifBandBg, fg: ScoreHeaderColors.SumatifBandFg);
-            Cell(grid, "STS", 0, 2 + f + sm, 2, 1, bold: true, center: true, bg: ScoreHeaderColors.StsBandBg, fg: ScoreHeaderColors.StsBandFg);
+            if (sumatifCount > 0) Cell(grid, "Asesmen Sumatif", 0, 2 + formatifCount, 1, sumatifCount, bold: true, center: true, bg: ScoreHeaderColors.SumatifBandBg, fg: ScoreHeaderColors.SumatifBandFg);
+            Cell(grid, "STS", 0, 2 + formatifCount + sumatifCount, 2, 1, bold: true, center: true, bg: ScoreHeaderColors.StsBandBg, fg: ScoreHeaderColors.StsBandFg);
             if (withSas)
-                Cell(grid, "SAS", 0, 3 + f + sm, 2, 1, bold: true, center: true, bg: ScoreHeaderColors.SasBandBg, fg: ScoreHeaderColors.SasBandFg);
+                Cell(grid, "SAS", 0, 3 + formatifCount + sumatifCount, 2, 1, bold: true, center: true, bg: ScoreHeaderColors.SasBandBg, fg: ScoreHeaderColors.SasBandFg);
 
             // Baris header 2: nomor kolom FORMATIF/SUMATIF
-            for (int i = 1; i <= f; i++)
+            for (int i = 1; i <= formatifCount; i++)
                 Cell(grid, $"{i}", 1, 1 + i, 1, 1, bold: true, center: true, bg: ScoreHeaderColors.FormatifBg, fg: ScoreHeaderColors.FormatifFg);
-            // Column 1 + f + j puts summative index 1 directly after the last formative column.
-            for (int j = 1; j <= sm; j++)
-                Cell(grid, $"{j}", 1, 1 + f + j, 1, 1, bold: true, center: true, bg: ScoreHeaderColors.SumatifBg, fg: ScoreHeaderColors.SumatifFg);
+            // Column 1 + formatifCount + j puts summative index 1 directly after the last formative column.
+            for (int j = 1; j <= sumatifCount; j++)
+                Cell(grid, $"{j}", 1, 1 + formatifCount + j, 1, 1, bold: true, center: true, bg: ScoreHeaderColors.SumatifBg, fg: ScoreHeaderColors.SumatifFg);
 
             // Data and group rows always start below the two header rows.
             row = 2;
@@ -81,7 +81,7 @@ namespace SolleDex.Views
 
             return grid;
 
-            // Local function that captures row, cols, f, sm and withSas, so it must run after the
+            // Local function that captures row, cols, formatifCount, sumatifCount and withSas, so it must run after the
             // header is built.
             void AddPartition(string title, DataTable t)
             {
@@ -99,16 +99,16 @@ namespace SolleDex.Views
                     // A missing column throws here; a DBNull value becomes an empty string rather
                     // than "-".
                     Cell(grid, r["Mata Pelajaran"]?.ToString() ?? "-", row, 1, 1, 1, bold: false, center: false);
-                    for (int i = 1; i <= f; i++)
+                    for (int i = 1; i <= formatifCount; i++)
                         Cell(grid, r[$"F{i}"]?.ToString() ?? "0", row, 1 + i, 1, 1, bold: false, center: true);
-                    for (int j = 1; j <= sm; j++)
-                        Cell(grid, r[$"S{j}"]?.ToString() ?? "0", row, 1 + f + j, 1, 1, bold: false, center: true);
+                    for (int j = 1; j <= sumatifCount; j++)
+                        Cell(grid, r[$"S{j}"]?.ToString() ?? "0", row, 1 + formatifCount + j, 1, 1, bold: false, center: true);
 
                     // STS is required in every table, unlike SAS.
-                    Cell(grid, r["STS"]?.ToString() ?? "0", row, 2 + f + sm, 1, 1, bold: true, center: true);
+                    Cell(grid, r["STS"]?.ToString() ?? "0", row, 2 + formatifCount + sumatifCount, 1, 1, bold: true, center: true);
 
                     if (withSas)
-                        Cell(grid, Column(r, "SAS"), row, 3 + f + sm, 1, 1, bold: true, center: true);
+                        Cell(grid, Column(r, "SAS"), row, 3 + formatifCount + sumatifCount, 1, 1, bold: true, center: true);
 
                     row++;
                 }

@@ -35,7 +35,7 @@ internal sealed class NativeClassScheduleWorkspace : UserControl
     private NativeChoice? _loadedRoom;
     private ClassScheduleLesson? _editing;
     private bool _busy;
-    private bool _setting;
+    private bool _updatingControls;
     private bool _dirty;
     private bool _wide;
 
@@ -139,29 +139,29 @@ internal sealed class NativeClassScheduleWorkspace : UserControl
 
         _classes.SelectionChanged += async (_, _) =>
         {
-            if (_setting || _busy) return;
+            if (_updatingControls || _busy) return;
             if (!ConfirmDiscard())
             {
-                // Putting the old class back in the list fires SelectionChanged again. `_setting`
+                // Putting the old class back in the list fires SelectionChanged again. `_updatingControls`
                 // makes that second call return at once, so it neither prompts nor reloads.
-                _setting = true; _classes.SelectedItem = _loadedRoom; _setting = false; return;
+                _updatingControls = true; _classes.SelectedItem = _loadedRoom; _updatingControls = false; return;
             }
             await RunAsync(LoadSelectedAsync);
         };
         _grid.SelectionChanged += (_, _) =>
         {
-            if (_setting || _busy || _grid.SelectedItem is not ClassScheduleLesson lesson) return;
+            if (_updatingControls || _busy || _grid.SelectedItem is not ClassScheduleLesson lesson) return;
             // The grid row is reverted the same way when the user keeps their edits. If `_editing`
             // is null, the selection simply clears.
-            if (!ConfirmDiscard()) { _setting = true; _grid.SelectedItem = _editing; _setting = false; return; }
+            if (!ConfirmDiscard()) { _updatingControls = true; _grid.SelectedItem = _editing; _updatingControls = false; return; }
             Edit(lesson);
         };
         // Only changes made by the user mark the form dirty. ResetForm and Edit fill these
-        // controls while `_setting` is true.
-        _subject.SelectionChanged += (_, _) => { if (!_setting) _dirty = true; };
-        _day.SelectionChanged += (_, _) => { if (!_setting) _dirty = true; };
-        _start.TextChanged += (_, _) => { if (!_setting) _dirty = true; };
-        _end.TextChanged += (_, _) => { if (!_setting) _dirty = true; };
+        // controls while `_updatingControls` is true.
+        _subject.SelectionChanged += (_, _) => { if (!_updatingControls) _dirty = true; };
+        _day.SelectionChanged += (_, _) => { if (!_updatingControls) _dirty = true; };
+        _start.TextChanged += (_, _) => { if (!_updatingControls) _dirty = true; };
+        _end.TextChanged += (_, _) => { if (!_updatingControls) _dirty = true; };
         // The layout is rebuilt only when the width crosses 1080, not on every resize.
         SizeChanged += (_, _) => { var wide = ActualWidth >= 1080; if (wide != _wide) { _wide = wide; LayoutCards(); } };
         LayoutCards();
@@ -193,11 +193,11 @@ internal sealed class NativeClassScheduleWorkspace : UserControl
         var rows = rooms.OrderBy(ClassLevel)
             .ThenBy(c => (string?)c["name"], StringComparer.Create(CultureInfo.GetCultureInfo("id-ID"), true))
             .Select(c => new NativeChoice((string?)c["id"] ?? "", ClassLabel(c), c)).ToList();
-        // The first class is selected while `_setting` is on, so the SelectionChanged handler does
+        // The first class is selected while `_updatingControls` is on, so the SelectionChanged handler does
         // not start a second load. The load is triggered explicitly on the next line.
-        _setting = true; _classes.ItemsSource = rows;
+        _updatingControls = true; _classes.ItemsSource = rows;
         if (rows.Count > 0) _classes.SelectedIndex = 0;
-        _setting = false;
+        _updatingControls = false;
         await LoadSelectedAsync();
     });
 
@@ -239,10 +239,10 @@ internal sealed class NativeClassScheduleWorkspace : UserControl
             .Select(ClassScheduleLesson.From).ToList());
         // Assigning new ItemsSource values raises selection events, which must neither mark the
         // form dirty nor open a lesson for editing.
-        _setting = true;
+        _updatingControls = true;
         _subject.ItemsSource = _subjects;
         _grid.ItemsSource = _lessons;
-        _setting = false;
+        _updatingControls = false;
         _count.Text = $"{room.Label} · {_lessons.Count} jadwal · {(string?)(room.Data["year"] as JObject)?["name"] ?? "Tahun ajaran belum tersedia"}";
         _empty.Visibility = _lessons.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         // ResetForm runs after every load, so any form state left over from the previous class or
@@ -253,19 +253,19 @@ internal sealed class NativeClassScheduleWorkspace : UserControl
 
     private void ResetForm()
     {
-        _setting = true; _editing = null; _grid.UnselectAll();
+        _updatingControls = true; _editing = null; _grid.UnselectAll();
         _subject.SelectedIndex = _subjects.Count > 0 ? 0 : -1;
         _day.SelectedIndex = 0; _start.Text = "07:30"; _end.Text = "08:10";
-        _formTitle.Text = "Tambah jadwal"; _save.Content = "Simpan jadwal"; _dirty = false; _setting = false;
+        _formTitle.Text = "Tambah jadwal"; _save.Content = "Simpan jadwal"; _dirty = false; _updatingControls = false;
         SetButtons();
     }
 
     private void Edit(ClassScheduleLesson lesson)
     {
-        _setting = true; _editing = lesson;
+        _updatingControls = true; _editing = lesson;
         _subject.SelectedItem = _subjects.FirstOrDefault(s => (string?)s.Data["subject_id"] == lesson.SubjectId && (string?)s.Data["teacher_id"] == lesson.TeacherId);
         _day.SelectedItem = lesson.Day; _start.Text = lesson.Start; _end.Text = lesson.End;
-        _formTitle.Text = "Ubah jadwal"; _save.Content = "Simpan perubahan"; _dirty = false; _setting = false;
+        _formTitle.Text = "Ubah jadwal"; _save.Content = "Simpan perubahan"; _dirty = false; _updatingControls = false;
         SetButtons();
     }
 

@@ -132,8 +132,8 @@ public sealed class NativeAdminView : ContentControl
             body.Children.Add(NativeUi.Text((string?)agenda["title"] ?? "Agenda", 22));
             body.Children.Add(NativeUi.Text($"{agenda["kind"]} · {ActivityDate((string?)agenda["starts_at"])} · {agenda["location"]}", 14));
             body.Children.Add(NativeUi.Text((string?)agenda["description"] ?? "", 14));
-            var window = NativeUi.Text("", 14); body.Children.Add(window);
-            void RenderWindow() => window.Text = ActivityOpen(agenda) ? "Absensi dibuka sampai " + ActivityDate((string?)agenda["closes_at"]) : "Absensi tertutup";
+            var windowStatus = NativeUi.Text("", 14); body.Children.Add(windowStatus);
+            void RenderWindow() => windowStatus.Text = ActivityOpen(agenda) ? "Absensi dibuka sampai " + ActivityDate((string?)agenda["closes_at"]) : "Absensi tertutup";
             RenderWindow();
             if (AgendaManager)
             {
@@ -198,10 +198,10 @@ public sealed class NativeAdminView : ContentControl
             // Holiday management is limited to Admin and TU roles.
             if (_vm.Service.CurrentUser?.Role is not (UserRole.Admin or UserRole.Tu)) throw new InvalidOperationException("Menu hari libur tersedia untuk TU.");
             _body.Children.Add(NativeUi.Text("Atur hari libur dan hari besar sekolah. Tanggal libur dikecualikan dari rekap absensi guru dan poin kedisiplinan; riwayat tap tetap tersimpan. Hari Minggu otomatis libur.", 14));
-            var year = new WrapPanel(); _body.Children.Add(year);
-            year.Children.Add(NativeUi.Button("Tahun sebelumnya", () => Run(async () => { _holidayYear--; await LoadAsync(); }))); year.Children.Add(NativeUi.Text(_holidayYear.ToString(), 20));
-            year.Children.Add(NativeUi.Button("Tahun berikutnya", () => Run(async () => { _holidayYear++; await LoadAsync(); })));
-            year.Children.Add(NativeUi.Button("Muat ulang", () => Run(LoadAsync)));
+            var yearBar = new WrapPanel(); _body.Children.Add(yearBar);
+            yearBar.Children.Add(NativeUi.Button("Tahun sebelumnya", () => Run(async () => { _holidayYear--; await LoadAsync(); }))); yearBar.Children.Add(NativeUi.Text(_holidayYear.ToString(), 20));
+            yearBar.Children.Add(NativeUi.Button("Tahun berikutnya", () => Run(async () => { _holidayYear++; await LoadAsync(); })));
+            yearBar.Children.Add(NativeUi.Button("Muat ulang", () => Run(LoadAsync)));
             // The year range is half-open, [1 Jan, 1 Jan of the next year), so 31 Dec is included
             // and the next year's first day is not.
             var holidays = (await _vm.Service.NativeReadAllAsync($"teacher_attendance_holidays?select=date,name&date=gte.{_holidayYear}-01-01&date=lt.{_holidayYear + 1}-01-01&order=date")).OfType<JObject>().ToList();
@@ -257,8 +257,7 @@ public sealed class NativeAdminView : ContentControl
             _body.Children.Add(NativeUi.Text("Tap di luar rentang sesi tetap tercatat pada log mesin. Jadwal piket dapat memiliki batas kedatangan dan kepulangan tersendiri.", 14));
             _body.Children.Add(NativeUi.Button("Simpan aturan sesi", () => Run(async () =>
             {
-                object payload = TuAttendanceTools.Schedule(start.Text, end.Text, grace.Text, windowStart.Text, windowEnd.Text, departureEnd.Text);
-                await _vm.Service.NativeRpcAsync("save_teacher_attendance_schedule_windows", payload);
+                await _vm.Service.NativeRpcAsync("save_teacher_attendance_schedule_windows", TuAttendanceTools.Schedule(start.Text, end.Text, grace.Text, windowStart.Text, windowEnd.Text, departureEnd.Text));
                 _status.Text = "Rentang datang, pulang, dan toleransi tersimpan.";
             }), true));
             var server = new TextBox { Text = "203.0.113.10", IsReadOnly = true };
@@ -304,8 +303,8 @@ public sealed class NativeAdminView : ContentControl
             // dropped, not queued. This also stops handlers raised during a load, such as a combo
             // selection change, from starting a second load.
             if (_busy) return;
-            // "Memproses…" doubles as a marker. If the action leaves it untouched, line 237
-            // replaces it with a generic message. If the action wrote its own message, that
+            // "Memproses…" doubles as a marker. If the action leaves it untouched, the check
+            // below replaces it with a generic message. If the action wrote its own message, that
             // message stays.
             _busy = true; _body.IsEnabled = false; _status.Text = "Memproses…";
             try

@@ -37,7 +37,7 @@ public partial class NilaiStsView : UserControl
         {
             // Selected cells are mapped to row positions in the view; items no longer in the view
             // give -1 and are dropped.
-            var rows = ObjectiveGrid.SelectedCells.Select(c => ((System.Windows.Data.CollectionView)ObjectiveGrid.Items).IndexOf(c.Item)).Where(i => i >= 0).ToArray();
+            var rows = ObjectiveGrid.SelectedCells.Select(c => ObjectiveGrid.Items.IndexOf(c.Item)).Where(i => i >= 0).ToArray();
             if (rows.Length == 0) return;
             // The copied block spans every row from the first to the last selected one, including
             // unselected rows between them.
@@ -58,9 +58,9 @@ public partial class NilaiStsView : UserControl
             // Parsing first lets malformed clipboard text throw before any edit is committed or
             // any row is touched.
             Services.ObjectiveClipboard.Parse(text);
-            var selected = ObjectiveGrid.SelectedCells.Select(c => ((System.Windows.Data.CollectionView)ObjectiveGrid.Items).IndexOf(c.Item)).Where(i => i >= 0).ToArray();
+            var selected = ObjectiveGrid.SelectedCells.Select(c => ObjectiveGrid.Items.IndexOf(c.Item)).Where(i => i >= 0).ToArray();
             // With no selection, pasting starts at the current row, or row 0 if there is none.
-            var row = selected.Length > 0 ? selected.Min() : Math.Max(0, ((System.Windows.Data.CollectionView)ObjectiveGrid.Items).IndexOf(ObjectiveGrid.CurrentItem));
+            var row = selected.Length > 0 ? selected.Min() : Math.Max(0, ObjectiveGrid.Items.IndexOf(ObjectiveGrid.CurrentItem));
             // Any pending cell and row edit must commit first; if commit fails (validation), the
             // paste is abandoned so it cannot overwrite an edit in progress.
             if (!ObjectiveGrid.CommitEdit(DataGridEditingUnit.Cell, true) || !ObjectiveGrid.CommitEdit(DataGridEditingUnit.Row, true)) return;
@@ -240,7 +240,7 @@ public partial class NilaiStsView : UserControl
             startColIdx = int.MaxValue;
             foreach (var cellInfo in MatrixGrid.SelectedCells)
             {
-                int r = ((System.Windows.Data.CollectionView)MatrixGrid.Items).IndexOf(cellInfo.Item);
+                int r = MatrixGrid.Items.IndexOf(cellInfo.Item);
                 int c = MatrixGrid.Columns.IndexOf(cellInfo.Column);
                 if (r >= 0 && r < startRowIdx) startRowIdx = r;
                 if (c >= 0 && c < startColIdx) startColIdx = c;
@@ -250,7 +250,7 @@ public partial class NilaiStsView : UserControl
         // If no selected cell resolved to a position, the current cell is used instead.
         if (startRowIdx < 0 || startColIdx < 0 || startRowIdx == int.MaxValue || startColIdx == int.MaxValue)
         {
-            startRowIdx = ((System.Windows.Data.CollectionView)MatrixGrid.Items).IndexOf(MatrixGrid.CurrentItem);
+            startRowIdx = MatrixGrid.Items.IndexOf(MatrixGrid.CurrentItem);
             startColIdx = MatrixGrid.Columns.IndexOf(MatrixGrid.CurrentColumn);
         }
 

@@ -79,7 +79,7 @@ internal static class GuardianNameGridClipboard
         if (grid.SelectedCells.Count == 0) return;
         // Rows are ordered by their position in Items, not by selection order, so the copied block
         // keeps the grid's layout.
-        var rowIndices = grid.SelectedCells.Select(c => ((System.Collections.IList)grid.Items).IndexOf(c.Item)).Where(i => i >= 0)
+        var rowIndices = grid.SelectedCells.Select(c => grid.Items.IndexOf(c.Item)).Where(i => i >= 0)
             .Distinct().OrderBy(i => i).ToArray();
         var columnIndices = grid.SelectedCells.Select(c => c.Column.DisplayIndex).Distinct().OrderBy(i => i).ToArray();
         if (rowIndices.Length == 0 || columnIndices.Length == 0) return;
@@ -105,8 +105,8 @@ internal static class GuardianNameGridClipboard
         var columnIndices = grid.SelectedCells.Select(c => c.Column.DisplayIndex).Distinct().OrderBy(i => i).ToArray();
         // With no selected cells, pasting starts at column 1.
         var firstColumn = columnIndices.Length > 0 ? columnIndices.Min() : 1;
-        var firstSelectedRow = grid.SelectedCells.Select(c => ((System.Collections.IList)grid.Items).IndexOf(c.Item))
-            .Where(i => i >= 0).DefaultIfEmpty(((System.Collections.IList)grid.Items).IndexOf(grid.CurrentItem)).Min();
+        var firstSelectedRow = grid.SelectedCells.Select(c => grid.Items.IndexOf(c.Item))
+            .Where(i => i >= 0).DefaultIfEmpty(grid.Items.IndexOf(grid.CurrentItem)).Min();
         if (firstSelectedRow < 0) return;
 
         for (var r = 0; r < lines.Length; r++) {

@@ -68,8 +68,7 @@ public sealed class TeacherCutiView : UserControl
         _root.Children.Add(Text("Mulai cuti", false)); _root.Children.Add(_from);
         _root.Children.Add(Text("Sampai tanggal (termasuk)", false)); _root.Children.Add(_until);
         _root.Children.Add(Text("Alasan cuti", false)); _root.Children.Add(_note);
-        var submit = Button(Manual ? "Tandai cuti langsung" : "Ajukan cuti ke TU", async () => await SubmitAsync());
-        _root.Children.Add(submit);
+        _root.Children.Add(Button(Manual ? "Tandai cuti langsung" : "Ajukan cuti ke TU", async () => await SubmitAsync()));
         _root.Children.Add(_message); _root.Children.Add(_list);
     }
 

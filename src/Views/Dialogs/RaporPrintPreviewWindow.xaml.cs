@@ -26,8 +26,7 @@ public partial class RaporPrintPreviewWindow : Window
         {
             return;
         }
-        var window = new RaporPrintPreviewWindow(pages) { Owner = owner ?? Application.Current?.MainWindow };
-        window.ShowDialog();
+        new RaporPrintPreviewWindow(pages) { Owner = owner ?? Application.Current?.MainWindow }.ShowDialog();
     }
 
     private void ShowPage()

@@ -85,20 +85,18 @@ public partial class OperatorNilaiLiveView : UserControl
         // wiring named elements.
         if (DataContext is not OperatorNilaiLiveViewModel vm || BandHost is null) return;
 
-        // Width of one score column; band widths are multiples of it, e.g. 5 formative assessments
-        // give 320.
-        const double tpW = 64;
-
+        // Band widths are multiples of GridColumns.ValueWidth, the width of one score column, e.g.
+        // 5 formative assessments give 320.
         var g = new Grid();
         g.RowDefinitions.Add(new RowDefinition { Height = new GridLength(36) });
         g.RowDefinitions.Add(new RowDefinition { Height = new GridLength(32) });
         // Fixed 240 for the name column; must match the grid's name column so bands line up with
         // cells below.
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(240) });
-        g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(tpW * vm.FormatifCount) });
-        g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(tpW * vm.SumatifCount) });
-        g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(tpW) });
-        g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(tpW) });
+        g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(GridColumns.ValueWidth * vm.FormatifCount) });
+        g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(GridColumns.ValueWidth * vm.SumatifCount) });
+        g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(GridColumns.ValueWidth) });
+        g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(GridColumns.ValueWidth) });
 
         // Name, STS and SAS span both rows since they have no sub-labels.
         Cell("Nama Siswa", 0, 0, 2, 1, ScoreHeaderColors.NamaBg, ScoreHeaderColors.NamaFg, left: true);

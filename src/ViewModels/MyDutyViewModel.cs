@@ -81,8 +81,8 @@ public partial class MyDutyViewModel : ObservableObject
             GroupLimits = [];
             foreach (var period in periods)
             {
-                var cr = await _service.NativeRpcAsync("teacher_duty_calendar_attendance", new { calendar = (string)period["id"]! });
-                var clocks = (cr as JArray ?? new JArray()).Select(DutyTaskAttendance.Parse).ToArray();
+                var attendanceRows = await _service.NativeRpcAsync("teacher_duty_calendar_attendance", new { calendar = (string)period["id"]! });
+                var clocks = (attendanceRows as JArray ?? new JArray()).Select(DutyTaskAttendance.Parse).ToArray();
                 allClocks.AddRange(clocks);
                 if (ReferenceEquals(period, latest))
                 {
@@ -110,11 +110,11 @@ public partial class MyDutyViewModel : ObservableObject
                 // Departure precedence is the plan, then the weekday duty rule, then the weekday
                 // schedule, then the school rule, then 14:00.
                 var departure = TuAttendanceTools.Clock((string?)p["check_out_time"], TuAttendanceTools.Clock((string?)departuresTask.Result.FirstOrDefault(d => (int?)d["weekday"] == weekday)?["check_out_time"], TuAttendanceTools.Clock((string?)sched?["check_out_time"], TuAttendanceTools.Clock((string?)rule["check_out_time"], "14:00"))));
-                var scheduled = ((bool?)p["task_only"]).GetValueOrDefault();
+                var taskOnly = ((bool?)p["task_only"]).GetValueOrDefault();
                 // The computed times are kept for the row text before task-only rows replace start
                 // and departure.
                 var taskStart = start; var taskEnd = departure;
-                if (scheduled)
+                if (taskOnly)
                 {
                     // Task-only rows need this teacher's clock for that exact date. If any one is
                     // missing, the whole refresh fails with a reload message.
@@ -123,8 +123,8 @@ public partial class MyDutyViewModel : ObservableObject
                 }
                 var session = (string?)p["session"] switch { "pagi" => "Pagi", "siang_bawah" => "Siang kelas bawah", "siang_atas" => "Siang kelas atas", _ => "" };
                 result.Add(new MyDutyRow(DutyWeekday.All.First(d => d.Code == weekday).Label, next.Value.ToString("yyyy-MM-dd"), start, departure,
-                scheduled ? $"Kelompok {(string)p["group_key"]!} · {session}. Jam tugas {taskStart}–{taskEnd}. Masuk lewat batas dihitung terlambat; pulang sebelum batas dihitung pulang cepat." :
-                "Jam datang dan pulang mengikuti pengaturan TU. Menit batas kedatangan tetap dihitung tepat waktu.", $"Berlaku {from:yyyy-MM-dd} sampai {until?.ToString("yyyy-MM-dd") ?? "setiap minggu tanpa tanggal akhir"}", weekday == 7 ? "Hari Minggu libur dan tidak dihitung dalam absensi." : "") { TaskOnly = scheduled });
+                taskOnly ? $"Kelompok {(string)p["group_key"]!} · {session}. Jam tugas {taskStart}–{taskEnd}. Masuk lewat batas dihitung terlambat; pulang sebelum batas dihitung pulang cepat." :
+                "Jam datang dan pulang mengikuti pengaturan TU. Menit batas kedatangan tetap dihitung tepat waktu.", $"Berlaku {from:yyyy-MM-dd} sampai {until?.ToString("yyyy-MM-dd") ?? "setiap minggu tanpa tanggal akhir"}", weekday == 7 ? "Hari Minggu libur dan tidak dihitung dalam absensi." : "") { TaskOnly = taskOnly });
             }
             // The holiday lookup is skipped when there are no rows, so no query is sent with an
             // empty date list.

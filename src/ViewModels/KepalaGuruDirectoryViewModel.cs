@@ -69,8 +69,8 @@ namespace SolleDex.ViewModels
             try
             {
                 // Load all teachers (Guru and Guru Pendamping)
-                var teacher1 = await _supabaseService.GetUsersByRoleAsync(UserRole.Guru);
-                var teacher2 = await _supabaseService.GetUsersByRoleAsync(UserRole.GuruPendamping);
+                var guruList = await _supabaseService.GetUsersByRoleAsync(UserRole.Guru);
+                var pendampingList = await _supabaseService.GetUsersByRoleAsync(UserRole.GuruPendamping);
 
                 _rooms = await _supabaseService.GetClassRoomsAsync();
                 var allAssessments = await _supabaseService.GetAllAssessmentsAsync();
@@ -80,18 +80,18 @@ namespace SolleDex.ViewModels
 
                 // A user returned by both role queries appears once; the first occurrence wins, so
                 // a user in both lists keeps the Guru record's fields.
-                var allTeachers = teacher1.Concat(teacher2)
+                var allTeachers = guruList.Concat(pendampingList)
                     .GroupBy(t => t.Id)
                     .Select(g => g.First())
                     .ToList();
 
                 // Sets of room ids, not counters, so a teacher who is both homeroom and assistant
                 // teacher of the same room counts that room once.
-                var classCountsByTeacher = new Dictionary<Guid, HashSet<Guid>>();
+                var roomIdsByTeacher = new Dictionary<Guid, HashSet<Guid>>();
                 foreach (var room in _rooms)
                 {
-                    TrackRoom(classCountsByTeacher, room.HomeroomTeacherId, room.Id);
-                    TrackRoom(classCountsByTeacher, room.AssistantTeacherId, room.Id);
+                    TrackRoom(roomIdsByTeacher, room.HomeroomTeacherId, room.Id);
+                    TrackRoom(roomIdsByTeacher, room.AssistantTeacherId, room.Id);
                 }
 
                 var assessmentCountsByTeacher = allAssessments
@@ -131,7 +131,7 @@ namespace SolleDex.ViewModels
                 {
                     // A missing key leaves classIds null and assessmentCount 0, which is why the
                     // count below falls back with ?? 0.
-                    classCountsByTeacher.TryGetValue(t.Id, out var classIds);
+                    roomIdsByTeacher.TryGetValue(t.Id, out var classIds);
                     assessmentCountsByTeacher.TryGetValue(t.Id, out var assessmentCount);
                     teacherItems.Add(new TeacherDetailItem
                     {
@@ -154,7 +154,7 @@ namespace SolleDex.ViewModels
                 TotalGuruAktif = Teachers.Count;
                 // Counts distinct room ids across the per-teacher sets, so a room with both a
                 // homeroom and an assistant teacher counts once.
-                TotalKelas = classCountsByTeacher.Values.SelectMany(ids => ids).Distinct().Count();
+                TotalKelas = roomIdsByTeacher.Values.SelectMany(ids => ids).Distinct().Count();
                 // Counts every assessment fetched, including ones whose TeacherId matches no
                 // listed teacher.
                 TotalAsesmen = allAssessments.Count;

@@ -224,10 +224,10 @@ public partial class AcademicYearsViewModel : ObservableObject
             }
 
             year.IsActive = newStatus;
-            var success = await _supabaseService.SaveAcademicYearAsync(year);
+            var saved = await _supabaseService.SaveAcademicYearAsync(year);
             // SaveAcademicYearAsync signals success by returning a non-null value, unlike
             // DeleteAcademicYearAsync and SaveSemesterAsync, which return a bool.
-            if (success is not null)
+            if (saved is not null)
             {
                 UpdateStatistics();
                 ApplyFilters();

@@ -21,7 +21,7 @@ public partial class RaporKelasViewModel : ObservableObject
     private int _loadGen;
     private readonly Dictionary<string, ImageSource?> _qrCache = new();
 
-    private ILookup<(Guid subjectId, Guid studentId), StsScoreRow>? _scoresByStudent;
+    private ILookup<(Guid subjectId, Guid studentId), StsScoreRow>? _scoresBySubjectAndStudent;
     private RaporSheetData? _sheet;
     private RaporSignatures? _sig;
     public ObservableCollection<ClassRoom> Classes { get; } = new();
@@ -173,12 +173,12 @@ public partial class RaporKelasViewModel : ObservableObject
     {
         if (SelectedClass is null) return;
         var next = !ScoresVisible;
-        var ok0 = MessageBox.Show(
+        var confirmed = MessageBox.Show(
             next
                 ? "Tampilkan nilai kepada wali murid?"
                 : "Sembunyikan nilai dari wali murid sampai hari pembagian rapor?",
             "Visibilitas Nilai", MessageBoxButton.YesNo) == MessageBoxResult.Yes;
-        if (!ok0) return;
+        if (!confirmed) return;
         var (success, error) = await _service.SetClassScoresVisibilityAsync(
             SelectedClass.Id, next);
         // The local flag changes only after the server accepted the change, so the toggle never
@@ -215,7 +215,7 @@ public partial class RaporKelasViewModel : ObservableObject
             ScoresVisible = visTask.Result;
             // Scores are grouped by (class subject, student) so each table row finds its entries
             // directly. A null score list becomes an empty lookup, and every cell then stays "—".
-            _scoresByStudent = (_sheet.Scores ?? new()).ToLookup(x => (x.ClassSubjectId, x.StudentId));
+            _scoresBySubjectAndStudent = (_sheet.Scores ?? new()).ToLookup(x => (x.ClassSubjectId, x.StudentId));
 
             // The previously selected student is kept by Id, because Students is rebuilt with new
             // objects. If that Id is gone, the first student is picked; with an empty class the
@@ -287,7 +287,7 @@ public partial class RaporKelasViewModel : ObservableObject
             // Every cell starts as "—", and only recognised score kinds overwrite it. A formative
             // or summative entry whose number falls outside 1..fc or 1..sc is dropped. For
             // example, with fc = 3 an entry classified as formatif 4 has no column and is ignored.
-            foreach (var s in _scoresByStudent?[(subj.Id, studentId)] ?? Enumerable.Empty<StsScoreRow>())
+            foreach (var s in _scoresBySubjectAndStudent?[(subj.Id, studentId)] ?? Enumerable.Empty<StsScoreRow>())
             {
                 var (kind, number) = StsLogic.Classify(s.Category, s.Title);
                 switch (kind)
@@ -360,9 +360,7 @@ public partial class RaporKelasViewModel : ObservableObject
         }
 
         var student = SelectedStudent;
-        var (bestFc, bestSc) = StsLogic.ComponentCounts(_sheet.Scores);
-        var fc = bestFc;
-        var sc = bestSc;
+        var (fc, sc) = StsLogic.ComponentCounts(_sheet.Scores);
         // The formative column count from the sheet replaces the one derived from the scores. The
         // summative count is still derived from the scores.
         fc = _sheet.FormatifColumnCount;

@@ -22,7 +22,7 @@ public partial class TuAttendanceViewModel : ObservableObject
     public bool ShowAttendanceDaily => IsSiswa || TeacherWorkspace == 0;
     public bool ShowTeacherDaily => IsGuru && TeacherWorkspace == 0;
     public bool ShowTeacherRecap => IsGuru && TeacherWorkspace == 1;
-    public bool ShowTeacherLeaves => IsGuru && TeacherWorkspace == 2;
+    public bool ShowTeacherLeaves => IsGuru && TeacherWorkspace == AbsensiWorkspace.Perizinan;
     public bool ShowTeacherHolidays => IsGuru && TeacherWorkspace == 3;
     private readonly SupabaseService _service;
     private bool _suspendReload;
@@ -162,7 +162,7 @@ public partial class TuAttendanceViewModel : ObservableObject
         : TeacherWorkspace switch
         {
             1 => "Pilih bulan, lalu buka rincian guru untuk melihat poin, jam masuk dan pulang, serta catatan per tanggal.",
-            2 => "Tinjau dan putuskan pengajuan izin guru dan staf.",
+            AbsensiWorkspace.Perizinan => "Tinjau dan putuskan pengajuan izin guru dan staf.",
             3 => "Atur hari libur yang dikecualikan dari perhitungan kehadiran.",
             _ => "Pilih tanggal dan catat Hadir, Izin, Sakit, atau Alpha secara manual saat listrik padam atau mesin bermasalah. Penyimpanan membutuhkan internet."
         };
@@ -605,9 +605,9 @@ public partial class TuAttendanceViewModel : ObservableObject
         // All reads run in parallel and are awaited together. If any one fails, the whole load
         // fails and no partial state is applied.
         await Task.WhenAll(peopleTask, marksTask, pinsTask, rulesTask, leavesTask, dutyTask, departureTask, holidaysTask, weekdayTask);
-        var me = rulesTask.Result.FirstOrDefault();
-        string defaultArrival = TuAttendanceTools.Clock((string?)me?["check_in_time"], "07:00");
-        string defaultDeparture = TuAttendanceTools.Clock((string?)me?["check_out_time"], "14:00");
+        var rule = rulesTask.Result.FirstOrDefault();
+        string defaultArrival = TuAttendanceTools.Clock((string?)rule?["check_in_time"], "07:00");
+        string defaultDeparture = TuAttendanceTools.Clock((string?)rule?["check_out_time"], "14:00");
         // ISO weekday: Monday=1 ... Sunday=7.
         int weekday = date.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)date.DayOfWeek;
         // A weekday schedule that applies on this date overrides the general rule. If neither
@@ -880,10 +880,10 @@ public partial class TuAttendanceViewModel : ObservableObject
         }
         // This toggles selection: if every row is already selected it clears them all, otherwise
         // it selects them all. With no rows it does nothing visible.
-        bool select = Lines.Count > 0 && Lines.All(line => line.IsSelectedForManual);
+        bool allSelected = Lines.Count > 0 && Lines.All(line => line.IsSelectedForManual);
         foreach (TuAttendanceLine line in Lines)
         {
-            line.IsSelectedForManual = !select;
+            line.IsSelectedForManual = !allSelected;
         }
     }
 

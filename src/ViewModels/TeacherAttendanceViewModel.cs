@@ -138,8 +138,8 @@ public partial class TeacherAttendanceViewModel : ObservableObject
         var selected = DutyPlans.FirstOrDefault(p => !p.TaskOnly && (p.TeacherId == value?.Id));
         // Stored times may carry seconds; the first five characters keep HH:mm. Shorter or null
         // values clear the field.
-        var machine = selected?.CheckInTime; PersonalDutyArrival = machine is { Length: >= 5 } ? machine[..5] : "";
-        machine = selected?.CheckOutTime; PersonalDutyDeparture = machine is { Length: >= 5 } ? machine[..5] : "";
+        var time = selected?.CheckInTime; PersonalDutyArrival = time is { Length: >= 5 } ? time[..5] : "";
+        time = selected?.CheckOutTime; PersonalDutyDeparture = time is { Length: >= 5 } ? time[..5] : "";
     }
     /// <summary>
     /// Switching the day shows that day's cached departure, or empty when none is stored.
@@ -394,7 +394,7 @@ public partial class TeacherAttendanceViewModel : ObservableObject
         HasDutyRotation = item is not null && (stopped is null || stopped > today);
         // Cancelling is offered only while the first rotation date is after today, before the
         // rotation has begun.
-        CanCancelRotation = HasDutyRotation && DateTime.TryParse((string?)item?["first_rotation"], out var selected) && selected.Date > today;
+        CanCancelRotation = HasDutyRotation && DateTime.TryParse((string?)item?["first_rotation"], out var firstRotation) && firstRotation.Date > today;
         RotationSummary = item is null
             ? "Rotasi belum diaktifkan. Kelompok pekan ini menjadi dasar; setiap pekan maju satu hari, Jumat kembali Senin."
             : HasDutyRotation
@@ -520,7 +520,7 @@ public partial class TeacherAttendanceViewModel : ObservableObject
             // and limits of two periods never mix.
             if (request != _taskPeriodRequest) return;
             TaskCalendarLimits = ((clocks as JArray) ?? new JArray()).Select(DutyTaskAttendance.Parse).ToArray();
-            TaskCalendarMembers = rows.Select(r => new DutyTaskMember((string)r["teacher_id"]!, (string?)r["teacher"]?["full_name"] ?? "Guru", (string)r["group_key"]!, (string)r["session"]!, new DateOnly?(DateOnly.Parse((string)r["first_date"]!)), DateOnly.TryParse((string?)r["repeat_date"], out var d) ? d : null)).ToArray();
+            TaskCalendarMembers = rows.Select(r => new DutyTaskMember((string)r["teacher_id"]!, (string?)r["teacher"]?["full_name"] ?? "Guru", (string)r["group_key"]!, (string)r["session"]!, DateOnly.Parse((string)r["first_date"]!), DateOnly.TryParse((string?)r["repeat_date"], out var d) ? d : null)).ToArray();
             TaskCalendarMessage = "Setiap guru mengikuti tanggal kelompoknya. Periode rolling baru berisi dua giliran pada hari berbeda. Jam datang dan pulang mengikuti aturan TU, terpisah dari jam tugas. Format 24 jam, WITA.";
         }
         catch (Exception error)

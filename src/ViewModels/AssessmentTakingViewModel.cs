@@ -498,13 +498,13 @@ namespace SolleDex.ViewModels
 
         private async Task<Guid> StartNewAttemptAsync()
         {
-            var score = Questions.Sum(q => q.Score);
+            var totalScore = Questions.Sum(q => q.Score);
 
             var attempt = await _supabaseService.StartAssessmentAttemptAsync(
                 _assessmentId,
                 _studentId,
                 null,
-                score);
+                totalScore);
 
             return (attempt ?? throw new InvalidOperationException(
                 "Gagal memulai sesi ujian.")).Id;
@@ -740,8 +740,8 @@ namespace SolleDex.ViewModels
             _restoringAnswer = true;
             try
             {
-                string? savedAnswer = CurrentQuestion != null && StudentAnswers.TryGetValue(CurrentQuestion.Id, out var tmpAnswer)
-                    ? tmpAnswer
+                string? savedAnswer = CurrentQuestion != null && StudentAnswers.TryGetValue(CurrentQuestion.Id, out var stored)
+                    ? stored
                     : null;
 
                 CurrentAnswer = savedAnswer;
@@ -958,14 +958,14 @@ namespace SolleDex.ViewModels
                         StudentAnswers.TryGetValue(q.Id, out var a) ? a : null))
                     .ToList();
 
-                bool serverOnline = await _supabaseService.SubmitAssessmentAttemptRpcAsync(
+                bool submitted = await _supabaseService.SubmitAssessmentAttemptRpcAsync(
                     _attemptId,
                     insertedAnswers,
                     score,
                     totalScore,
                     reason);
 
-                if (serverOnline)
+                if (submitted)
                 {
                     _examEnded = true;
                     DisposeConnection();

@@ -144,20 +144,20 @@ public partial class ClassSubjectDialogViewModel : ObservableObject
                     }
                     var created = await _service.CreateSubjectAsync(_schoolId, name,
                         string.IsNullOrWhiteSpace(NewCode) ? null : NewCode.Trim(), "wajib");
-                    // Guid.Empty marks a failed create. Item2 carries the service's message, if it
+                    // Guid.Empty marks a failed create. Error carries the service's message, if it
                     // sent one.
-                    if (created.Item1 == Guid.Empty)
+                    if (created.SubjectId == Guid.Empty)
                     {
-                        ErrorMessage = created.Item2 ?? "Gagal menambah mapel.";
+                        ErrorMessage = created.Error ?? "Gagal menambah mapel.";
                         return;
                     }
-                    subjectId = created.Item1;
+                    subjectId = created.SubjectId;
                 }
                 var added = await _service.AddClassSubjectAsync(_classRoomId, subjectId.Value,
                     SelectedTeacher?.Id, SelectedAssistant?.Id);
-                if (!added.Item1)
+                if (!added.Ok)
                 {
-                    ErrorMessage = added.Item2 ?? "Gagal menambah mapel ke kelas.";
+                    ErrorMessage = added.Error ?? "Gagal menambah mapel ke kelas.";
                     return;
                 }
             }
@@ -165,9 +165,9 @@ public partial class ClassSubjectDialogViewModel : ObservableObject
             {
                 var updated = await _service.UpdateClassSubjectTeachersAsync(_classSubjectId.Value,
                     SelectedTeacher?.Id, SelectedAssistant?.Id);
-                if (!updated.Item1)
+                if (!updated.Ok)
                 {
-                    ErrorMessage = updated.Item2 ?? "Gagal menyimpan guru mapel.";
+                    ErrorMessage = updated.Error ?? "Gagal menyimpan guru mapel.";
                     return;
                 }
             }

@@ -45,7 +45,7 @@ public partial class VerifikasiRaporViewModel : ObservableObject
         IsBusy = true;
         // A null result means the call itself failed; a non-null result with Valid false is a real
         // "not valid" answer.
-        var (result, error) = await _service.VerifyRaporAsync(token.Value.Item1, token.Value.Item2);
+        var (result, error) = await _service.VerifyRaporAsync(token.Value.token, token.Value.studentId);
         // IsBusy is reset only on normal return; if the call throws, it stays true.
         IsBusy = false;
 

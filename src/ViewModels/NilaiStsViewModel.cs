@@ -238,7 +238,7 @@ public partial class NilaiStsViewModel : ObservableObject
         // The formative count follows the saved TP count. With no TPs, it falls back to the
         // highest "Formatif N" title among the scores, or 0.
         f = plan.Objectives.Count > 0 ? plan.Objectives.Count
-            : rows.Where(r => Regex.IsMatch(r.Title.Trim(), @"^Formatif\s*\d+$", RegexOptions.IgnoreCase)).Select(r => StsLogic.Classify(r.Category, r.Title).Item2).DefaultIfEmpty(0).Max();
+            : rows.Where(r => Regex.IsMatch(r.Title.Trim(), @"^Formatif\s*\d+$", RegexOptions.IgnoreCase)).Select(r => StsLogic.Classify(r.Category, r.Title).Position).DefaultIfEmpty(0).Max();
         // At least one TP input row is always shown, even when f is 0.
         SetLearningObjectiveInputs(plan.Objectives, Math.Max(f, 1));
         _savedObjectives = plan.Objectives.ToArray();

@@ -82,7 +82,7 @@ public partial class OperatorNilaiLiveViewModel : ObservableObject
                         // Each progress entry adds one subject to every person named on it, so a
                         // subject with both a teacher and an assistant counts once for each, while
                         // the overall totals above count it only once.
-                        _progressByTeacher[id] = (acc.Filled + entry.Filled, acc.Expected + entry.Expected, acc.Item3 + 1);
+                        _progressByTeacher[id] = (acc.Filled + entry.Filled, acc.Expected + entry.Expected, acc.SubjectCount + 1);
                     }
             }
             TotalFilled = filledTotal;

@@ -188,8 +188,8 @@ public partial class ClassesManagementViewModel : ObservableObject
 
         try
         {
-            var cm = await _supabaseService.GetClassMembersAsync();
-            var counts = cm.GroupBy(m => m.ClassRoomId)
+            var members = await _supabaseService.GetClassMembersAsync();
+            var counts = members.GroupBy(m => m.ClassRoomId)
                 .ToDictionary(g => g.Key, g => g.Count());
             // Only members of classes currently in Classes are counted; a class with no members
             // adds zero through GetValueOrDefault.

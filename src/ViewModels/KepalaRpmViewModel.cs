@@ -148,12 +148,12 @@ public partial class KepalaRpmViewModel : ObservableObject
 
         var submissions = await _supabaseService.GetRpmSubmissionsAsync(SelectedPeriod.Id);
         var guru = await _supabaseService.GetUsersByRoleAsync(UserRole.Guru);
-        var gp = await _supabaseService.GetUsersByRoleAsync(UserRole.GuruPendamping);
+        var pendamping = await _supabaseService.GetUsersByRoleAsync(UserRole.GuruPendamping);
         if (version != _loadVersion) return;
 
         // A user returned by both role queries would otherwise be listed and counted twice;
         // GroupBy by Id keeps only the first occurrence.
-        var teachers = guru.Concat(gp)
+        var teachers = guru.Concat(pendamping)
             .GroupBy(t => t.Id)
             .Select(g => g.First())
             .OrderBy(t => t.FullName, StringComparer.OrdinalIgnoreCase)
@@ -205,7 +205,7 @@ public partial class KepalaRpmViewModel : ObservableObject
         if (!string.IsNullOrWhiteSpace(submission?.Grade?.Feedback))
             details.Add("Kepala sekolah: " + submission!.Grade!.Feedback);
 
-        var review = new RpmTeacherReview
+        return new RpmTeacherReview
         {
             TeacherId = teacher.Id,
             TeacherName = string.IsNullOrWhiteSpace(teacher.FullName) ? "Guru" : teacher.FullName,
@@ -226,8 +226,6 @@ public partial class KepalaRpmViewModel : ObservableObject
             CanGrade = submission?.CanGrade ?? false,
             Submission = submission
         };
-
-        return review;
     }
 
     private void PublishCounts()

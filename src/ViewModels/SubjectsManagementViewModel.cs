@@ -246,9 +246,9 @@ namespace SolleDex.ViewModels
             // Usage counts come from the last load and are removed only on a successful delete. A
             // count missing from the map reads as zero, so the confirmation shows no class warning
             // for that subject.
-            int classes = _usage.TryGetValue(subject.Id, out var n) ? n : 0;
-            string warning = classes > 0
-                ? $"\n\nMapel ini dipakai di {classes} kelas — pengampuan beserta semua nilai siswanya ikut terhapus permanen."
+            int classCount = _usage.TryGetValue(subject.Id, out var n) ? n : 0;
+            string warning = classCount > 0
+                ? $"\n\nMapel ini dipakai di {classCount} kelas — pengampuan beserta semua nilai siswanya ikut terhapus permanen."
                 : string.Empty;
 
             var confirm = MessageBox.Show(

@@ -409,9 +409,9 @@ namespace SolleDex.ViewModels
                 var items = MenuGroups[raportIndex].Items.ToList();
                 // Put the entry right after the academic report item, or at the end of the group
                 // when that item is absent.
-                var akademik = items.FindIndex(item => item.Route == RaporRoute || item.Route == "/guru/raport/akademik");
+                var akademikIndex = items.FindIndex(item => item.Route == RaporRoute || item.Route == "/guru/raport/akademik");
                 var entry = new MenuItem("Raport Mid Semester", RaporRoute, "📄", "Evaluasi tengah semester & TTD digital");
-                if (akademik >= 0) items.Insert(akademik + 1, entry);
+                if (akademikIndex >= 0) items.Insert(akademikIndex + 1, entry);
                 else items.Add(entry);
                 // Replace the whole group rather than changing its Items, so the bound menu sees a
                 // collection change and redraws.
@@ -618,7 +618,7 @@ namespace SolleDex.ViewModels
 
             if (ReleaseLog.ReadSeen() == AppUpdateService.CurrentVersion) return;
             // Only this exact version falls back to the bundled notes when the server gave none.
-            if (notes.Count == 0 && string.Equals(AppUpdateService.CurrentVersion, "1.3.57", StringComparison.Ordinal))
+            if (notes.Count == 0 && string.Equals(AppUpdateService.CurrentVersion, SolleDex.Services.ReleaseLog.Version, StringComparison.Ordinal))
                 notes = SolleDex.Services.ReleaseLog.Notes;
             if (notes.Count == 0) return;
 
@@ -822,28 +822,28 @@ namespace SolleDex.ViewModels
                     TeacherWorkspace = AbsensiWorkspace.Perizinan
                 },
                 "/dashboard/users" => new UsersManagementViewModel(_supabaseService),
-                "/dashboard/classes" => (ObservableObject)new ClassesManagementViewModel(_supabaseService),
+                "/dashboard/classes" => new ClassesManagementViewModel(_supabaseService),
                 "/dashboard/teachers" => new NativeAdminViewModel(_supabaseService, "teachers", "Data dan Akun Guru"),
                 "/dashboard/students" => new StudentsManagementViewModel(_supabaseService),
                 "/dashboard/promotions" => new AcademicReportViewModel(_supabaseService, promotions: true),
                 "/dashboard/alumni" => new AcademicReportViewModel(_supabaseService, alumni: true),
-                "/dashboard/ekskul" => (ObservableObject)new ExtracurricularsViewModel(_supabaseService),
-                "/dashboard/subjects" => (ObservableObject)new SubjectsManagementViewModel(_supabaseService),
+                "/dashboard/ekskul" => new ExtracurricularsViewModel(_supabaseService),
+                "/dashboard/subjects" => new SubjectsManagementViewModel(_supabaseService),
                 "/kepala/progres-nilai" or
                 "/dashboard/input-nilai" => new OperatorNilaiLiveViewModel(_supabaseService),
-                "/dashboard/academic-years" or "/dashboard/academic" => (ObservableObject)new AcademicYearsViewModel(_supabaseService),
+                "/dashboard/academic-years" or "/dashboard/academic" => new AcademicYearsViewModel(_supabaseService),
                 // Bank Soal for staff is the same question-editor overview as a
                 // teacher's Asesmen, just without the "my work only" filter.
-                "/dashboard/asesmen" or "/dashboard/bank-soal" => (ObservableObject)new BankSoalViewModel(_supabaseService, teacherId: null),
+                "/dashboard/asesmen" or "/dashboard/bank-soal" => new BankSoalViewModel(_supabaseService, teacherId: null),
                 "/dashboard/live-asesmen" => new LiveAsesmenViewModel(_supabaseService, allTeachers: true),
-                "/dashboard/persetujuan-ujian" => (ObservableObject)new PersetujuanResetLoginViewModel(_supabaseService),
+                "/dashboard/persetujuan-ujian" => new PersetujuanResetLoginViewModel(_supabaseService),
                 "/dashboard/rpm" => new OperatorRpmViewModel(_supabaseService),
                 "/dashboard/export-rekap" => new ExportRekapViewModel(_supabaseService, CurrentUser!.Id, schoolWide: true),
-                "/dashboard/calendar" or "/dashboard/kalender" => (ObservableObject)new KalenderViewModel(_supabaseService),
+                "/dashboard/calendar" or "/dashboard/kalender" => new KalenderViewModel(_supabaseService),
                 "/dashboard/settings" => new SettingsViewModel(_supabaseService),
-                "/guru/classes" => (ObservableObject)new TeacherClassesViewModel(_supabaseService, CurrentUser!.Id),
+                "/guru/classes" => new TeacherClassesViewModel(_supabaseService, CurrentUser!.Id),
                 "/guru/data-siswa" => new TeacherClassesViewModel(_supabaseService, CurrentUser!.Id, true),
-                "/guru/nilai-sts" => (ObservableObject)new NilaiStsViewModel(_supabaseService, CurrentUser!.Id),
+                "/guru/nilai-sts" => new NilaiStsViewModel(_supabaseService, CurrentUser!.Id),
                 RaporRoute or
                 "/guru/rapor" or
                 "/dashboard/raport/mid-semester" => new AcademicReportViewModel(_supabaseService, midSemester: true),
@@ -857,33 +857,33 @@ namespace SolleDex.ViewModels
                 "/guru/raport/bintang-prestasi" or "/kepala/raport/bintang-prestasi" or "/dashboard/raport/bintang-prestasi" => new AcademicReportViewModel(_supabaseService, starAwards: true),
                 "/guru/asesmen-guru" or "/guru/asesmen" => new BankSoalViewModel(_supabaseService, CurrentUser!.Id, true),
                 "/guru/asesmen-pelatihan" => CreateGuruPelatihan(),
-                "/guru/riwayat-asesmen" or "/guru/live-asesmen" => (ObservableObject)new LiveAsesmenViewModel(_supabaseService, CurrentUser!.Id, true),
+                "/guru/riwayat-asesmen" or "/guru/live-asesmen" => new LiveAsesmenViewModel(_supabaseService, CurrentUser!.Id, true),
                 // Tolak akses login 3× for each of the teacher's own asesmen.
-                "/guru/persetujuan-ujian" => (ObservableObject)new PersetujuanResetLoginViewModel(_supabaseService, CurrentUser!.Id),
+                "/guru/persetujuan-ujian" => new PersetujuanResetLoginViewModel(_supabaseService, CurrentUser!.Id),
                 "/guru/monitoring" => new TeacherMonitoringViewModel(_supabaseService, CurrentUser!.Id),
-                "/guru/informasi" => (ObservableObject)new TeacherInformationViewModel(_supabaseService, CurrentUser!.Id),
+                "/guru/informasi" => new TeacherInformationViewModel(_supabaseService, CurrentUser!.Id),
                 "/guru/export-rekap" => new ExportRekapViewModel(_supabaseService, CurrentUser!.Id),
-                "/guru/notifikasi" => (ObservableObject)new NotificationViewModel(_supabaseService, CurrentUser!.Id),
+                "/guru/notifikasi" => new NotificationViewModel(_supabaseService, CurrentUser!.Id),
                 "/guru/rpm" => new GuruRpmViewModel(_supabaseService, CurrentUser!.Id),
-                "/kepala/profile" or "/guru/profile" or "/wali/profile" or "/tu/profil" => (ObservableObject)new ProfileViewModel(_supabaseService, CurrentUser!.Id),
+                "/kepala/profile" or "/guru/profile" or "/wali/profile" or "/tu/profil" => new ProfileViewModel(_supabaseService, CurrentUser!.Id),
                 "/siswa/settings" or "/tu/settings" => new SettingsViewModel(_supabaseService),
                 "/kepala/guru" => new KepalaGuruDirectoryViewModel(_supabaseService),
-                "/kepala/aktivitas-guru" => (ObservableObject)new KepalaTeacherActivityViewModel(_supabaseService),
+                "/kepala/aktivitas-guru" => new KepalaTeacherActivityViewModel(_supabaseService),
                 "/kepala/rpm" => new KepalaRpmViewModel(_supabaseService, CurrentUser!.Id),
                 "/kepala/rapor" or "/kepala/raport/mid-semester" => new AcademicReportViewModel(_supabaseService, signatureQueue: true),
-                "/kepala/kelas" => (ObservableObject)new KepalaDirectoryViewModel(_supabaseService, KepalaDirectoryPage.Classes),
+                "/kepala/kelas" => new KepalaDirectoryViewModel(_supabaseService, KepalaDirectoryPage.Classes),
                 "/kepala/aktivitas-wali" => new KepalaDirectoryViewModel(_supabaseService, KepalaDirectoryPage.GuardianMonitoring),
-                "/kepala/pengingat-monitoring" => (ObservableObject)new PengingatMonitoringViewModel(_supabaseService),
+                "/kepala/pengingat-monitoring" => new PengingatMonitoringViewModel(_supabaseService),
                 "/kepala/settings" => new SettingsViewModel(_supabaseService),
                 "/tu/absensi-siswa" => new TuAttendanceViewModel(_supabaseService, TuAttendanceKind.Siswa),
                 "/guru/absensi-siswa" => new TuAttendanceViewModel(_supabaseService, TuAttendanceKind.Siswa),
                 "/tu/absensi-guru" => new TuAttendanceViewModel(_supabaseService, TuAttendanceKind.Guru),
-                "/siswa/data" => (ObservableObject)new StudentProfileViewModel(_supabaseService, CurrentUser!.Id),
-                "/wali/hasil-asesmen" => (ObservableObject)new GuardianResultsViewModel(_supabaseService, CurrentUser!.Id),
-                "/wali/monitoring" => (ObservableObject)new GuardianMonitoringViewModel(_supabaseService, CurrentUser!.Id),
-                "/wali/link-nisn" => (ObservableObject)new LinkNisnViewModel(_supabaseService, CurrentUser!.Id),
-                "/wali/notifikasi" => (ObservableObject)new NotificationViewModel(_supabaseService, CurrentUser!.Id),
-                _ => (ObservableObject)new PlaceholderPageViewModel("Halaman tidak ditemukan", "Rute menu tidak dikenal.", "⚠️")
+                "/siswa/data" => new StudentProfileViewModel(_supabaseService, CurrentUser!.Id),
+                "/wali/hasil-asesmen" => new GuardianResultsViewModel(_supabaseService, CurrentUser!.Id),
+                "/wali/monitoring" => new GuardianMonitoringViewModel(_supabaseService, CurrentUser!.Id),
+                "/wali/link-nisn" => new LinkNisnViewModel(_supabaseService, CurrentUser!.Id),
+                "/wali/notifikasi" => new NotificationViewModel(_supabaseService, CurrentUser!.Id),
+                _ => new PlaceholderPageViewModel("Halaman tidak ditemukan", "Rute menu tidak dikenal.", "⚠️")
             };
             CurrentViewModel = vm;
 

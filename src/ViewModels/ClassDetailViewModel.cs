@@ -287,7 +287,7 @@ public partial class ClassDetailViewModel : ObservableObject
                 // Each editable field is copied into both its current and its Original property.
                 // The row's change flags compare the two, and that comparison is what drives the
                 // dirty count used by the save button.
-                var m = new ClassStudentRow
+                return new ClassStudentRow
                 {
                     Number = member.RollNumber ?? index + 1,
                     StudentId = member.StudentId,
@@ -303,7 +303,6 @@ public partial class ClassDetailViewModel : ObservableObject
                     OriginalGuardianName = member.Student?.GuardianName ?? string.Empty,
                     EkskulSummary = ekskulSummary(member.StudentId)
                 };
-                return m;
             })
             .ToList();
     }

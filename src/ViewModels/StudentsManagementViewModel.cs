@@ -389,8 +389,7 @@ public partial class StudentsManagementViewModel : ObservableObject
             Owner = Application.Current.MainWindow
         };
 
-        var result = dialog.ShowDialog();
-        if (result == true)
+        if (dialog.ShowDialog() == true)
         {
             // The load runs without being awaited. LoadStudentsAsync catches its own exceptions,
             // and it does nothing if a load is already running.

@@ -97,8 +97,7 @@ public partial class GuruPelatihanViewModel : ObservableObject
 
         // ShowDialog blocks until the dialog closes and returns a bool?. Only an explicit true
         // navigates. False or null, such as a closed window, does nothing.
-        var result = dialog.ShowDialog();
-        if (result == true)
+        if (dialog.ShowDialog() == true)
         {
             NavigateToAssessment?.Invoke(this, assessment.Id);
         }

@@ -181,11 +181,9 @@ namespace SolleDex.ViewModels
                 Owner = Application.Current.MainWindow
             };
             
-            var result = dialog.ShowDialog();
-            
             // ShowDialog returns a nullable bool; only an explicit true (the student confirmed)
             // raises navigation, while false or null (closed) does nothing.
-            if (result == true)
+            if (dialog.ShowDialog() == true)
             {
                 // Trigger navigation
                 NavigateToAssessment?.Invoke(this, assessment.Id);

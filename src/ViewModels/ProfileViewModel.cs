@@ -100,7 +100,7 @@ public partial class ProfileViewModel : ObservableObject
             // TU users read the profiles table directly, filtered by id; the result is expected to
             // be a JSON array.
             var response = await _service.NativeReadAsync($"profiles?select=*&id=eq.{_userId}");
-            var profiles = ((Newtonsoft.Json.Linq.JToken)response).ToObject<List<Profile>>();
+            var profiles = response.ToObject<List<Profile>>();
             // SingleOrDefault throws if more than one row matches the id, and that exception
             // surfaces in the caller's status message.
             UserProfile = profiles?.SingleOrDefault();

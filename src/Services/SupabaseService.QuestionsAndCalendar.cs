@@ -636,6 +636,18 @@ public partial class SupabaseService : IAssessmentReviewSource, IBulkStudentStor
 
         try
         {
+            // The current password is checked first by signing in with it; the change is refused
+            // when that sign-in fails.
+            using var verifyRequest = new HttpRequestMessage(HttpMethod.Post, $"{_supabaseUrl}/auth/v1/token?grant_type=password");
+            verifyRequest.Content = new StringContent(
+                JsonConvert.SerializeObject(new { email = _currentUserEmail, password = currentPassword }),
+                System.Text.Encoding.UTF8,
+                "application/json");
+            verifyRequest.Headers.Add("apikey", _supabaseKey);
+            using var verifyResponse = await _authHttp.SendAsync(verifyRequest);
+            if (!verifyResponse.IsSuccessStatusCode)
+                return (false, "Password lama salah.");
+
             // Update the password
             var updateUrl = $"{_supabaseUrl}/auth/v1/user";
             var updatePayload = new { password = newPassword };

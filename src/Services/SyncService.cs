@@ -256,10 +256,10 @@ public class SyncService : IDisposable
                 }
                 foreach (var a in await _supabase.GetAssessmentsByTeacherAsync(me.Id))
                 {
-                    // Assessments and questions are saved flagged dirty.
-                    await _offlineDb.SaveAssessmentLocalAsync(a, isSynced: false);
+                    // Assessments and questions come from the server, so they are saved as synced.
+                    await _offlineDb.SaveAssessmentLocalAsync(a, isSynced: true);
                     foreach (var q in await _supabase.GetQuestionsByAssessmentAsync(a.Id))
-                        await _offlineDb.SaveQuestionLocalAsync(q, isSynced: false);
+                        await _offlineDb.SaveQuestionLocalAsync(q, isSynced: true);
                 }
             }
             step?.Invoke();

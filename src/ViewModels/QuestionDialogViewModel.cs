@@ -497,8 +497,8 @@ public partial class QuestionDialogViewModel : ObservableObject
     {
         // BuildPayload runs before IsSaving is set and writes straight into Question, so a failed
         // validation can leave Question partly rewritten; the next save rebuilds it from the
-        // editor state again.
-        if (IsSaving || IsUploadingImage) return;
+        // editor state again. A running question or option image upload blocks saving.
+        if (IsSaving || IsUploadingImage || UploadingOptionImage is not null) return;
 
         var error = BuildPayload();
         if (error is not null)

@@ -57,8 +57,12 @@ public class AssessmentJobsTests
             Id = Guid.NewGuid(), AssessmentId = Guid.NewGuid(), Question = "Hewan pemakan tumbuhan?", QuestionType = "pilihan_ganda",
             OptionA = "Sapi", OptionB = "Harimau", CorrectAnswer = "a", SortOrder = 1, OptionAImage = "assessment-images/sapi.png"
         };
-        var dialog = new QuestionDialogViewModel(server.Service, existing.AssessmentId, existing, "Edit Soal");
+        var dialog = new QuestionDialogViewModel(server.Service, existing.AssessmentId, existing, "Edit Soal") { UploadingOptionImage = "b" };
 
+        // Saving waits for an option image still uploading.
+        await dialog.SaveCommand.ExecuteAsync(null);
+        Assert.Empty(server.Requests);
+        dialog.UploadingOptionImage = null;
         await dialog.SaveCommand.ExecuteAsync(null);
 
         var sent = JObject.Parse(server.To("PATCH", $"/rest/v1/assessment_questions?id=eq.{existing.Id}").Single().Body);

@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Text;
+using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
 using SolleDex.Models;
 using SolleDex.Services;
@@ -117,11 +118,14 @@ public class SessionJobsTests
     public async Task TimedSync_WithNothingQueued_PullsTheServerIntoTheOfflineMirror()
     {
         using var server = new FakeSchoolServer();
-        await server.SignedInAsAsync(UserRole.Guru);
-        var colleague = Guid.NewGuid();
+        var me = await server.SignedInAsAsync(UserRole.Guru);
+        var (colleague, assessment, question) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
         server.On("POST", "/rest/v1/rpc/active_school_period", "null")
               .On("POST", "/rest/v1/rpc/get_all_auth_users_with_profiles", $$"""[{"id":"{{colleague}}","full_name":"Pak Budi","role":"guru"}]""")
-              .On("GET", "/rest/v1/class_rooms", $$"""[{"id":"{{Guid.NewGuid()}}","name":"4A"}]""");
+              .On("GET", "/rest/v1/class_rooms", $$"""[{"id":"{{Guid.NewGuid()}}","name":"4A"}]""")
+              .On("GET", "/rest/v1/assessment_collaborators", "[]")
+              .On("GET", "/rest/v1/assessments", $$"""[{"id":"{{assessment}}","title":"PTS IPA","teacher_id":"{{me.Id}}"}]""")
+              .On("GET", "/rest/v1/assessment_questions", $$"""[{"id":"{{question}}","assessment_id":"{{assessment}}","question":"2+2?","question_type":"isian"}]""");
         using var sync = new SyncService(server.OfflineDb, server.Service, server.Network);
 
         // The timers call the parameterless form; the button's form is covered in SessionAndSyncTests.
@@ -131,6 +135,14 @@ public class SessionJobsTests
         Assert.Contains(await server.OfflineDb.GetAllClassRoomsLocalAsync(), c => c.Name == "4A");
         Assert.Equal("Data sudah mutakhir.", sync.LastSyncMessage);
         Assert.NotNull(sync.LastSyncAt);
+        // What the pull brings from the server is stored as synced, not as a local edit.
+        using var mirror = new SqliteConnection((string)typeof(OfflineDatabaseService)
+            .GetField("_connectionString", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(server.OfflineDb)!);
+        mirror.Open();
+        using var read = mirror.CreateCommand();
+        read.CommandText = "SELECT is_synced FROM assessment_questions WHERE id = $id";
+        read.Parameters.AddWithValue("$id", question.ToString());
+        Assert.Equal(1L, read.ExecuteScalar());
     }
 
     [Fact]
@@ -176,10 +188,17 @@ public class SessionJobsTests
         var settings = new SettingsViewModel(server.Service);
         await settings.InitializeAsync();
         Assert.Equal($"{server.Url}/avatars/sari.png", settings.AvatarImageUrl);
-        (settings.CurrentPassword, settings.NewPassword, settings.ConfirmPassword) = ("lama12345", "baru12345", "baru12345");
+        (settings.CurrentPassword, settings.NewPassword, settings.ConfirmPassword) = ("salah1234", "baru12345", "baru12345");
+        server.On("POST", "/auth/v1/token", r => new(r.Body.Contains("salah1234") ? 400 : 200, """{"error":"invalid_grant"}"""));
 
         await settings.ChangePasswordCommand.ExecuteAsync(null);
+        Assert.Equal(("Password lama salah.", false), (settings.StatusMessage, settings.IsSuccess));
+        Assert.Empty(server.To("PUT", "/auth/v1/user"));
+
+        settings.CurrentPassword = "lama12345";
+        await settings.ChangePasswordCommand.ExecuteAsync(null);
         Assert.Equal(("Password terlalu lemah", false), (settings.StatusMessage, settings.IsSuccess));
+        Assert.Equal("guru@sekolah.test", (string?)JObject.Parse(server.To("POST", "/auth/v1/token").Last().Body)["email"]);
 
         server.On("PUT", "/auth/v1/user", "{}");
         await settings.ChangePasswordCommand.ExecuteAsync(null);
